@@ -10,7 +10,7 @@ using Oracle.ManagedDataAccess.Client;
 
 namespace DematInsertion
 {
-    public class DematInsert : BllDisposable
+    public partial class DematInsert : BllDisposable
     {
 
         /// <summary>

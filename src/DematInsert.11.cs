@@ -17,7 +17,7 @@ namespace DematInsertion
     /// <summary>
     /// Fetches demat holdings for one client and hands the connection's lifetime over to this call.
     /// </summary>
-    public class DematInsert : BLL.BllDisposable
+    public partial class DematInsert : BLL.BllDisposable
     {
         #region Namespace
 

@@ -10,7 +10,7 @@ using System.Resources;
 
 namespace DematInsertion
 {
-    public class DematInsert : BLL.BllDisposable
+    public partial class DematInsert : BLL.BllDisposable
     {
 
         public System.Data.DataTable getClientlisttable(int tnAngleselection, int tnDatasessionid, string tcOrdercriteria, Ldcommon.ldclasslibrary loLdcommon, string tcMainfilter)

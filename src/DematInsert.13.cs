@@ -137,9 +137,9 @@ namespace DematInsertion
                     // tdTransactiondate.
                     DataTable settlementmaster = loLdAddon.getSettlementmaster(tnDatasessionid, num2, tcExchangecode, tcBooktypecode, tnSettlement, DateTime.Now, loLdcommon);
                     // getSettlementmaster reports success through gcErrormessage starting with
-                    // "00". A message shorter than two characters makes Substring throw, and the
+                    // "OK". A message shorter than two characters makes Substring throw, and the
                     // catch turns that into a logged failure.
-                    if (Operators.CompareString(loLdcommon.gcErrormessage.Substring(0, 2), "00", false) != 0)
+                    if (Operators.CompareString(loLdcommon.gcErrormessage.Substring(0, 2), "OK", false) != 0)
                     {
                         if (loLdcommon.gcConn.State == ConnectionState.Open)
                         {

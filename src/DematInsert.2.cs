@@ -16,7 +16,7 @@ namespace DematInsertion
     /// <summary>
     /// DematInsert
     /// </summary>
-    public class DematInsert : BLL.BllDisposable
+    public partial class DematInsert : BLL.BllDisposable
     {
         /// <summary>
         /// Dp9conversion

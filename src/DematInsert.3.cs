@@ -5,7 +5,7 @@ using System.IO;
 using System.Data;
 namespace DematInsertion
 {
-    public class DematInsert : BLL.BllDisposable
+    public partial class DematInsert : BLL.BllDisposable
     {
         /// <summary>
         /// Returns an empty string and sets tcdpc9file on success; returns null with gcErrormessage

@@ -12,7 +12,7 @@ using Oracle.ManagedDataAccess.Client;
 
 namespace DematInsertion
 {
-    public class DematInsert : BLL.BllDisposable
+    public partial class DematInsert : BLL.BllDisposable
     {
         public DataTable dematprnconversion(int tnDatasessionid, string tcExchangecode, string tcBooktypecode, int tnSettlement, Ldcommon.ldclasslibrary loLdcommon, string tcPrnfile, DateTime tdTransactiondate, string tcFilepath, string tcBackend, string tcBooktype, string tcExchangeOperation, out string tcCdslFiletoimport, out string tcNsdlFiletoImport, int tnDirectpayoutallocation,string tcNsdlbooktype,string tcCdslbooktype,string tcFiletype, LdAddon.ldclasslibrary loLdAddon, Ldmasters.ldclasslibrary loLdmasters, DateTime tdPayoutdate)
         {

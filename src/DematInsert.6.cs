@@ -11,7 +11,7 @@ using System.Text.RegularExpressions;
 
 namespace DematInsertion
 {
-    public class DematInsert : BllDisposable
+    public partial class DematInsert : BllDisposable
     {
        
         public DataTable OddLotconversion(int tnDatasessionid, string tcExchangecode, string tcBooktypecode, int tnSettlement, Ldcommon.ldclasslibrary loLdcommon,string tcOddlotfile, DateTime tdStartdate, DateTime tdEnddate,string tcFilepath, string tcBackend,string tcBooktype,string tcCdslbook, LdAddon.ldclasslibrary loLdAddon, Ldmasters.ldclasslibrary loLdmasters, string tcExchangeOperation)

@@ -10,7 +10,7 @@ using Oracle.ManagedDataAccess.Client;
 namespace DematInsertion
 
 {
-    public class DematInsert : BllDisposable
+    public partial class DematInsert : BllDisposable
     {
         public String SaveOddlotconversion(Ldcommon.ldclasslibrary loLdcommon,
             string tcOddlotfile, string tcExchangecode, string tcBooktypecode, int tnSettlement, string tcFilepath,

@@ -21,7 +21,7 @@ namespace DematInsertion
     /// Converts an exchange square-off obligation file into a tilde-separated debit instruction
     /// file, matching each shortage line against stored demat holdings for the same settlement.
     /// </summary>
-    public class DematInsert:BllDisposable
+    public partial class DematInsert:BllDisposable
     {
         /// <summary>
         /// Returns the parsed obligation rows, or null on any failure with the reason left in

@@ -16,7 +16,7 @@ namespace DematInsertion
     /// come from Oracle through the connection held by loLdcommon. The connection is always
     /// disposed before the method returns.
     /// </summary>
-    public class DematInsert : BLL.BllDisposable
+    public partial class DematInsert : BLL.BllDisposable
     {
         /// <summary>
         /// Returns "00" on success and null on any failure, with the reason left in

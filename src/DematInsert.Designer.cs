@@ -2,7 +2,7 @@ using System;
 using System.Data;
 
 namespace DematInsertion {
-    public class DematInsert : BLL.BllDisposable {
+    public partial class DematInsert : BLL.BllDisposable {
         public DematInsert() {
         }
 

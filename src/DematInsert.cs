@@ -8,7 +8,7 @@ using Oracle.ManagedDataAccess.Client;
 
 namespace DematInsertion
 {
-    public class DematInsert:BllDisposable
+    public partial class DematInsert:BllDisposable
     {
         /// <summary>
         /// This function splits the data from benot to be written into the new Bentoclient format
