@@ -12,3 +12,51 @@ EXECUTE IMMEDIATE CONCAT('CREATE TABLE IF NOT EXISTS ', @firm, 'werks_nsdl.payin
   RELATIONSHIP NUMBER, EXCHANGE_COUNT_ID VARCHAR2(20), ACTION_TYPE VARCHAR2(5), ACTIVE_STATUS NUMBER, DIRECTION CHAR(1), CREATED_BY NUMBER,
   CREATED_DT DATE, UPLOAD_DT_TM DATE, EXPECTED_PAYOUT_DATE DATE, CURSEGMENT_TYPE VARCHAR2(20), CLTREFNO VARCHAR2(20),
   DEPOSITORY_PARTICIPANTCODE NUMBER, BLOCK_RECORD NUMBER)');
+
+-- Pool rows that CopyFiletoServer deletes for the firm before a load (its caller names the table, aliased booking).
+CREATE TABLE IF NOT EXISTS booking (firmnumber VARCHAR2(10));
+
+-- The stock input that bentostkinput_pkg.upload_stk loads: one row for each |-separated line of an uploaded file.
+CREATE TABLE IF NOT EXISTS bentostkinput (firmnumber VARCHAR2(10), financialyear VARCHAR2(9), filename VARCHAR2(100),
+  exchangecode VARCHAR2(10), booktypecode VARCHAR2(10), trefnumber VARCHAR2(20), slipno VARCHAR2(20), tdate VARCHAR2(8),
+  bousrnam VARCHAR2(60), borcvday VARCHAR2(20), bordracc VARCHAR2(20), quantity VARCHAR2(20), accountno VARCHAR2(20),
+  dpid VARCHAR2(20), dpaccountid VARCHAR2(30), isincode VARCHAR2(20), transdate VARCHAR2(8), dptype VARCHAR2(1),
+  borefno VARCHAR2(20), borcvday2 VARCHAR2(20), productcode VARCHAR2(10), boseriesno VARCHAR2(20));
+
+DELIMITER $$
+CREATE OR REPLACE PACKAGE bentostkinput_pkg AS
+  PROCEDURE upload_stk(pc_firm VARCHAR2, pc_financialyear VARCHAR2, pc_filename VARCHAR2, pc_servername VARCHAR2);
+END;
+$$
+CREATE OR REPLACE PACKAGE BODY bentostkinput_pkg AS
+  FUNCTION pipe_field(tc_line VARCHAR2, tn_field NUMBER) RETURN VARCHAR2 AS
+  BEGIN
+    RETURN SUBSTRING_INDEX(SUBSTRING_INDEX(tc_line, '|', tn_field), '|', -1);
+  END;
+
+  -- Loads the file pc_filename from the server folder pc_servername into bentostkinput.
+  PROCEDURE upload_stk(pc_firm VARCHAR2, pc_financialyear VARCHAR2, pc_filename VARCHAR2, pc_servername VARCHAR2) AS
+    lc_text LONGTEXT := LOAD_FILE(CONCAT(TRIM(pc_servername), '/', TRIM(pc_filename)));
+    lc_line VARCHAR2(4000);
+    ln_end NUMBER;
+  BEGIN
+    IF lc_text IS NULL THEN
+      SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT = 'upload_stk: the file cannot be read';
+    END IF;
+    WHILE LENGTH(lc_text) > 0 LOOP
+      ln_end := INSTR(lc_text, CHR(10));
+      IF ln_end = 0 THEN ln_end := LENGTH(lc_text) + 1; END IF;
+      lc_line := REPLACE(SUBSTR(lc_text, 1, ln_end - 1), CHR(13), '');
+      lc_text := SUBSTR(lc_text, ln_end + 1);
+      IF INSTR(lc_line, '|') > 0 THEN
+        INSERT INTO bentostkinput VALUES (TRIM(pc_firm), TRIM(pc_financialyear), TRIM(pc_filename),
+          pipe_field(lc_line, 1), pipe_field(lc_line, 2), pipe_field(lc_line, 3), pipe_field(lc_line, 4), pipe_field(lc_line, 5), pipe_field(lc_line, 6),
+          pipe_field(lc_line, 7), pipe_field(lc_line, 8), pipe_field(lc_line, 9), pipe_field(lc_line, 10), pipe_field(lc_line, 11), pipe_field(lc_line, 12),
+          pipe_field(lc_line, 13), pipe_field(lc_line, 14), pipe_field(lc_line, 15), pipe_field(lc_line, 16), pipe_field(lc_line, 17), pipe_field(lc_line, 18),
+          pipe_field(lc_line, 19));
+      END IF;
+    END LOOP;
+  END;
+END;
+$$
+DELIMITER ;
