@@ -16,12 +16,12 @@ EXECUTE IMMEDIATE CONCAT('CREATE TABLE IF NOT EXISTS ', @firm, 'werks_nsdl.payin
 -- Pool rows that CopyFiletoServer deletes for the firm before a load (its caller names the table, aliased booking).
 CREATE TABLE IF NOT EXISTS booking (firmnumber VARCHAR2(10));
 
--- The stock input that bentostkinput_pkg.upload_stk loads: one row for each |-separated line of an uploaded file.
+-- The stock input that bentostkinput_pkg.upload_stk loads: one row for each line of an uploaded file, its fields in order.
 CREATE TABLE IF NOT EXISTS bentostkinput (firmnumber VARCHAR2(10), financialyear VARCHAR2(9), filename VARCHAR2(100),
-  exchangecode VARCHAR2(10), booktypecode VARCHAR2(10), trefnumber VARCHAR2(20), slipno VARCHAR2(20), tdate VARCHAR2(8),
-  bousrnam VARCHAR2(60), borcvday VARCHAR2(20), bordracc VARCHAR2(20), quantity VARCHAR2(20), accountno VARCHAR2(20),
-  dpid VARCHAR2(20), dpaccountid VARCHAR2(30), isincode VARCHAR2(20), transdate VARCHAR2(8), dptype VARCHAR2(1),
-  borefno VARCHAR2(20), borcvday2 VARCHAR2(20), productcode VARCHAR2(10), boseriesno VARCHAR2(20));
+  exchangecode VARCHAR2(100), booktypecode VARCHAR2(100), trefnumber VARCHAR2(100), slipno VARCHAR2(100), tdate VARCHAR2(100),
+  bousrnam VARCHAR2(100), borcvday VARCHAR2(100), bordracc VARCHAR2(100), quantity VARCHAR2(100), accountno VARCHAR2(100),
+  dpid VARCHAR2(100), dpaccountid VARCHAR2(100), isincode VARCHAR2(100), transdate VARCHAR2(100), dptype VARCHAR2(100),
+  borefno VARCHAR2(100), borcvday2 VARCHAR2(100), productcode VARCHAR2(100), boseriesno VARCHAR2(100));
 
 DELIMITER $$
 CREATE OR REPLACE PACKAGE bentostkinput_pkg AS
@@ -29,9 +29,11 @@ CREATE OR REPLACE PACKAGE bentostkinput_pkg AS
 END;
 $$
 CREATE OR REPLACE PACKAGE BODY bentostkinput_pkg AS
-  FUNCTION pipe_field(tc_line VARCHAR2, tn_field NUMBER) RETURN VARCHAR2 AS
+  -- Field tn_field of a line whose fields are separated by | (or, when it has none, by commas).
+  FUNCTION line_field(tc_line VARCHAR2, tn_field NUMBER) RETURN VARCHAR2 AS
+    lc_separator VARCHAR2(1) := CASE WHEN INSTR(tc_line, '|') > 0 THEN '|' ELSE ',' END;
   BEGIN
-    RETURN SUBSTRING_INDEX(SUBSTRING_INDEX(tc_line, '|', tn_field), '|', -1);
+    RETURN SUBSTRING_INDEX(SUBSTRING_INDEX(tc_line, lc_separator, tn_field), lc_separator, -1);
   END;
 
   -- Loads the file pc_filename from the server folder pc_servername into bentostkinput.
@@ -48,15 +50,18 @@ CREATE OR REPLACE PACKAGE BODY bentostkinput_pkg AS
       IF ln_end = 0 THEN ln_end := LENGTH(lc_text) + 1; END IF;
       lc_line := REPLACE(SUBSTR(lc_text, 1, ln_end - 1), CHR(13), '');
       lc_text := SUBSTR(lc_text, ln_end + 1);
-      IF INSTR(lc_line, '|') > 0 THEN
+      IF LENGTH(lc_line) > 0 THEN
         INSERT INTO bentostkinput VALUES (TRIM(pc_firm), TRIM(pc_financialyear), TRIM(pc_filename),
-          pipe_field(lc_line, 1), pipe_field(lc_line, 2), pipe_field(lc_line, 3), pipe_field(lc_line, 4), pipe_field(lc_line, 5), pipe_field(lc_line, 6),
-          pipe_field(lc_line, 7), pipe_field(lc_line, 8), pipe_field(lc_line, 9), pipe_field(lc_line, 10), pipe_field(lc_line, 11), pipe_field(lc_line, 12),
-          pipe_field(lc_line, 13), pipe_field(lc_line, 14), pipe_field(lc_line, 15), pipe_field(lc_line, 16), pipe_field(lc_line, 17), pipe_field(lc_line, 18),
-          pipe_field(lc_line, 19));
+          line_field(lc_line, 1), line_field(lc_line, 2), line_field(lc_line, 3), line_field(lc_line, 4), line_field(lc_line, 5), line_field(lc_line, 6),
+          line_field(lc_line, 7), line_field(lc_line, 8), line_field(lc_line, 9), line_field(lc_line, 10), line_field(lc_line, 11), line_field(lc_line, 12),
+          line_field(lc_line, 13), line_field(lc_line, 14), line_field(lc_line, 15), line_field(lc_line, 16), line_field(lc_line, 17), line_field(lc_line, 18),
+          line_field(lc_line, 19));
       END IF;
     END LOOP;
   END;
 END;
 $$
 DELIMITER ;
+
+-- DP master: the pay-out file counts a client's DP accounts and takes their DP transaction number.
+CREATE TABLE IF NOT EXISTS dpmaster (dpcode VARCHAR2(16), cltdpno VARCHAR2(16), pdptrxno NUMBER);

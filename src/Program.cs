@@ -202,8 +202,9 @@ namespace DematInsertion
                         //check the other combo previous row has netted qty, previous combo as this ones qty. if so skip these qty -- case when we have different destdp same isin
                         if (llPreviouscaccno != Convert.ToInt64(loDt.Rows[llI]["COUNTER_ACCOUNT_NUMBER"]) || lcPreviouscboid != Convert.ToString(loDt.Rows[llI]["COUNTER_BO"]) || Convert.ToInt64(loDt.Rows[llI]["COUNTER_ACCOUNT_NUMBER"]) == 0)
                         {
-                            loSql = " select count(*) as lnCount from dpmaster where cltdpno = ";
+                            loSql = " select count(*) as lnCount, nvl(max(pDPTrxno), 0) as pDPTrxno from dpmaster where cltdpno = :cltdpno";
                             loLdcommon.moDataadapter = new OracleDataAdapter(loSql, loLdcommon.gcConn);
+                            loLdcommon.moDataadapter.SelectCommand.Parameters.Add("cltdpno", Convert.ToString(loDt.Rows[llI]["COUNTER_BO"]));
                             loLdcommon.moDataadapter.Fill(loTempDt);
                             llDpID =Convert.ToInt64(loTempDt.Rows[0]["lnCount"]);
                             llPreviouscaccno = Convert.ToInt64(loDt.Rows[llI]["COUNTER_ACCOUNT_NUMBER"]);
@@ -273,8 +274,9 @@ namespace DematInsertion
                         // loTempDt is reused for each query, so it is cleared first to keep
                         // Rows[0] from the latest fill.
                         loTempDt.Clear();
-                        loSql = " select count(*) as lnCount from dpmaster where cltdpno = ";
+                        loSql = " select count(*) as lnCount, nvl(max(pDPTrxno), 0) as pDPTrxno from dpmaster where cltdpno = :cltdpno";
                         loLdcommon.moDataadapter = new OracleDataAdapter(loSql, loLdcommon.gcConn);
+                        loLdcommon.moDataadapter.SelectCommand.Parameters.Add("cltdpno", Convert.ToString(loDt.Rows[llI]["COUNTER_BO"]));
                         int lnf = loLdcommon.moDataadapter.Fill(loTempDt);
                         string lccBo = string.Empty;
                         string lccAcc = string.Empty;
@@ -429,9 +431,7 @@ namespace DematInsertion
                 {
                     loLdcommon.gcConn.Close();
                 }
-                // The catch block returns true even on failure. The caller can tell an error apart
-                // only by the "Error:" prefix in gcErrormessage.
-                return true;
+                return false;
             }
             finally
             {

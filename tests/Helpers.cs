@@ -31,6 +31,11 @@ namespace Tests
             gcOracledmpdir = Environment.GetEnvironmentVariable("DEMAT_UPLOAD_DIR"),
         };
 
+        /// <summary>An open settlement of the exchange and book type from yesterday to tomorrow.</summary>
+        public static void OpenSettlement(string exchange, string booktype, int settlement) =>
+            Execute("insert into sett_mst (ctrl_exc_cd, ctrl_cbook_type, sett_no, sett_status, start_date, end_date, ctrl_sett_cd) values (:e, :b, :s, 'N', :f, :t, 10)",
+                exchange, booktype, settlement, DateTime.Today.AddDays(-1), DateTime.Today.AddDays(1));
+
         public static int Execute(string sql, params object[] values)
         {
             using (OracleConnection connection = Open())

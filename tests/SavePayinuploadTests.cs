@@ -11,8 +11,7 @@ namespace Tests
 
         public SavePayinuploadTests()
         {
-            Db.Execute("insert into sett_mst (ctrl_exc_cd, ctrl_cbook_type, sett_no, sett_status, start_date, end_date, ctrl_sett_cd) values ('NSE', 'N', 2024045, 'N', :s, :e, 10)",
-                DateTime.Today.AddDays(-1), DateTime.Today.AddDays(1));
+            Db.OpenSettlement("NSE", "N", 2024045);
         }
 
         public void Dispose()
