@@ -48,13 +48,13 @@ namespace Tests
                     + " trade_id, order_no, instructiontype, relationship, exchange_count_id, action_type, active_status, direction, expected_payout_date,"
                     + " cursegment_type, cltrefno, depository_participantcode from " + table + " order by bo_id, settlement_no1");
                 Assert.Equal(4, rows.Rows.Count);
-                Assert.Equal(new object[] { "1201090000012345", 100.0, 2024046.0, new DateTime(2024, 3, 5), "N", 12.5, 0.0, "TR1", "ORD1", 11.0, 2.0, "EX1", "P", 1.0, "A",
-                    new DateTime(2024, 3, 5), "PO1", "CL01", 300095.0 }, rows.Rows[0].ItemArray);
-                Assert.Equal(new object[] { "1201090000012345", 100.0, 2024047.0, new DateTime(2024, 3, 5), "M", 0.0, 12.5, "TD1", "R1", 11.0, 7.0, "C", "D", 1.0, "A",
-                    new DateTime(2024, 3, 8), "PO1", "CL01", 0.0 }, rows.Rows[1].ItemArray);
+                Assert.Equal(new object[] { "1201090000012345", 100m, 2024046m, new DateTime(2024, 3, 5), "N", 12.5m, 0m, "TR1", "ORD1", 11m, 2m, "EX1", "P", 1m, "A",
+                    new DateTime(2024, 3, 5), "PO1", "CL01", 300095m }, rows.Rows[0].ItemArray);
+                Assert.Equal(new object[] { "1201090000012345", 100m, 2024047m, new DateTime(2024, 3, 5), "M", 0m, 12.5m, "TD1", "R1", 11m, 7m, "C", "D", 1m, "A",
+                    new DateTime(2024, 3, 8), "PO1", "CL01", 0m }, rows.Rows[1].ItemArray);
                 // An empty record_type derives the direction ("C": drcr_type differs from counterparty_id) and takes the delivery date.
-                Assert.Equal(new object[] { "1201090000054321", 40.0, 2024047.0, new DateTime(2024, 3, 6), "M", 0.0, 0.5, "TD2", DBNull.Value, 11.0, 8.0, "C", "C", 0.0, "C",
-                    new DateTime(2024, 3, 9, 10, 0, 0), "PO2", "CL02", 0.0 }, rows.Rows[3].ItemArray);
+                Assert.Equal(new object[] { "1201090000054321", 40m, 2024047m, new DateTime(2024, 3, 6), "M", 0m, 0.5m, "TD2", DBNull.Value, 11m, 8m, "C", "C", 0m, "C",
+                    new DateTime(2024, 3, 9, 10, 0, 0), "PO2", "CL02", 0m }, rows.Rows[3].ItemArray);
             }
         }
 

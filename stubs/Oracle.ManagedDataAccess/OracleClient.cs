@@ -206,11 +206,28 @@ namespace Oracle.ManagedDataAccess.Client
 
         public OracleCommand SelectCommand { get; set; }
 
+        /// <summary>Adds the result's rows to the table as Oracle returns them: numbers as Decimal, untyped NULL columns as text.</summary>
         public int Fill(DataTable dataTable)
         {
+            var result = new DataTable();
             using (MySqlCommand command = SelectCommand.Build(-1))
             using (var adapter = new MySqlDataAdapter(command))
-                return OracleException.Run(() => adapter.Fill(dataTable));
+                OracleException.Run(() => adapter.Fill(result));
+            foreach (DataColumn column in result.Columns)
+            {
+                if (dataTable.Columns.Contains(column.ColumnName)) continue;
+                TypeCode code = Type.GetTypeCode(column.DataType);
+                dataTable.Columns.Add(column.ColumnName, code >= TypeCode.SByte && code <= TypeCode.Decimal ? typeof(decimal)
+                    : code == TypeCode.Object ? typeof(string) : column.DataType);
+            }
+            foreach (DataRow row in result.Rows)
+            {
+                DataRow added = dataTable.NewRow();
+                foreach (DataColumn column in result.Columns) added[column.ColumnName] = row[column];
+                dataTable.Rows.Add(added);
+                added.AcceptChanges();
+            }
+            return result.Rows.Count;
         }
 
         public void Dispose() { }
