@@ -65,3 +65,21 @@ DELIMITER ;
 
 -- DP master: the pay-out file counts a client's DP accounts and takes their DP transaction number.
 CREATE TABLE IF NOT EXISTS dpmaster (dpcode VARCHAR2(16), cltdpno VARCHAR2(16), pdptrxno NUMBER);
+
+-- Entities, their exchange registrations and holdings (the auction conversion's allocation).
+CREATE DATABASE IF NOT EXISTS axsmain;
+CREATE TABLE IF NOT EXISTS axsmain.vw_entity (entity_id NUMBER, firm_number VARCHAR2(10), entityname VARCHAR2(100), active CHAR(1),
+  panno VARCHAR2(10), branch_code VARCHAR2(10), sub_broker VARCHAR2(10), address1 VARCHAR2(100), address2 VARCHAR2(100), address3 VARCHAR2(100),
+  city VARCHAR2(50), state VARCHAR2(50), mobile1 VARCHAR2(15), ucc VARCHAR2(20), email VARCHAR2(100));
+CREATE TABLE IF NOT EXISTS axsmain.tbl_axsm_entity_exchange (entity_id NUMBER, stock_no NUMBER, client_code VARCHAR2(20), participant VARCHAR2(20));
+CREATE TABLE IF NOT EXISTS axsmain.tbl_axsm_exchange_details (stock_no NUMBER, exchange_code VARCHAR2(10), booktype_code VARCHAR2(10),
+  settlement_series NUMBER, security_code VARCHAR2(20), quantity NUMBER, valuearising NUMBER);
+CREATE TABLE IF NOT EXISTS axsmain.tbl_axsm_exchange_trade_upload_file (exchange_trade_upload_id NUMBER, alternate_scrip_code VARCHAR2(20),
+  settlement_series VARCHAR2(10), book_code VARCHAR2(10), exchange_code VARCHAR2(10), alt_corr_flag VARCHAR2(1));
+CREATE TABLE IF NOT EXISTS axsmain.tbl_axsm_exchange_trade_upload (exchange_trade_upload_id NUMBER, client_type VARCHAR2(10),
+  cm_demat_code VARCHAR2(20), cm_pos_code VARCHAR2(20), party_pos_no_account_2 VARCHAR2(20), party_pos_no_account_3 VARCHAR2(20),
+  party_pos_no_account_4 VARCHAR2(20), trading_member_cd VARCHAR2(20), cm_pos_code_name VARCHAR2(100), instrument_type VARCHAR2(10),
+  indian_std_secu_identifier VARCHAR2(12), company_name VARCHAR2(100), certificate_number VARCHAR2(20), distinctive_nos_from NUMBER,
+  distinctive_nos_to NUMBER, sauda_number VARCHAR2(20), sauda_date DATE, security_name VARCHAR2(100), security_code VARCHAR2(20), quantity NUMBER,
+  cm_dep_id VARCHAR2(20), cm_client_dp_id VARCHAR2(20), cm_client_dp_name VARCHAR2(100), reason_code VARCHAR2(10), reason_given VARCHAR2(100),
+  investor_type VARCHAR2(10), alt_full_name VARCHAR2(100));

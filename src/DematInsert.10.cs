@@ -244,6 +244,7 @@ namespace DematInsertion
                 cSqlstring = cSqlstring + " , axsmain.vw_entity.active,  axsmain.vw_entity.panno,  axsmain.vw_entity.branch_code,  axsmain.vw_entity.sub_broker ";
                 cSqlstring = cSqlstring + ", axsmain.vw_entity.address1, axsmain.vw_entity.address2, axsmain.vw_entity.address3, axsmain.vw_entity.city, axsmain.vw_entity.state   ";
                 cSqlstring = cSqlstring + ", axsmain.vw_entity.mobile1, axsmain.vw_entity.UCC, axsmain.vw_entity.email   ";
+                cSqlstring = cSqlstring + ", axsmain.TBL_AXSM_EXCHANGE_DETAILS.security_code, axsmain.TBL_AXSM_EXCHANGE_DETAILS.quantity, axsmain.TBL_AXSM_ENTITY_EXCHANGE.client_code, axsmain.TBL_AXSM_ENTITY_EXCHANGE.participant, axsmain.TBL_AXSM_EXCHANGE_DETAILS.valuearising ";
                 cSqlstring = cSqlstring + " FROM axsmain.vw_entity ";
                 cSqlstring = cSqlstring + " INNER JOIN axsmain.TBL_AXSM_ENTITY_EXCHANGE on axsmain.TBL_AXSM_ENTITY_EXCHANGE.Entity_id = axsmain.vw_entity.entity_id ";
                 cSqlstring = cSqlstring + " INNER JOIN axsmain.TBL_AXSM_EXCHANGE_DETAILS on axsmain.TBL_AXSM_ENTITY_EXCHANGE.Stock_No = axsmain.TBL_AXSM_EXCHANGE_DETAILS.Stock_No ";
@@ -403,6 +404,7 @@ namespace DematInsertion
                                 ldr["tmcode"] = fields[6];
                                 ldr["client"] = fields[7];
                                 ldr["no_of_sec"] = fields[8];
+                                ldr["quantity"] = fields[8];
                                 ldr["disc_of_qty"] = fields[9];
                                 ldr["price"] = fields[10];
                                 ldr["valuearising"] = fields[11];
@@ -814,8 +816,8 @@ namespace DematInsertion
                    loLdcommon.gcUserid.Trim() + "_" + DateTime.Now.ToString("ddMMyyHHmmss") + ".txt";
 
                 sw = new StreamWriter(lcfilename);
-                // The header has 35 names, and every data line ends with a trailing comma.
-                sw.WriteLine("trd_date,trd_no,trd_time,symbol,series,participant,tmcode,client,no_of_sec,disc_of_qty,price,seller_buyer,open_close,ctcl_id,stp_flg,scsm_secid,brcode,order_no,custodianid,isin,symboltype,trade_type,order_status,order_type,invflag,settleflag,entityname,deliveryval,synchronizingential,bid_extime,ord_modtime,strike_time,ltp,bankclient,stt");
+                // The header has 36 names, and every data line ends with a trailing comma.
+                sw.WriteLine("trd_date,trd_no,trd_time,symbol,series,participant,tmcode,client,no_of_sec,disc_of_qty,price,seller_buyer,open_close,ctcl_id,stp_flg,scsm_secid,brcode,order_no,custodianid,isin,symboltype,trade_type,order_status,order_type,invflag,settleflag,entityname,deliveryval,synchronizingential,bid_extime,ord_modtime,strike_time,ltp,bankclient,valuearising,stt");
 
                 String lcstring;
                 lcstring = String.Empty;
