@@ -83,3 +83,35 @@ CREATE TABLE IF NOT EXISTS axsmain.tbl_axsm_exchange_trade_upload (exchange_trad
   distinctive_nos_to NUMBER, sauda_number VARCHAR2(20), sauda_date DATE, security_name VARCHAR2(100), security_code VARCHAR2(20), quantity NUMBER,
   cm_dep_id VARCHAR2(20), cm_client_dp_id VARCHAR2(20), cm_client_dp_name VARCHAR2(100), reason_code VARCHAR2(10), reason_given VARCHAR2(100),
   investor_type VARCHAR2(10), alt_full_name VARCHAR2(100));
+
+-- Client master of the common DP schema and the share holdings of each depository (<depository>_shares).
+CREATE DATABASE IF NOT EXISTS commondp;
+CREATE TABLE IF NOT EXISTS commondp.clientmaster (companycode VARCHAR2(10), productcode NUMBER, exchangecode VARCHAR2(10),
+  exchangetype VARCHAR2(10), clientcode VARCHAR2(20), isin_code VARCHAR2(12), depository VARCHAR2(10));
+CREATE TABLE IF NOT EXISTS nsdl_shares (companycode VARCHAR2(10), internalcode VARCHAR2(20), transactiondate DATE, docseq NUMBER,
+  dpid_nsdlactid VARCHAR2(16), clientid_nsdlactid VARCHAR2(16), quantity NUMBER, certno VARCHAR2(20), clientname VARCHAR2(100),
+  clientname1 VARCHAR2(100), clientname2 VARCHAR2(100));
+CREATE TABLE IF NOT EXISTS cdsl_shares LIKE nsdl_shares;
+
+-- Trading accounts and client master, with the share brokers (right, right1) and branches their names come from.
+CREATE TABLE IF NOT EXISTS sysaccounts (firmnumber VARCHAR2(10), accountnumber VARCHAR2(20), subbranchcode VARCHAR2(10), bhtotamt1 NUMBER,
+  bhtotamt2 NUMBER, bhsmicurbookvalue NUMBER, deviationtotamt1 NUMBER, deviationtotamt2 NUMBER, deviationtotamt3 NUMBER, deviationtotamt4 NUMBER,
+  prvyearcumcnfqty NUMBER, cumcnfqty NUMBER, curyearcumcnfqty NUMBER, prvyearcumpldgqty NUMBER, curyearcumpldgqty NUMBER, curqtr1pldgqty NUMBER,
+  curqtr2pldgqty NUMBER, curqtr3pldgqty NUMBER, curqtr4pldgqty NUMBER, dealercode VARCHAR2(10), curdealercode VARCHAR2(10),
+  teamleadercode VARCHAR2(10), introducercode VARCHAR2(10), relationshipmanager VARCHAR2(10), family1 VARCHAR2(20), family2 VARCHAR2(20),
+  exchangecode VARCHAR2(10), nsecmcode VARCHAR2(10), settdate DATE, accounttype2 VARCHAR2(10), deacflag VARCHAR2(1), dpid VARCHAR2(16),
+  accountname VARCHAR2(100), h_name VARCHAR2(100), email1 VARCHAR2(100), email2 VARCHAR2(100), mobile VARCHAR2(15), address1 VARCHAR2(100),
+  address2 VARCHAR2(100), address3 VARCHAR2(100), pincode VARCHAR2(10), statecode VARCHAR2(10), city VARCHAR2(50), deviationflag VARCHAR2(1),
+  accountstatus1 VARCHAR2(10), accountstatus2 VARCHAR2(10), trdate DATE, trfrom VARCHAR2(20), trnumber VARCHAR2(20), trtype VARCHAR2(10));
+CREATE TABLE IF NOT EXISTS client_master (firmnumber VARCHAR2(10), custcode VARCHAR2(20), clientname VARCHAR2(100), t_isactive VARCHAR2(1),
+  f_isactive VARCHAR2(1), drnumber VARCHAR2(20), mobile VARCHAR2(15), email VARCHAR2(100), dob DATE, pangirnumber VARCHAR2(10),
+  dematacnumber VARCHAR2(16), sharebrokercode VARCHAR2(10), cursharebrokercode VARCHAR2(10), fthname VARCHAR2(100), mthname VARCHAR2(100),
+  clienttype VARCHAR2(10), settdealercode VARCHAR2(10), delegatecode VARCHAR2(10), bloodgrp VARCHAR2(5), nomineeregno VARCHAR2(20),
+  gstatecode VARCHAR2(10), gcity VARCHAR2(50), gpincode VARCHAR2(10), teamleadercode VARCHAR2(10), introducercode VARCHAR2(10),
+  blindflag VARCHAR2(1), branchcode VARCHAR2(10), dealercode VARCHAR2(10));
+CREATE TABLE IF NOT EXISTS client_brok_details (firmnumber VARCHAR2(10), party_code VARCHAR2(20));
+CREATE TABLE IF NOT EXISTS "right" (sharebrokercode VARCHAR2(10), sharebrokername VARCHAR2(100));
+CREATE TABLE IF NOT EXISTS right1 (sharebrokercode VARCHAR2(10), sharebrokername VARCHAR2(100));
+CREATE TABLE IF NOT EXISTS branchdetail (firmnumber VARCHAR2(10), userid VARCHAR2(20), branchcode VARCHAR2(10), cmd_def VARCHAR2(10));
+CREATE DATABASE IF NOT EXISTS mis;
+CREATE TABLE IF NOT EXISTS mis.branchdetail (branchcode VARCHAR2(10), branchname VARCHAR2(100));

@@ -53,70 +53,64 @@ namespace DematInsertion
                                 for (; i <= loLdcommon.gaSubbranchho.Length - 1; i++)
                                 {
                                     strbranch = strbranch + " " + AddBindValue(laParams, loLdcommon.gaSubbranchho[i]) + ",";
-                                    if (i + 1 <= loLdcommon.gaSubbranchho.Length - 1)
+                                    if (i + 1 <= loLdcommon.gaSubbranchho.Length - 1 && loLdcommon.gaSubbranchho[i + 1].Trim() != String.Empty)
                                     {
-                                        if (loLdcommon.gaSubbranchho[i + 1].Trim() != String.Empty)
-                                        {
-                                            strbranch = strbranch + " ";
-                                        }
-                                        else
-                                        {
-                                            strbranch = strbranch + " 'XXXXXXXXX')";
-                                            break;
-                                        }
+                                        strbranch = strbranch + " ";
+                                    }
+                                    else
+                                    {
+                                        strbranch = strbranch + " 'XXXXXXXXX')";
+                                        break;
                                     }
                                 }
                                 //For the filteration for Family filter
                                 if (loLdcommon.gnFamilyfilter == 1 || loLdcommon.gnSubFamilyfilter == 1 || loLdcommon.gnDealerfilter == 1 || loLdcommon.gnTeamleaderfilter == 1 || loLdcommon.gnIntroducerfilter == 1 || loLdcommon.gnRelationshipfilter == 1 || loLdcommon.gnCurDealerfilter == 1 || loLdcommon.gnCrossdealerfilter == 1)
                                 {
                                     i = 0;
-                                    lcStrFilter = lcStrFilter + "and sysaccounts.subbranchcode in (";
+                                    lcStrFilter = lcStrFilter + "and (1 = 0";
                                     i = 0;
                                     for (; i <= loLdcommon.gaSubbranchcode.Length - 1; i++)
                                     {
                                         if (loLdcommon.gnFamilyfilter == 1)
                                         {
-                                            lcStrFilter = lcStrFilter + " and upper(sysaccounts.Family1) =" + AddBindValue(laParams, loLdcommon.gaSubbranchcode[i]) + ",";
+                                            lcStrFilter = lcStrFilter + " or upper(sysaccounts.Family1) =" + AddBindValue(laParams, loLdcommon.gaSubbranchcode[i]);
                                         }
                                         else if (loLdcommon.gnSubFamilyfilter == 1)
                                         {
-                                            lcStrFilter = lcStrFilter + " and upper(sysaccounts.Family2) =" + AddBindValue(laParams, loLdcommon.gaSubbranchcode[i]) + ",";
+                                            lcStrFilter = lcStrFilter + " or upper(sysaccounts.Family2) =" + AddBindValue(laParams, loLdcommon.gaSubbranchcode[i]);
                                         }
                                         else if (loLdcommon.gnDealerfilter == 1)
                                         {
-                                            lcStrFilter = lcStrFilter + " and upper(sysaccounts.dealercode) =" + AddBindValue(laParams, loLdcommon.gaSubbranchcode[i]) + ",";
+                                            lcStrFilter = lcStrFilter + " or upper(sysaccounts.dealercode) =" + AddBindValue(laParams, loLdcommon.gaSubbranchcode[i]);
                                         }
                                         else if (loLdcommon.gnCurDealerfilter == 1)
                                         {
-                                            lcStrFilter = lcStrFilter + " and upper(sysaccounts.curdealercode) =" + AddBindValue(laParams, loLdcommon.gaSubbranchcode[i]) + ",";
+                                            lcStrFilter = lcStrFilter + " or upper(sysaccounts.curdealercode) =" + AddBindValue(laParams, loLdcommon.gaSubbranchcode[i]);
                                         }
                                         else if (loLdcommon.gnCrossdealerfilter == 1)
                                         {
-                                            lcStrFilter = lcStrFilter + " and upper(sysaccounts.dealercode) =" + AddBindValue(laParams, loLdcommon.gaSubbranchcode[i]) + " or upper(sysaccounts.curdealercode) =" + AddBindValue(laParams, loLdcommon.gaSubbranchcode[i]) + ",";
+                                            lcStrFilter = lcStrFilter + " or upper(sysaccounts.dealercode) =" + AddBindValue(laParams, loLdcommon.gaSubbranchcode[i]) + " or upper(sysaccounts.curdealercode) =" + AddBindValue(laParams, loLdcommon.gaSubbranchcode[i]);
                                         }
                                         else if (loLdcommon.gnTeamleaderfilter == 1)
                                         {
-                                            lcStrFilter = lcStrFilter + " and upper(sysaccounts.Teamleadercode) =" + AddBindValue(laParams, loLdcommon.gaSubbranchcode[i]) + ",";
+                                            lcStrFilter = lcStrFilter + " or upper(sysaccounts.Teamleadercode) =" + AddBindValue(laParams, loLdcommon.gaSubbranchcode[i]);
                                         }
                                         else if (loLdcommon.gnIntroducerfilter == 1)
                                         {
-                                            lcStrFilter = lcStrFilter + " and upper(sysaccounts.Introducercode) =" + AddBindValue(laParams, loLdcommon.gaSubbranchcode[i]) + ",";
+                                            lcStrFilter = lcStrFilter + " or upper(sysaccounts.Introducercode) =" + AddBindValue(laParams, loLdcommon.gaSubbranchcode[i]);
                                         }
                                         else
                                         {
-                                            lcStrFilter = lcStrFilter + " and upper(sysaccounts.relationshipmanager) =" + AddBindValue(laParams, loLdcommon.gaSubbranchcode[i]) + ",";
+                                            lcStrFilter = lcStrFilter + " or upper(sysaccounts.relationshipmanager) =" + AddBindValue(laParams, loLdcommon.gaSubbranchcode[i]);
                                         }
-                                        if (i + 1 <= loLdcommon.gaSubbranchcode.Length - 1)
+                                        if (i + 1 <= loLdcommon.gaSubbranchcode.Length - 1 && loLdcommon.gaSubbranchcode[i + 1].Trim() != String.Empty)
                                         {
-                                            if (loLdcommon.gaSubbranchcode[i + 1].Trim() != String.Empty)
-                                            {
-                                                lcStrFilter = lcStrFilter + " ";
-                                            }
-                                            else
-                                            {
-                                                lcStrFilter = lcStrFilter + " 'XXXXXXXXX')";
-                                                break;
-                                            }
+                                            lcStrFilter = lcStrFilter + " ";
+                                        }
+                                        else
+                                        {
+                                            lcStrFilter = lcStrFilter + ")";
+                                            break;
                                         }
                                     }
                                 }
@@ -202,14 +196,14 @@ namespace DematInsertion
                        " sysaccounts.trtype," +
                        " settbranch1.branchname TRSETTINGBRANCH, " +
                        " settbranch.branchname SETTINGBRANCH ," +
-                       " case when sysaccounts.curdealercode is null then curright.sharebrokername else sysaccounts.curdealercode end  as  dealer," +
-                       " case when sysaccounts.dealercode is null then right.sharebrokername else sysaccounts.DealerCode end  as  teamleader," +
-                       " case when sysaccounts.Teamleadercode is null then right1.sharebrokername else sysaccounts.Teamleadercode end as  introducer," +
+                       " case when sysaccounts.curdealercode is not null then curright.sharebrokername else sysaccounts.curdealercode end  as  dealer," +
+                       " case when sysaccounts.dealercode is not null then right.sharebrokername else sysaccounts.DealerCode end  as  teamleader," +
+                       " case when sysaccounts.Teamleadercode is not null then right1.sharebrokername else sysaccounts.Teamleadercode end as  introducer," +
                        " settb.branchname CLIENTSETTINGBRANCH," +
                        " settb1.branchname CLIENTDEALER," +
                        " settb2.branchname CLIENTTEAMLEDER," +
                        " settb3.branchname CLIENTINTRODUCER, " +
-                       " case when sysaccounts.Introducercode is null then relman.sharebrokername else sysaccounts.Introducercode end  as relshipmnger1," +
+                       " case when sysaccounts.Introducercode is not null then relman.sharebrokername else sysaccounts.Introducercode end  as relshipmnger1," +
                        " case when sysaccounts.curdealercode is null then null else right.sharebrokername end  as teamleader1, " +
                        " case when sysaccounts.curdealercode is null then null else right1.sharebrokername end  as introducer1 " +
                        " from sysaccounts  left outer join client_master on trim(sysaccounts.accountnumber) = trim(client_master.custcode) and sysaccounts.firmnumber=client_master.firmnumber" +
@@ -226,7 +220,7 @@ namespace DematInsertion
                        " left join mis.branchdetail settb2 on client_master.teamleadercode=settb2.branchcode" +
                        " left join mis.branchdetail settb3 on client_master.introducercode=settb3.branchcode";
                 lcStrQry = lcStrQry + " where client_master.firmnumber=" + AddBindValue(laParams, loLdcommon.gcFirmnumber);
-                lcStrQry = lcStrQry + strbranch;
+                lcStrQry = lcStrQry + " " + strbranch;
                 lcStrQry = lcStrQry + lcStrFilter;
                 lcStrQry = lcStrQry + tcMainfilter;
                 lcStrQry = lcStrQry + " ";

@@ -7,7 +7,9 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 using MySqlConnector;
 
 namespace Oracle.ManagedDataAccess.Client
@@ -79,11 +81,14 @@ namespace Oracle.ManagedDataAccess.Client
 
         public void Dispose() { }
 
-        /// <summary>The value as Oracle stores it: an empty string is NULL; with array binding, element i.</summary>
+        /// <summary>The value as Oracle takes it: an empty string is NULL, text in the default date format (DD-MON-RR) a date;
+        /// with array binding, element i.</summary>
         internal object Bound(int element)
         {
             object value = Value;
             if (element >= 0 && value is Array array && !(value is byte[])) value = array.GetValue(element);
+            if (value is string text && DateTime.TryParseExact(text, new[] { "dd-MMM-yy", "dd-MMM-yyyy", "dd/MMM/yy", "dd/MMM/yyyy" },
+                CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime date)) return date;
             return value == null || value is string s && s.Length == 0 ? DBNull.Value : value;
         }
     }
@@ -144,7 +149,8 @@ namespace Oracle.ManagedDataAccess.Client
             }
             else
             {
-                command.CommandText = Placeholders(CommandText, names);
+                // RIGHT may name a table in Oracle; MariaDB reserves it, so such a use is quoted.
+                command.CommandText = Regex.Replace(Placeholders(CommandText, names), @"(?i)\b(?:(?<=join\s+)right\b|right(?=\.))", "\"right\"");
             }
             for (int i = 0; i < names.Count; i++)
             {
