@@ -115,3 +115,35 @@ CREATE TABLE IF NOT EXISTS right1 (sharebrokercode VARCHAR2(10), sharebrokername
 CREATE TABLE IF NOT EXISTS branchdetail (firmnumber VARCHAR2(10), userid VARCHAR2(20), branchcode VARCHAR2(10), cmd_def VARCHAR2(10));
 CREATE DATABASE IF NOT EXISTS mis;
 CREATE TABLE IF NOT EXISTS mis.branchdetail (branchcode VARCHAR2(10), branchname VARCHAR2(100));
+
+-- The settlement tables of the direct pay-out (their names are the caller's filter arguments) and what they join.
+CREATE TABLE IF NOT EXISTS cashsettlement (firmnumber VARCHAR2(10), ms_firmnumber VARCHAR2(10), ms_sauda_date DATE, ms_settno NUMBER,
+  ms_settcatg VARCHAR2(5), ms_cltcode VARCHAR2(20), ms_qty NUMBER, ms_erg_stt_tax_amt NUMBER, ms_slipno VARCHAR2(20),
+  ms_scripcode VARCHAR2(20), ms_rrno NUMBER, ts_hld_flgon VARCHAR2(1), sauda_date DATE);
+CREATE TABLE IF NOT EXISTS dematsettlement (firmnumber VARCHAR2(10), tt_fromno VARCHAR2(10), tt_toterminal VARCHAR2(20), tt_reasoncode VARCHAR2(20));
+CREATE TABLE IF NOT EXISTS payinpayoutsettlement (firmnumber VARCHAR2(10), ben_code VARCHAR2(10), matching_num VARCHAR2(20),
+  mfqs_accp_bpid VARCHAR2(20), mfqs_accp_btype VARCHAR2(10));
+CREATE TABLE IF NOT EXISTS excashsettlement (rr_settno NUMBER, rr_settype VARCHAR2(5));
+CREATE TABLE IF NOT EXISTS nodeliverysettlement (firmnumber VARCHAR2(10), settnumber NUMBER, clientcode VARCHAR2(20), scripcode VARCHAR2(20),
+  exemkind VARCHAR2(20));
+CREATE TABLE IF NOT EXISTS dpaccounts (dp_accid NUMBER, dp_del VARCHAR2(1), dpam_dpm_id NUMBER, dpm_dpid VARCHAR2(16), dpm_deptid VARCHAR2(10),
+  dpm_dpam_id NUMBER, dpam_sba_no VARCHAR2(20), dpam_sba_name VARCHAR2(100), dpass_pan VARCHAR2(10), dpass_fname VARCHAR2(100),
+  dpass_hofc VARCHAR2(10), dpass_datereg DATE, dpass_praddr1 VARCHAR2(100), dpass_praddr2 VARCHAR2(100), dpass_praddr3 VARCHAR2(100),
+  dpass_sname1 VARCHAR2(100), dpass_fname1 VARCHAR2(100), dpass_sdatereg DATE, dpass_span VARCHAR2(10), dpass_spandetails VARCHAR2(10));
+CREATE TABLE IF NOT EXISTS scripmaster (scd_rrno NUMBER, stk_code VARCHAR2(12));
+CREATE TABLE IF NOT EXISTS dematacc (accountid VARCHAR2(20));
+
+-- The users' import-file statuses, which cmsp_getuserimportfilesstatus records for an operation.
+CREATE TABLE IF NOT EXISTS userimportfilesstatus (firmnumber VARCHAR2(10), financialyear VARCHAR2(9), filename VARCHAR2(100),
+  filedirectory VARCHAR2(100), userid NUMBER, operationtype NUMBER, exchangecode VARCHAR2(4), settlementno NUMBER, settlementtype NUMBER,
+  booktype VARCHAR2(2), filestamp VARCHAR2(100), recorded DATE);
+DELIMITER $$
+CREATE OR REPLACE PROCEDURE cmsp_getuserimportfilesstatus(tncmnfirmnumber VARCHAR2, tncmnyear VARCHAR2, tcFilename VARCHAR2,
+  tcFileDirectory VARCHAR2, tnUserid NUMBER, tnOprtype NUMBER, tcexchange VARCHAR2, tnsettlementno NUMBER, tnSettype NUMBER,
+  tcbooktype VARCHAR2, tcRetVal VARCHAR2) AS
+BEGIN
+  INSERT INTO userimportfilesstatus VALUES (tncmnfirmnumber, tncmnyear, tcFilename, tcFileDirectory, tnUserid, tnOprtype, tcexchange,
+    tnsettlementno, tnSettype, tcbooktype, tcRetVal, SYSDATE);
+END;
+$$
+DELIMITER ;

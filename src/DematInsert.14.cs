@@ -117,6 +117,7 @@ namespace DematInsertion
             loOracommand.Parameters.Add(loOraparaBooktype).Value = tsFilestamp;
 
             int tnStatus = loOracommand.ExecuteNonQuery();
+            loOraTransaction.Commit();
             if (loOraparaFirmnumber != null)
                 loOraparaFirmnumber.Dispose();
             if (loOraparaFinyear != null)
@@ -148,7 +149,7 @@ namespace DematInsertion
                 var tnRepairsokseries = 10;
                 DataTable ldtbl_settlementdetils = new DataTable();
                 ldtbl_settlementdetils = loLdAddon.getSettlementmaster(tnDatasessionid, tnRepairsokseries, tcExchangecode, tcBooktypecode, tnSettlement, DateTime.Now, loLdcommon);
-                if (loLdcommon.gcErrormessage.Substring(0, 2) != "NO")
+                if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK")
                 {
                     if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); }
                     if (ldt_tmp != null)
@@ -182,9 +183,9 @@ namespace DematInsertion
                 #region 
                 if (tnCommonFileformat == 0)
                 {
-                    lccommand +="SELECT Account Accno,Stk_Code ISIN,accpids.Btype Berapiid," +
-                    "accpids.Bpid Berapid," +
-                    "Quantity,Execution Transdate,Ben_Code,big.ms_firmnumber Firmnumber FROM" +
+                    lccommand +="SELECT Account Accno,Stk_Code ISIN,big.Btype Berapiid," +
+                    "big.Bpid Berapid," +
+                    "Quantity,Execution Transdate,Ben_Code,big.Firmnumber Firmnumber FROM" +
                     "(with accpids as " +
                     "(SELECT Matching_Num Executionnumber,MFQS_Accp_Bpid Bpid,MFQS_Accp_BType Btype" +
                     " FROM " + tcPayinpayoutsettlementfilter +" t11" +
@@ -194,16 +195,15 @@ namespace DematInsertion
                     "(SELECT Matching_Num Executionnumber,MFQS_Accp_Bpid Bpid,MFQS_Accp_BType Btype " +
                     "FROM " + tcPayinpayoutsettlementfilter + " t11" +
                     " WHERE t11.Firmnumber = :firmnumber AND Ben_Code = '40' " +
-                    ") last_four_records" +
                     "),bids as" +
                     "(SELECT Matching_Num Executionnumber,MFQS_Accp_Bpid Bpid,MFQS_Accp_BType Btype " +
                     "FROM " + tcPayinpayoutsettlementfilter + " t11" +
                     " WHERE t11.Firmnumber = :firmnumber AND Ben_Code = '41' " +
-                    ") last_four_records)," +
+                    ")," +
                     "big AS" +
                     "(SELECT Ms_firmnumber," +
                     "Ms_sauda_date, Ms_settno, Ms_settcatg, Ms_cltcode," +
-                    "Ms_qty, Tt_fromno Ben_Code ," +
+                    "Ms_qty, Ms_Rrno, Tt_fromno Ben_Code ," +
                     "Tt_toterminal Matching_Num" +
                     " FROM " + tcCashsettlementfilter+" tc" +
                     " INNER JOIN  " + tcDematsettlementfilter + " td ON tc.firmnumber = td.Firmnumber " +
@@ -217,7 +217,7 @@ namespace DematInsertion
                     " UNION ALL " +
                     "SELECT Ms_firmnumber," +
                     "Ms_sauda_date, Ms_settno, Ms_settcatg, Ms_cltcode, " +
-                    "Ms_qty, '0002' Ben_Code, '000000' Matching_Num" +
+                    "Ms_qty, Ms_Rrno, '0002' Ben_Code, '000000' Matching_Num" +
                     " FROM " + tcCashsettlementfilter+" tc " +
                     "WHERE tc.ms_erg_stt_tax_amt < 0 AND tc.firmnumber = :firmnumber )," +
                     "ben AS" +
@@ -230,24 +230,24 @@ namespace DematInsertion
                     "UNION ALL" +
                     " SELECT  * FROM benids)ff)" +
                     " SELECT Ms_sauda_date Execution,Ms_cltcode Account,Ms_qty Quantity,Stk_Code,Ms_firmnumber Firmnumber," +
-                    "Dpm_Dpid Dpid,Dpm_Deptid Dptd,Dpm_Dpam_Id,Dpam_Sba_No,Dpam_Sba_Name, Matching_Num,Ben_Code,Ms_settno Setlmnt,Ms_settcatg Setlmnttype" +
+                    "Dpm_Dpid Dpid,Dpm_Deptid Dptd,Dpm_Dpam_Id,Dpam_Sba_No,Dpam_Sba_Name, Matching_Num,Ben_Code,Ms_settno Setlmnt,Ms_settcatg Setlmnttype,acc.Btype,acc.Bpid" +
                     "  FROM big Inner JOIN " + tcDepository + " ON Dpam_Dpm_Id = dp_accid AND dp_del ='N'" +
                     " left outer join  " + tcExCashsettlementfilter + "  r2 ON Ms_settno = rr_settno AND Ms_settcatg = rr_settype" +
                     " Inner JOIN scripmaster ON scd_Rrno = Ms_Rrno" +
                     " LEFT OUTER JOIN ben  ON Ben_Code = Matching_Num" +
-                    " LEFT OUTER JOIN acc  ON Ben_Code = Matching_Num WHERE Ms_firmnumber = :firmnumber";
+                    " LEFT OUTER JOIN acc  ON acc.Executionnumber = Matching_Num WHERE Ms_firmnumber = :firmnumber) big";
                 }
                 else
                 {
-                    lccommand += "SELECT Account Accno, Stk_Code ISIN, accpids.Btype Berapiid," +
-                    "accpids.Bpid Berapid," +
-                    "Quantity, Execution Transdate, Ben_Code, big.ms_firmnumber Firmnumber, " +
-                    "Pan Pan, dematacc.Firstname Name1, dematacc.Hofccode Cde1, " +
-                    "TO_CHAR(dematacc.Firstdpdobregn, 'MM/DD/YYYY') Dob1, " +
-                    "dematacc.Regaddr11 Add1, dematacc.Regaddr21 Add2, " +
-                    "dematacc.Regaddr31 Add3, dematacc.Secondname Name2, dematacc.Seconddpdobregn dob2, " +
-                    "dematacc.Secondpandetails Pan2, dematacc.Thirdname Name3, dematacc.Thirddpdobregn dob3, " +
-                    "dematacc.Thirdpandetails Pan3 " +
+                    lccommand += "SELECT Account Accno, Stk_Code ISIN, big.Btype Berapiid," +
+                    "big.Bpid Berapid," +
+                    "Quantity, Execution Transdate, Ben_Code, big.Firmnumber Firmnumber, " +
+                    "Pan Pan, big.Firstname Name1, big.Hofccode Cde1, " +
+                    "TO_CHAR(big.Firstdpdobregn, 'MM/DD/YYYY') Dob1, " +
+                    "big.Regaddr11 Add1, big.Regaddr21 Add2, " +
+                    "big.Regaddr31 Add3, big.Secondname Name2, big.Seconddpdobregn dob2, " +
+                    "big.Secondpandetails Pan2, big.Thirdname Name3, big.Thirddpdobregn dob3, " +
+                    "big.Thirdpandetails Pan3 " +
                     "FROM (WITH accpids AS" +
                     "(SELECT Matching_Num Executionnumber, MFQS_Accp_Bpid Bpid, MFQS_Accp_BType Btype " +
                     "FROM " + tcPayinpayoutsettlementfilter + " t11 " +
@@ -258,21 +258,20 @@ namespace DematInsertion
                     "FROM " + tcPayinpayoutsettlementfilter + " t11 " +
                     "WHERE t11.Firmnumber = :firmnumber " +
                     "AND Ben_Code = '40' " +
-                    ") last_four_records" +
                     "), bids AS " +
                     "(SELECT Matching_Num Executionnumber, MFQS_Accp_Bpid Bpid, MFQS_Accp_BType Btype " +
                     "FROM " + tcPayinpayoutsettlementfilter + " t11 " +
                     "WHERE t11.Firmnumber = :firmnumber " +
                     "AND Ben_Code = '41' " +
-                    ") last_four_records) , " +
+                    ") , " +
                     "big AS " +
-                    "(SELECT Ms_firmnumber, Ms_sauda_date, Ms_settno, Ms_settcatg, Ms_cltcode, Ms_qty, Tt_fromno Ben_Code , Tt_toterminal Matching_Num" +
+                    "(SELECT Ms_firmnumber, Ms_sauda_date, Ms_settno, Ms_settcatg, Ms_cltcode, Ms_qty, Ms_Rrno, Tt_fromno Ben_Code , Tt_toterminal Matching_Num" +
                     " FROM " + tcCashsettlementfilter+ " tc" +
                     " INNER JOIN  " + tcDematsettlementfilter + "  td ON tc.firmnumber = td.Firmnumber AND td.Firmnumber = :firmnumber AND tc.ms_erg_stt_tax_amt < 0 AND td.tt_reasoncode = tc.ms_slipno " +
                     "LEFT OUTER JOIN " + tcNodeliverysettlementfilter + "  rt ON tc.ms_settno = rt.Settnumber AND tc.ms_cltcode = rt.Clientcode AND tc.firmnumber = rt.Firmnumber AND tc.ms_scripcode = rt.Scripcode AND rt.Firmnumber = :firmnumber" +
                     " WHERE TS_HLD_FLGON = '2' AND tc.firmnumber = :firmnumber AND sauda_Date < (decode(nvl(rt.Exemkind,' '),' ',sauda_Date+1,rt.Exemkind)) " +
                     "  UNION ALL " +
-                    "SELECT Ms_firmnumber, Ms_sauda_date, Ms_settno, Ms_settcatg, Ms_cltcode, Ms_qty, '0002' Ben_Code, '000000' Matching_Num" +
+                    "SELECT Ms_firmnumber, Ms_sauda_date, Ms_settno, Ms_settcatg, Ms_cltcode, Ms_qty, Ms_Rrno, '0002' Ben_Code, '000000' Matching_Num" +
                     " FROM " + tcCashsettlementfilter + "  tc " +
                     "WHERE tc.ms_erg_stt_tax_amt < 0 AND tc.firmnumber = :firmnumber ), " +
                     "ben AS " +
@@ -286,14 +285,14 @@ namespace DematInsertion
                     " Dpass_PRaddr3 Regaddr31,  " +
                     " Dpass_sname1 Secondname, dpass_fname1 Thirdname, dpass_Sdatereg seconddpdobregn,"+
                     " dpass_Span Secondpandetails, dpass_Sdatereg Thirddpdobregn,dpass_Spandetails Thirdpandetails," +
-                    "Dpm_Dpid Dpid,Dpm_Deptid Dptd,Dpm_Dpam_Id,Dpam_Sba_No,Dpam_Sba_Name, Matching_Num,Ben_Code,Ms_settno Setlmnt,Ms_settcatg Setlmnttype" +
+                    "Dpm_Dpid Dpid,Dpm_Deptid Dptd,Dpm_Dpam_Id,Dpam_Sba_No,Dpam_Sba_Name, Matching_Num,Ben_Code,Ms_settno Setlmnt,Ms_settcatg Setlmnttype,acc.Btype,acc.Bpid" +
                     "  FROM big" +
                     " Inner JOIN " + tcDepository + "  ON Dpam_Dpm_Id = dp_accid AND dp_del ='N'" +
                     " left outer join  " + tcExCashsettlementfilter + "  r2 ON Ms_settno = rr_settno AND Ms_settcatg = rr_settype" +
                     " Inner JOIN scripmaster ON scd_Rrno = Ms_Rrno" +
                     " LEFT OUTER JOIN dematacc ON dematacc.accountid = matching_num" +
                     " LEFT OUTER JOIN ben  ON Ben_Code = Matching_Num" +
-                    " LEFT OUTER JOIN acc  ON Ben_Code = Matching_Num WHERE Ms_firmnumber = :firmnumber";
+                    " LEFT OUTER JOIN acc  ON acc.Executionnumber = Matching_Num WHERE Ms_firmnumber = :firmnumber) big";
                 }
                 #endregion
 

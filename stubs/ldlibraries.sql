@@ -6,3 +6,5 @@ CREATE TABLE IF NOT EXISTS benmaster (bendpcode VARCHAR2(16), bendpid VARCHAR2(1
 CREATE TABLE IF NOT EXISTS companylist (exchangecode VARCHAR2(10), booktypecode VARCHAR2(10), data_split VARCHAR2(20), accountcode CHAR(10),
   shortname VARCHAR2(40), isin VARCHAR2(12), cmid VARCHAR2(10), coacode VARCHAR2(20));
 CREATE TABLE IF NOT EXISTS isinmaster (td_isin VARCHAR2(12), data_split VARCHAR2(20), clientcode VARCHAR2(12), foliono VARCHAR2(20), scripcode NUMBER);
+CREATE TABLE IF NOT EXISTS userimportfiles (transactiondate DATE, module VARCHAR2(10), filename VARCHAR2(100), exchangecode VARCHAR2(10),
+  booktypecode VARCHAR2(10), settlement NUMBER, filesize NUMBER, lastwrite DATE);

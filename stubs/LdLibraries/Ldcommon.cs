@@ -65,10 +65,15 @@ namespace Ldcommon
         public DataTable CompanyForExchange_Booktype(string tcExchangecode, string tcBooktypecode, int tnSettlement, string tcField, int tnMode, int tnActive, string tcOrder, int tnModule)
             => Query("select * from companylist where exchangecode = :exchangecode and booktypecode = :booktypecode", tcExchangecode, tcBooktypecode);
 
+        /// <summary>Records an imported file's size and time; returns "OK " and the file's stamp (its last write time).</summary>
         public string setUserImportFilesstat(DateTime tdTransactiondate, string tcModule, string tcFilename, string tcExchangecode, string tcBooktypecode, int tnSettlement,
             int tnField1, int tnField2, long tnFilesize, DateTime tdLastwrite, int tnField3, int tnField4)
         {
-            throw new NotImplementedException();
+            var loCommand = new OracleCommand("insert into userimportfiles values (:transactiondate, :module, :filename, :exchangecode, :booktypecode, :settlement, :filesize, :lastwrite)", gcConn);
+            foreach (object loValue in new object[] { tdTransactiondate, tcModule, tcFilename, tcExchangecode, tcBooktypecode, tnSettlement, tnFilesize, tdLastwrite })
+                loCommand.Parameters.Add(new OracleParameter("value", loValue));
+            loCommand.ExecuteNonQuery();
+            return "OK " + tdLastwrite.ToString("yyyyMMddHHmmss");
         }
 
         /// <summary>Fills a table from gcConn, binding the values by position; sets gcErrormessage to "OK" or the error.</summary>
