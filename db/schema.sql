@@ -147,3 +147,8 @@ BEGIN
 END;
 $$
 DELIMITER ;
+
+-- Depository transfers: the RCBDL conversion takes its working tables' layout from it.
+CREATE TABLE IF NOT EXISTS depository_transfer_d1 (dp_hold VARCHAR2(10), dp_acc VARCHAR2(10), td_refno VARCHAR2(20), hold_qty NUMBER,
+  net_qty NUMBER, td_effdate DATE, request_dt DATE, tran_type NUMBER, td_bdptimestamp DATE, td_cdate DATE, td_by VARCHAR2(20),
+  td_demataccount VARCHAR2(16), td_isin VARCHAR2(12), td_qty NUMBER);

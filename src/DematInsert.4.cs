@@ -88,9 +88,9 @@ namespace DematInsertion
                 loSettlementmasterdata = loLdAddon.getSettlementmaster(tnDatasessionid, lnDp_srcidInner, tcExchangecode,
                     tcBooktypecode, tnSettlement, DateTime.Now, loLdcommon);
 
-                // The library calls report success by starting gcErrormessage with "1%". Any other
+                // The library calls report success by starting gcErrormessage with "OK". Any other
                 // prefix means the callee has already set the error text.
-                if (loLdcommon.gcErrormessage.Substring(0, 2) != "1%")
+                if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK")
                 {
                     if (loLdcommon.gcConn.State == System.Data.ConnectionState.Open) loLdcommon.gcConn.Close();
                     if (loFile != null) loFile.Dispose();
@@ -132,7 +132,7 @@ namespace DematInsertion
 
                 loBsedepmlRdata = new DataTable();
                 loBsedepmlRdata = loLdcommon.CompanyForExchange_Booktype(tcExchangecode, tcBooktypecode, 0, "%", 1, 1, "%", 17);
-                if (loLdcommon.gcErrormessage.Substring(0, 2) != "1%")
+                if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK")
                 {
                     if (loLdcommon.gcConn.State == System.Data.ConnectionState.Open) loLdcommon.gcConn.Close();
                     if (loFile != null) loFile.Dispose();
@@ -154,7 +154,8 @@ namespace DematInsertion
                     " request_dt, tran_type, td_bdptimestamp, td_refno as orgidx";
                 lcSqlCommand = lcSqlCommand + ", td_cdate, td_by, '' as td_gdate, '' as td_remarks, '' as td_modeofholding" +
                     ", '' as td_dphold, '' as td_dpacc, '' as td_dpaccname, '' as td_dptaxstatus," +
-                    " coalesce(td_demataccount, '') as td_demataccount from depository_transfer_d1 where 1 = 0";
+                    " coalesce(td_demataccount, '') as td_demataccount, '' as td_serialno, td_isin, '' as data_split, td_qty, '' as td_intusefield" +
+                    " from depository_transfer_d1 where 1 = 0";
 
                 loLdcommon.moDataadapter = new OracleDataAdapter(lcSqlCommand, loLdcommon.gcConn);
 
@@ -162,7 +163,7 @@ namespace DematInsertion
                 loLdcommon.moDataadapter.Fill(loBsedepmlWdata);
 
                 loIsinmasterdata = loLdmasters.getIsinmaster(1, 1, "%", "", "", tcBackend, 1, loLdcommon);
-                if (loLdcommon.gcErrormessage.Substring(0, 2) != "1%")
+                if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK")
                 {
                     if (loLdcommon.gcConn.State == System.Data.ConnectionState.Open) loLdcommon.gcConn.Close();
                     if (loFile != null) loFile.Dispose();
