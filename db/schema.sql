@@ -152,3 +152,20 @@ DELIMITER ;
 CREATE TABLE IF NOT EXISTS depository_transfer_d1 (dp_hold VARCHAR2(10), dp_acc VARCHAR2(10), td_refno VARCHAR2(20), hold_qty NUMBER,
   net_qty NUMBER, td_effdate DATE, request_dt DATE, tran_type NUMBER, td_bdptimestamp DATE, td_cdate DATE, td_by VARCHAR2(20),
   td_demataccount VARCHAR2(16), td_isin VARCHAR2(12), td_qty NUMBER);
+
+-- Custodian holdings (scrip details as XML text) and the holder validation tables of the PRN conversion.
+CREATE TABLE IF NOT EXISTS custodianholdingheader (firmnumber VARCHAR2(10), transactionnumber NUMBER, transactionsubnumber NUMBER,
+  accountnumber VARCHAR2(20), accountnumbersuffix VARCHAR2(10), status VARCHAR2(10));
+CREATE TABLE IF NOT EXISTS custodianholdingdetail (firmnumber VARCHAR2(10), transactionnumber NUMBER, transactionsubnumber NUMBER, scrip_details CLOB);
+CREATE TABLE IF NOT EXISTS vallidation_holder (firmnumber VARCHAR2(10), clientid VARCHAR2(20), message VARCHAR2(200), clientname VARCHAR2(100),
+  remarks VARCHAR2(200), holdercity VARCHAR2(50), holderstate VARCHAR2(50), holdercountry VARCHAR2(50), holderpincode VARCHAR2(10));
+CREATE TABLE IF NOT EXISTS custodianstandinginstructions (firmnumber VARCHAR2(10), clientnumber VARCHAR2(20), thirdpartyreferencenumber VARCHAR2(20));
+CREATE TABLE IF NOT EXISTS custodianholderheader (firmnumber VARCHAR2(10), custodianrefnumber VARCHAR2(20), holdertype VARCHAR2(10),
+  mobileno VARCHAR2(15), emailid VARCHAR2(100), clienttype VARCHAR2(10), clientpoa VARCHAR2(10), nriflag VARCHAR2(1), bankname VARCHAR2(100),
+  bankcode VARCHAR2(20), branchcode VARCHAR2(20));
+CREATE TABLE IF NOT EXISTS custodiancontrolvalues (controltype NUMBER, controlcode VARCHAR2(10), valuetext VARCHAR2(100));
+CREATE TABLE IF NOT EXISTS valuefile (firmnumber VARCHAR2(10), controlcode NUMBER, value VARCHAR2(10), valuetext VARCHAR2(100));
+CREATE TABLE IF NOT EXISTS suspd_fngrprnt_lnk (firmnumber VARCHAR2(10), controlaccounttype VARCHAR2(2), fingerprintnumber VARCHAR2(20),
+  registernumber VARCHAR2(20), physicfolioprefix VARCHAR2(10), physicfolionumber VARCHAR2(20), physicfoliosuffix VARCHAR2(10),
+  scrip_cd VARCHAR2(20), booktype VARCHAR2(10), settmnt_id VARCHAR2(20), prtfs_no VARCHAR2(20), qty_status VARCHAR2(10), qty NUMBER,
+  holderaddressline1 VARCHAR2(100), holderaddressline2 VARCHAR2(100), holderaddressline3 VARCHAR2(100));

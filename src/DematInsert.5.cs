@@ -122,10 +122,10 @@ namespace DematInsertion
                 int lnCommode = 5;
                 DataTable lodtsettlementmaster = new DataTable();
                 lodtsettlementmaster = loLdAddon.getSettlementmaster(tnDatasessionid, lnCommode, tcExchangecode, tcBooktypecode, tnSettlement,DateTime.Now,loLdcommon);
-                // A two-character "00" prefix on the shared error message is the success signal
+                // A two-character "OK" prefix on the shared error message is the success signal
                 // from the called routine. A message shorter than two characters makes Substring
                 // throw.
-                if (loLdcommon.gcErrormessage.Substring(0, 2) != "00")
+                if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK")
                 {
                     if (loLdcommon.gcConn.State == ConnectionState.Open)
                     {
@@ -224,24 +224,26 @@ namespace DematInsertion
                 lcSqlstatement += " EXTRACTVALUE(b.SCRIP_DETAILS,'//PRTFS_Data/PRTFS_NO10:Branch_Id') AS branchcode,";
 
                 lcSqlstatement += " EXTRACTVALUE(b.SCRIP_DETAILS,'//PRTFS_Data/RE_Qty') AS RE_qty,";
-                lcSqlstatement += " a.status as status";
+                lcSqlstatement += " a.status as status,";
+                lcSqlstatement += " '' as message, '' as bankname, '' as craefno, '' as DM_qty, '' as craechargerate, '' as lineno";
 
                 lcSqlstatement += " FROM custodianholdingheader a";
                 lcSqlstatement += " LEFT OUTER JOIN custodianholdingdetail b";
                 lcSqlstatement += " ON a.firmnumber = b.firmnumber";
                 lcSqlstatement += " AND a.transactionnumber = b.transactionnumber";
                 lcSqlstatement += " AND a.transactionsubnumber = b.transactionsubnumber";
-                lcSqlstatement += " WHERE a.firmnumber =";
+                lcSqlstatement += " WHERE a.firmnumber = :firmnumber";
                 #endregion
                 #region Execute The Query
                 loLdcommon.moDataadapter = new OracleDataAdapter(lcSqlstatement, loLdcommon.gcConn);
+                loLdcommon.moDataadapter.SelectCommand.Parameters.Add("firmnumber", loLdcommon.gcFirmnumber);
                 int lnproofoptionsmasterdata = loLdcommon.moDataadapter.Fill(lodatatableconvertedtext);
                 #endregion
                 DataTable lodtisinmaster = new DataTable();
                 lodtisinmaster = loLdmasters.getIsinmaster(1, 1, "", "", "", tcBackend, 1, loLdcommon);
-                // The same "00" prefix check applies after the ISIN master load. The settlement
+                // The same "OK" prefix check applies after the ISIN master load. The settlement
                 // table and the converted table must both be released before returning.
-                if (loLdcommon.gcErrormessage.Substring(0, 2) != "00")
+                if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK")
                 {
                     if (loLdcommon.gcConn.State == ConnectionState.Open)
                     {
@@ -275,10 +277,12 @@ namespace DematInsertion
                 lcSqlstatement += "(DECODE(sfl.controlaccounttype,'9',sfl.fingerprintnumber,'1',sfl.fingerprintnumber,NULL)) AS fingerprintnumber,";
                 lcSqlstatement += "(DECODE(sfl.controlaccounttype,'9',NULL,'1',NULL,sfl.fingerprintnumber)) AS fingerprintnumber1,";
                 lcSqlstatement += "sfl.FIRMNUMBER,sfl.REGISTERNUMBER,sfl.PHYSICFOLIOPREFIX||sfl.physicfolionumber || sfl.physicfoliosuffix AS PHYSICFOLIO,";
-                lcSqlstatement += "sfl.SCRIP_CD,sfl.BOOKTYPE,sfl.SETTMNT_ID,pl.PRTFS_NO,sfl.QTY_STATUS,";
+                lcSqlstatement += "sfl.SCRIP_CD,sfl.BOOKTYPE,sfl.SETTMNT_ID,sfl.PRTFS_NO,sfl.QTY_STATUS,";
                 lcSqlstatement += "sfl.QTY,sfl.HOLDERADDRESSLINE1||CHR (10) ||sfl.HOLDERADDRESSLINE2||CHR (10)||sfl.HOLDERADDRESSLINE3 AS address,";
                 lcSqlstatement += "vh.holdercity,vh.holdercity AS CITY_CD,vh.holderstate,vh.holderstate AS STATE_CD,vh.holdercountry,";
-                lcSqlstatement += "vh.holdercountry AS COUNTRY_CD,vh.holderpincode,a.bankname bankname,a.bankcode bankcode,a.branchcode branchcode ";
+                lcSqlstatement += "vh.holdercountry AS COUNTRY_CD,vh.holderpincode,vhh.bankname bankname,vhh.bankcode bankcode,vhh.branchcode branchcode,";
+                lcSqlstatement += "'' as exprnnumber,'' as prefixname,'' as depositorydpid,'' as settlementnumber,'' as craefno,'' as lastlineno,'' as tradedate,";
+                lcSqlstatement += "'' as transactioncode,'' as debitdptype,'' as creditdptype,'' as sequencenumber,'' as instno,'' as accountsord,'' as status ";
                 lcSqlstatement += "FROM vallidation_holder vh left outer join custodianstandinginstructions x1 ON vh.firmnumber = x1.firmnumber and vh.clientid = x1.clientnumber ";
                 lcSqlstatement += "left outer join custodianholderheader vhh on x1.firmnumber = vhh.firmnumber and x1.thirdpartyreferencenumber = vhh.CUSTODIANREFNUMBER ";
                 lcSqlstatement += "left outer join custodiancontrolvalues vht on vhh.holdertype = vht.controlcode and vht.controltype = 110 ";
@@ -286,11 +290,11 @@ namespace DematInsertion
                 lcSqlstatement += "left outer join valuefile cv2 on vhh.firmnumber = cv2.firmnumber and vhh.clientpoa = cv2.value and cv2.controlcode = 149 ";
                 lcSqlstatement += "left outer join valuefile vfv on vhh.firmnumber = vfv.firmnumber and vhh.NRIFLAG = vfv.value and vfv.controlcode = 8 ";
                 lcSqlstatement += "LEFT OUTER JOIN suspd_fngrprnt_lnk sfl ON vh.firmnumber = sfl.firmnumber ";
-                lcSqlstatement += " AND a.transactionsubnumber = b.transactionsubnumber";
-                lcSqlstatement += " WHERE a.firmnumber =";
+                lcSqlstatement += " WHERE vh.firmnumber = :firmnumber";
                 #endregion
                 #region Execute Query
                 loLdcommon.moDataadapter = new OracleDataAdapter(lcSqlstatement, loLdcommon.gcConn);
+                loLdcommon.moDataadapter.SelectCommand.Parameters.Add("firmnumber", loLdcommon.gcFirmnumber);
                 int lnphysicalinstructionmasterdata = loLdcommon.moDataadapter.Fill(lodatatablephysicalinstruction);
                 #endregion
 
@@ -448,14 +452,14 @@ namespace DematInsertion
                         // 2313.
                         lodatarowconvertedtext["lineno"] = (tnSettlement + i);
                         // Rows from the file are appended after any rows the query returned, and
-                        // all of them are checked by the loop below.
+                        // only the file's rows are checked by the loop below.
                         lodatatableconvertedtext.Rows.Add(lodatarowconvertedtext);
                         i++;
                     }
                 }
                 bool mandatoryfalg = false;
                 int j = 1;
-                for (int m = 0; m <= lodatatableconvertedtext.Rows.Count - 1; m++)
+                for (int m = lnproofoptionsmasterdata; m <= lodatatableconvertedtext.Rows.Count - 1; m++)
                 {
                     // Only rows with no message go on to instruction building. The counter j
                     // advances for every such row, even when its quantity is zero and no
@@ -512,7 +516,7 @@ namespace DematInsertion
                 // paths are still returned with a success status.
                 if (mandatoryfalg == false)
                 {
-                    for (int n = 0; n <= lodatatablephysicalinstruction.Rows.Count - 1; n++)
+                    for (int n = lnphysicalinstructionmasterdata; n <= lodatatablephysicalinstruction.Rows.Count - 1; n++)
                     {
                         // Unlike the test that fills depositorydpid, this status is trimmed. A
                         // status with padding, such as "IN ", goes to the CDSL file here but gets
