@@ -169,3 +169,13 @@ CREATE TABLE IF NOT EXISTS suspd_fngrprnt_lnk (firmnumber VARCHAR2(10), controla
   registernumber VARCHAR2(20), physicfolioprefix VARCHAR2(10), physicfolionumber VARCHAR2(20), physicfoliosuffix VARCHAR2(10),
   scrip_cd VARCHAR2(20), booktype VARCHAR2(10), settmnt_id VARCHAR2(20), prtfs_no VARCHAR2(20), qty_status VARCHAR2(10), qty NUMBER,
   holderaddressline1 VARCHAR2(100), holderaddressline2 VARCHAR2(100), holderaddressline3 VARCHAR2(100));
+
+-- Client-instrument obligations that the odd-lot conversion merges its converted lines into.
+CREATE TABLE IF NOT EXISTS ppersonalfundobl (ccdclientid VARCHAR2(20), instrumentcode VARCHAR2(20), ob NUMBER, bh NUMBER, bs NUMBER, sh NUMBER,
+  ss NUMBER, tri NUMBER, interoprt NUMBER, decr NUMBER, rc NUMBER, lp NUMBER, ptri NUMBER, pinterop NUMBER, pdesmat NUMBER, psettlem NUMBER,
+  pteffer NUMBER, premat NUMBER, precdeliv NUMBER, cb NUMBER, tot_cash NUMBER, realized_profi NUMBER, intraday_margi NUMBER,
+  spread_profit_ NUMBER, vesterday_acc_x NUMBER, to_day_acc_x NUMBER, transaction_x NUMBER, cashspread_profit NUMBER, spotprice NUMBER,
+  openingspamt NUMBER, buyqty NUMBER, buyamount NUMBER, saleqty NUMBER, saleamount NUMBER, transferinqty NUMBER, interoprtinamt NUMBER,
+  dematremat NUMBER, settlementobl NUMBER, adjqty NUMBER, currentdaytransfers NUMBER, openingbalance NUMBER, recdelamount NUMBER,
+  tot_cashobl NUMBER, cashspreadmtm NUMBER, penaltyamount NUMBER, bdpcloseoutamount NUMBER, bdpcloseoutqty NUMBER, marginpayable NUMBER,
+  gstamount NUMBER, participantcode VARCHAR2(20), company VARCHAR2(40), companycode VARCHAR2(10));

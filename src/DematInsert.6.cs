@@ -178,10 +178,10 @@ namespace DematInsertion
                 #region settlement date
                 loDt = loLdAddon.getSettlementmaster(tnDatasessionid, lnSegmentcode, tcExchangecode, tcBooktypecode, tnSettlement, tdStartdate, loLdcommon);
 
-                // The shared library signals success with a message starting with "10". Any other
+                // The shared library signals success with a message starting with "OK". Any other
                 // prefix means the call has already set its own error text, so none is set here. A
                 // message shorter than two characters would throw.
-                if (loLdcommon.gcErrormessage.Substring(0, 2) != "10")
+                if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK")
                 {
                     if (loLdcommon.gcConn.State == ConnectionState.Open)
                     {
@@ -242,7 +242,7 @@ namespace DematInsertion
                 // rows are not used further.
                 loDt = loLdAddon.getSettlementmaster(tnDatasessionid, lnSegmentcode, tcExchangecode, tcBooktypecode, tnSettlement, tdEnddate, loLdcommon);
 
-                if (loLdcommon.gcErrormessage.Substring(0, 2) != "10")
+                if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK")
                 {
                     if (loLdcommon.gcConn.State == ConnectionState.Open)
                     {
@@ -491,7 +491,7 @@ namespace DematInsertion
 
             // The flags argument adds 1 and 16 as shorts, giving 17.
             loCompany = loLdcommon.CompanyForExchange_Booktype(tcExchangecode, tcBooktypecode, 0, "shortname", (short)1, (short)1, "shortname", (short)1 + (short)16);
-            if (loLdcommon.gcErrormessage.Substring(0, 2) != "10")
+            if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK")
             {
                 if (loLdcommon.gcConn.State == ConnectionState.Open)
                 {
@@ -541,7 +541,7 @@ namespace DematInsertion
              lcResult = lcResult + "spotprice,OpeningSpAmt,BuyQty,BuyAmount,SaleQty,SaleAmount, ";
              lcResult = lcResult + "TransferInQty,InterOprtInAmt,DematRemat,SettlementObl,AdjQty, ";
              lcResult = lcResult + "CurrentDayTransfers,OpeningBalance,RecDelAmount,Tot_CashObl, ";
-             lcResult = lcResult + "CashSpreadMTM,PenaltyAmount,BDPCloseoutAmount,BDPCloseoutQty,MarginPayable,GstAmount ";
+             lcResult = lcResult + "CashSpreadMTM,PenaltyAmount,BDPCloseoutAmount,BDPCloseoutQty,MarginPayable,GstAmount,Participantcode,Company,companycode ";
              lcResult = lcResult + " From ppersonalfundobl term_funds ";
 
 
@@ -639,7 +639,7 @@ namespace DematInsertion
                 
                
             // On success the message becomes "0" followed by the row count, for example "025" for
-            // 25 rows. It does not start with "10".
+            // 25 rows. It does not start with "OK".
             loLdcommon.gcErrormessage = "0" + loDtClients.Rows.Count.ToString();
 
 

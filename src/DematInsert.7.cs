@@ -135,8 +135,7 @@ namespace DematInsertion
                 // place as the other order files. So pass
                 // the place to put the file
                 var fileOddlotOutputPath = string.Empty;
-                // A blank path falls back to the temp folder. The path is joined to the file name
-                // with no separator, so a given path has to end with one.
+                // A blank path falls back to the temp folder.
                 if (tcFilepath == null || string.IsNullOrEmpty(tcFilepath))
                     fileOddlotOutputPath = Path.GetTempPath();
                 else
@@ -159,9 +158,9 @@ namespace DematInsertion
 
                 // The name holds the user id and today's date, so a second run by the same user on
                 // the same day overwrites the earlier file.
-                var lcOddlotFilename = fileOddlotOutputPath + loLdcommon.gcUserid.Trim() +
+                var lcOddlotFilename = Path.Combine(fileOddlotOutputPath, loLdcommon.gcUserid.Trim() +
                                        Convert.ToString(DateTime.Now.ToString("ddMMyyyy")) +
-                                       "_Oddlot_Converted.txt";
+                                       "_Oddlot_Converted.txt");
                 sw = new StreamWriter(lcOddlotFilename);
                 for (var lopra = 0; lopra <= ldtOddlot.Rows.Count - 1; lopra++)
                 {
@@ -182,9 +181,9 @@ namespace DematInsertion
                     if (dblOddlotqty < 0 || lldrSortage == null) continue;
                     for (var lopa = 0; lopa <= lldrSortage.Length - 1; lopa++)
                     {
-                        // Once the settled total reaches the remaining quantity, later shortages
-                        // for this row are passed over without writing a line.
-                        if (!(dblOddlotqty > dblSettledqty)) continue;
+                        // Once nothing is left of the row's quantity, later shortages for this row
+                        // are passed over without writing a line.
+                        if (!(dblOddlotqty > 0)) continue;
                         // Each allocation advances the number by the shortage's own delivery
                         // number plus 9000 and later by 1, so numbers keep growing across all
                         // rows. Example: start 1, Deliveryno 12 gives 9013, the next allocation
@@ -194,7 +193,7 @@ namespace DematInsertion
                         // The running total is raised before the quantity is chosen, so the test
                         // below compares the total including this shortage against the file
                         // quantity. Example: Oddlotqty 10, installments 6 then 7: the first line
-                        // writes 6, the second writes 10 - 13 = -3.
+                        // writes 6, the second writes the 4 that is left.
                         dblSettledqty +=
                             Convert.ToDouble(lldrSortage[lopa]["Cl_netqty_installment"]);
 
@@ -223,9 +222,7 @@ namespace DematInsertion
                                               ? Convert.ToDouble(
                                                   lldrSortage[lopa][
                                                       "Cl_netqty_installment"])
-                                              : Convert.ToDouble(ldtOddlot.Rows[lopra][
-                                                  "Oddlotqty"]) -
-                                                dblSettledqty) + "~" + Convert
+                                              : dblOddlotqty) + "~" + Convert
                                               .ToDateTime(
                                                   ldtOddlot.Rows[lopra][
                                                       "Deliverydate"]).ToString(
@@ -262,9 +259,7 @@ namespace DematInsertion
                                               ? Convert.ToDouble(
                                                   lldrSortage[lopa][
                                                       "Cl_netqty_installment"])
-                                              : Convert.ToDouble(ldtOddlot.Rows[lopra][
-                                                  "Oddlotqty"]) -
-                                                dblSettledqty) + "~" + Convert
+                                              : dblOddlotqty) + "~" + Convert
                                               .ToDateTime(
                                                   ldtOddlot.Rows[lopra][
                                                       "Deliverydate"]).ToString(
@@ -286,14 +281,13 @@ namespace DematInsertion
                             dblSettledqty <= Convert.ToDouble(ldtOddlot.Rows[lopra]["Oddlotqty"])
                                 ? Convert.ToDouble(
                                     lldrSortage[lopa]["Cl_netqty_installment"])
-                                : Convert.ToDouble(ldtOddlot.Rows[lopra]["Oddlotqty"]) -
-                                  dblSettledqty;
+                                : dblOddlotqty;
                         newdeliveryno = newdeliveryno + 1;
                     }
 
                     // Whatever quantity is left is written as one more line with the next delivery
-                    // number; here the field after the ISIN position holds the client group
-                    // instead of the ISIN code and the M or N flag.
+                    // number; here the ISIN position holds the client group, followed by the M or
+                    // N flag.
                     if (dblOddlotqty > 0)
                         sw?.WriteLine((Convert.ToInt32(ldtOddlot.Rows[lopra]["Clmtcmpid"]) <
                                        500000
@@ -311,10 +305,10 @@ namespace DematInsertion
                                       Convert.ToDateTime(ldtOddlot.Rows[lopra]["Deliverydate"])
                                           .ToString("yyyyMMdd") + "~" +
                                       Convert.ToString(ldtOddlot.Rows[lopra]["CLIENTGROUP"]) +
-                                      "~" +
+                                      (Convert.ToString(ldtOddlot.Rows[lopra]["CLIENTGROUP"]).Equals("INS") ? "~M~" : "~N~") +
                                       Convert.ToDateTime(ldtOddlot.Rows[lopra]["Deliverydate"])
                                           .ToString("yyyyMMdd~") +
-                                      Convert.ToString(newdeliveryno) + "~");
+                                      Convert.ToString(newdeliveryno++) + "~");
                 }
 
                 // The writer is closed before the name is handed back, so the file is complete
