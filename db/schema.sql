@@ -179,3 +179,10 @@ CREATE TABLE IF NOT EXISTS ppersonalfundobl (ccdclientid VARCHAR2(20), instrumen
   dematremat NUMBER, settlementobl NUMBER, adjqty NUMBER, currentdaytransfers NUMBER, openingbalance NUMBER, recdelamount NUMBER,
   tot_cashobl NUMBER, cashspreadmtm NUMBER, penaltyamount NUMBER, bdpcloseoutamount NUMBER, bdpcloseoutqty NUMBER, marginpayable NUMBER,
   gstamount NUMBER, participantcode VARCHAR2(20), company VARCHAR2(40), companycode VARCHAR2(10));
+
+-- Square-off: the clients' demat holdings of a settlement, the company short names and the settlement calendar.
+CREATE DATABASE IF NOT EXISTS msajag;
+CREATE TABLE IF NOT EXISTS msajag.addongendemat (processid NUMBER, firmnumber VARCHAR2(10), exchangecode VARCHAR2(10), booktypecode VARCHAR2(10),
+  settlementno NUMBER, hfcode VARCHAR2(10), acno VARCHAR2(20), isin VARCHAR2(12), coacode VARCHAR2(10), batchno VARCHAR2(10), qty NUMBER);
+CREATE TABLE IF NOT EXISTS msajag.settlement (settlementstartdate DATE, settlementenddate DATE);
+CREATE TABLE IF NOT EXISTS camast (isin VARCHAR2(12), shortname VARCHAR2(40));

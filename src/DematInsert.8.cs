@@ -84,15 +84,15 @@ namespace DematInsertion
                 // reported as LD0212.
                 ResultView = loLdAddon.getSettlementmaster(tnDatasessionid, lnProcessid, tcExchangecode, tcBooktypecode, tnSettlement, System.DateTime.Now, loLdcommon);
 
-                // Callees report success with a message that starts with "LD". Any other prefix
+                // Callees report success with a message that starts with "OK". Any other prefix
                 // aborts the run. The message must be at least two characters long, or Substring
                 // throws and the catch block handles it.
-                if (loLdcommon.gcErrormessage.Substring(0, 2) != "LD") { if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); } ResultView?.Rows?.Clear(); ResultView?.Dispose(); return null; }
+                if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK") { if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); } ResultView?.Rows?.Clear(); ResultView?.Dispose(); return null; }
                 if (ResultView.Rows.Count == 0) { loLdcommon.gcErrormessage = "LD0212:Failed to retrieve settlement master record"; if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); } ResultView?.Rows?.Clear(); ResultView?.Dispose(); return null; }
                 
                  // The "context" column of the first EOD row is written into every output line.
                  var pcResultview1 = loLdAddon.getExchangeparameter(2, 1, "", "", "exchangedp", "EOD", tcExchangecode, "", loLdcommon);
-                if (loLdcommon.gcErrormessage.Substring(0, 2) != "LD") { if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); } pcResultview1?.Rows?.Clear(); pcResultview1?.Dispose(); ResultView?.Rows?.Clear(); ResultView?.Dispose(); return null; }
+                if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK") { if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); } pcResultview1?.Rows?.Clear(); pcResultview1?.Dispose(); ResultView?.Rows?.Clear(); ResultView?.Dispose(); return null; }
                  if (pcResultview1.Rows.Count == 0) { loLdcommon.gcErrormessage = "LD2542:Failed to retrieve Exchange Parameter 'EOD' record for exchangecode " + tcExchangecode; if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); } pcResultview1?.Rows?.Clear();pcResultview1?.Dispose();; ResultView?.Rows?.Clear(); ResultView?.Dispose(); lcErrorfile = null; return null; }
 
                  
@@ -110,7 +110,7 @@ namespace DematInsertion
                  lcErrorfile=string.Empty;
 
 
-                 lcErrorfile = "select a.hfcode,a.acno,a.isin,nvl(a.coacode,'0') as coacode,a.batchno,nvl(b.shortname,' ') as shortname,a.qty ";
+                 lcErrorfile = "select a.hfcode,a.acno,a.isin,nvl(a.coacode,'0') as coacode,a.batchno,nvl(b.shortname,' ') as shortname,a.qty as balqty ";
                  lcErrorfile = lcErrorfile + "from msajag.addongendemat a,camast b  ";
                  lcErrorfile = lcErrorfile + "where a.processid=4 ";
                  lcErrorfile = lcErrorfile + "and a.isin = b.isin (+) ";
@@ -134,8 +134,8 @@ namespace DematInsertion
                  loLdcommon.moDataadapter.Fill(loHolding);
 
                  lcErrorfile=string.Empty;
-                 lcErrorfile = "select settlementstartdate,settlementenddate ";
-                 lcErrorfile = lcErrorfile + "from msajag.settlement ";
+                 lcErrorfile = "select settlementstartdate,settlementenddate,'' as isin,'' as cmid,'' as transactiontype,'' as quantity,'' as open_quantity,'' as exec_quantity,'' as bal_quantity,'' as remarks ";
+                 lcErrorfile = lcErrorfile + "from msajag.settlement where 1 = 2 ";
  
                  loLdcommon.moDataadapter = new Oracle.ManagedDataAccess.Client.OracleDataAdapter(lcErrorfile, loLdcommon.gcConn);
                  var loXdiff = new DataTable();
@@ -241,7 +241,7 @@ namespace DematInsertion
                  // Supplies the depository code (coacode) for each isin/cmid pair used in the
                  // output lines.
                  var pcResultview3 = loLdcommon.CompanyForExchange_Booktype(tcExchangecode, tcBooktypecode, 0, "open_bal", 1, 1, "yes", 13);
-                if (loLdcommon.gcErrormessage.Substring(0, 2) != "LD") { if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); } if ((loStreamreader != null)) { loStreamreader.Close(); } pcResultview3?.Rows?.Clear(); pcResultview3?.Dispose(); pcResultview1?.Rows?.Clear(); pcResultview1?.Dispose(); ResultView?.Rows?.Clear(); ResultView?.Dispose(); lcErrorfile = null; return null; }
+                if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK") { if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); } if ((loStreamreader != null)) { loStreamreader.Close(); } pcResultview3?.Rows?.Clear(); pcResultview3?.Dispose(); pcResultview1?.Rows?.Clear(); pcResultview1?.Dispose(); ResultView?.Rows?.Clear(); ResultView?.Dispose(); lcErrorfile = null; return null; }
  
                 // The timestamp has no year and is only precise to the second. Two runs for the
                 // same exchange, book type and user in the same second write to the same path, and
@@ -296,11 +296,11 @@ namespace DematInsertion
                             // used writes one line.
                             for (int i = 0; i <= lcHoldingview.Length - 1; i++)
                             {
-                                // If a holding fits inside the remaining open quantity, all of it
+                                // If a holding is smaller than the remaining open quantity, all of it
                                 // is used and the loop moves on to the next holding. For example,
                                 // with open 100 and holdings of 60 and 70, the first line uses 60
                                 // and leaves 40 open.
-                                if (Convert.ToDouble(lcHoldingview[i]["balqty"]) <= Convert.ToDouble(loXdiff.Rows[lnCounter]["open_quantity"]))
+                                if (Convert.ToDouble(lcHoldingview[i]["balqty"]) < Convert.ToDouble(loXdiff.Rows[lnCounter]["open_quantity"]))
                                 {
                                     // When tnIgnoreStt is 1, a fixed time suffix is used instead
                                     // of the current time, so reruns give the same values. The "y"
@@ -309,7 +309,7 @@ namespace DematInsertion
                                     lcRow = tdTransactiondate.ToString("yyMMdd") + lndematseq.ToString().PadLeft(7, '0') + "~"
                                         + Convert.ToString(loXdiff.Rows[lnCounter]["isin"]) + "~" + Convert.ToString(loXdiff.Rows[lnCounter]["cmid"]) + "~"
                                         + hcdp + "~AYYYY0000~" + lcString + "~" + (tnCreditcloseout == 0 ? "P" : "D") + "~"
-                                        + Convert.ToString(lcHoldingview[i]["coacode"]).Trim() + "~" + Convert.ToString(loXdiff.Rows[lnCounter]["exec_quantity"]).Trim() + "~" + Convert.ToString(lcHoldingview[i]["batchno"]).Trim() + "~"
+                                        + Convert.ToString(lcHoldingview[i]["balqty"]).Trim() + "~" + Convert.ToString(loXdiff.Rows[lnCounter]["exec_quantity"]).Trim() + "~" + Convert.ToString(lcHoldingview[i]["batchno"]).Trim() + "~"
                                         + Convert.ToString(pcResultview1.Rows[0]["context"]).Trim() + "~" + (tnIgnoreStt == 1 ? tdTransactiondate.ToString("yMMdd") + "9202500" : tdTransactiondate.ToString("yMMdd") + System.DateTime.Now.ToString("HHmmss")) + "~"
                                         + (tnIgnoreStt == 1 ? tdTransactiondate.ToString("yMMdd") + "9202500" : tdTransactiondate.ToString("yMMdd") + System.DateTime.Now.ToString("HHmmss")) + "~"
                                         + tdTransactiondate.ToString("yyMMdd") + lndematseq.ToString().PadLeft(7, '0') + "~~9202500~" + (tnIgnoreStt == 1 ? tdTransactiondate.ToString("yMMdd") + "9202500" : tdTransactiondate.ToString("yMMdd") + System.DateTime.Now.ToString("HHmmss"));

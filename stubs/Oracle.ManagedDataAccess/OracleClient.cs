@@ -150,7 +150,7 @@ namespace Oracle.ManagedDataAccess.Client
             else
             {
                 // RIGHT may name a table in Oracle; MariaDB reserves it, so such a use is quoted.
-                command.CommandText = Regex.Replace(Placeholders(CommandText, names), @"(?i)\b(?:(?<=join\s+)right\b|right(?=\.))", "\"right\"");
+                command.CommandText = OuterJoins(Regex.Replace(Placeholders(CommandText, names), @"(?i)\b(?:(?<=join\s+)right\b|right(?=\.))", "\"right\""));
             }
             for (int i = 0; i < names.Count; i++)
             {
@@ -168,6 +168,19 @@ namespace Oracle.ManagedDataAccess.Client
             foreach (OracleParameter parameter in Parameters)
                 if (string.Equals((parameter.ParameterName ?? "").TrimStart(':'), name, StringComparison.OrdinalIgnoreCase)) return parameter;
             return null;
+        }
+
+        /// <summary>Oracle's outer-join mark, which MariaDB lacks: "and x = alias.col (+)" on a comma-joined table becomes
+        /// "left join table alias on x = alias.col" in place of ", table alias".</summary>
+        private static string OuterJoins(string sql)
+        {
+            foreach (Match join in Regex.Matches(sql, @"(?i)\band\s+([\w.]+)\s*=\s*(\w+)\.(\w+)\s*\(\+\)"))
+            {
+                string alias = join.Groups[2].Value;
+                sql = new Regex(@",\s*([\w.]+)\s+" + alias + @"\b").Replace(sql.Replace(join.Value, ""),
+                    " left join $1 " + alias + " on " + join.Groups[1].Value + " = " + alias + "." + join.Groups[3].Value, 1);
+            }
+            return sql;
         }
 
         /// <summary>Rewrites each :name outside quotes and comments as @name (by name) or @pN (by position).</summary>
