@@ -186,3 +186,12 @@ CREATE TABLE IF NOT EXISTS msajag.addongendemat (processid NUMBER, firmnumber VA
   settlementno NUMBER, hfcode VARCHAR2(10), acno VARCHAR2(20), isin VARCHAR2(12), coacode VARCHAR2(10), batchno VARCHAR2(10), qty NUMBER);
 CREATE TABLE IF NOT EXISTS msajag.settlement (settlementstartdate DATE, settlementenddate DATE);
 CREATE TABLE IF NOT EXISTS camast (isin VARCHAR2(12), shortname VARCHAR2(40));
+
+-- DP slaves and their batch fields, counters and securities of the demat notional export.
+CREATE TABLE IF NOT EXISTS trn_dpslaves (dpid VARCHAR2(16), entityclass VARCHAR2(10), operationtype NUMBER, accounttype VARCHAR2(10),
+  clientid VARCHAR2(16), ccscheme VARCHAR2(10), cmbpid VARCHAR2(16), acscheme VARCHAR2(10), exchangecode VARCHAR2(10), executiondate DATE,
+  entrydate DATE, category VARCHAR2(10));
+CREATE TABLE IF NOT EXISTS trn_dpbatches (dpid VARCHAR2(16), clientid VARCHAR2(16), filefield1 VARCHAR2(20), filefield2 VARCHAR2(20),
+  filefield3 VARCHAR2(20));
+CREATE TABLE IF NOT EXISTS mst_counters (countertype NUMBER, lastupdno NUMBER);
+CREATE TABLE IF NOT EXISTS mst_security (exchangecode VARCHAR2(10), isinshortname VARCHAR2(20));

@@ -95,7 +95,7 @@ namespace DematInsertion
                     return null;
                 }
                 tblFilename = new System.Data.DataTable();
-                lcQuery = "Select dpid from trn_dpslaves where entityclass='BEN' and operationtype=18001 and substr(dpid,1,2)=12";
+                lcQuery = "Select dpid, '' as filepath from trn_dpslaves where entityclass='BEN' and operationtype=18001 and substr(dpid,1,2)=12";
                 loLdcommon.moDataadapter = new Oracle.ManagedDataAccess.Client.OracleDataAdapter(lcQuery, loLdcommon.gcConn);
                 loLdcommon.moDataadapter.Fill(tblFilename);
 
@@ -205,9 +205,8 @@ namespace DematInsertion
                     if (tcDepository == "NSDL")
                     {
 
-                        // Whenever any rows were read, this loop leaves the count at exactly 75,
-                        // so the first NSDL header always carries 00000075 however many rows the
-                        // list holds.
+                        // This loop leaves the count at the number of rows, at most 75, which the
+                        // first NSDL file holds.
                         if (lnTotalnsdlholding != 0)
                         {
                             lnTotalnsdlholding = 0;
@@ -215,7 +214,7 @@ namespace DematInsertion
                             {
                                 lnTotalnsdlholding++;
 
-                            } while (!(lnTotalnsdlholding >= 75));
+                            } while (!(lnTotalnsdlholding >= 75 || lnTotalnsdlholding >= tblDpc9.Rows.Count));
                         }
 
                         if (tcOperation.Trim() == "DBFR")
@@ -302,17 +301,15 @@ namespace DematInsertion
                             sw.WriteLine("30" + i.ToString().PadLeft(2, '0') + lcTradeno + lcCMBPID + lcDelRefDate + System.Convert.ToString(tblDpc9.Rows[tblrow]["clientid"]).Trim() + lcRefno + "00000000" + lcTradeno);
 
                             i = i + 1;
-                            // After the 75th detail line, the current file is closed and the next
-                            // numbered file is opened with its own header.
-                            if (i > 75)
+                            // After the 75th detail line, when rows remain, the current file is
+                            // closed and the next numbered file is opened with its own header.
+                            if (i > 75 && tblrow < tblDpc9.Rows.Count - 1)
                             {
                                 sw.Close();
-                                lnTotalnsdlholding = 0;
-                                // This loop counts the rows from the current index to the end of
-                                // the list for the next header, and it moves tblrow forward as it
-                                // counts.
-                                for (; tblrow <= tblDpc9.Rows.Count - 1; tblrow++)
-                                    lnTotalnsdlholding++;
+                                // The next header counts the rows after this one, at most 75, and
+                                // the sequence starts again at 01.
+                                lnTotalnsdlholding = Math.Min(75, tblDpc9.Rows.Count - 1 - tblrow);
+                                i = 1;
                                 iNoOfFileCreation = iNoOfFileCreation + 1;
                                 lcFileCount = System.Convert.ToString(iNoOfFileCreation).PadLeft(3, '0');
                                 lcFilePath = tcFullPath + @"\" + "D." + tcDpCode.Substring(2, 6) + "." + lcFileCount;
@@ -361,8 +358,8 @@ namespace DematInsertion
                                 dr["FILEPATH"] = lcFilePath;
                                 tblFilename.Rows.Add(dr);
                                 sw = new System.IO.StreamWriter(lcFilePath);
-                                // lcTotalDepTrn is never assigned on this path, so both count
-                                // fields in this header are empty.
+                                // Both count fields of this header carry the row count padded to 8.
+                                lcTotalDepTrn = System.Convert.ToString(lnTotalnsdlholding).PadLeft(8, '0');
                                 sw.WriteLine("28" + lcDpid + lcTotalDepTrn + "300" + lcTotalDepTrn + lcDelRefDate);
                                 i = 1;
                                 // clientid must convert to an int here and on every row, or the
@@ -491,7 +488,7 @@ namespace DematInsertion
                                 break;
                         }
                         lcExchange = System.Convert.ToString(tblExchparam.Rows[0]["cmbpid"]);
-                        lcRefno = System.Convert.ToString(tblDpc9.Rows[tblrow]["totalholding"]);
+                        lcRefno = System.Convert.ToString(tblDpc9.Rows[tblrow]["totalholding"]).PadLeft(12, '0');
                         strLastDelRefNo = System.Convert.ToString(tblDpc9.Rows[tblrow]["isincode"]);
                         lcStatementRac = System.Convert.ToString(tblDpc9.Rows[tblrow]["clientid"]);
                         lcAcsCheme = string.Empty;
