@@ -24,38 +24,44 @@ CREATE TABLE IF NOT EXISTS bentostkinput (firmnumber VARCHAR2(10), financialyear
   borefno VARCHAR2(100), borcvday2 VARCHAR2(100), productcode VARCHAR2(100), boseriesno VARCHAR2(100));
 
 DELIMITER $$
+-- Field tn_field of a text whose fields are separated by tc_separator: the uploaded-file loaders' parser.
+CREATE OR REPLACE FUNCTION text_field(tc_text LONGTEXT, tn_field NUMBER, tc_separator VARCHAR2) RETURN LONGTEXT AS
+BEGIN
+  RETURN SUBSTRING_INDEX(SUBSTRING_INDEX(tc_text, tc_separator, tn_field), tc_separator, -1);
+END;
+$$
+-- The text of file tc_filename in the server folder tc_folder, without carriage returns; an error when it cannot be read.
+CREATE OR REPLACE FUNCTION server_file(tc_folder VARCHAR2, tc_filename VARCHAR2) RETURN LONGTEXT AS
+  lc_text LONGTEXT := REPLACE(LOAD_FILE(CONCAT(TRIM(tc_folder), '/', TRIM(tc_filename))), CHR(13), '');
+BEGIN
+  IF lc_text IS NULL THEN
+    SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT = 'the uploaded file cannot be read';
+  END IF;
+  RETURN lc_text;
+END;
+$$
 CREATE OR REPLACE PACKAGE bentostkinput_pkg AS
   PROCEDURE upload_stk(pc_firm VARCHAR2, pc_financialyear VARCHAR2, pc_filename VARCHAR2, pc_servername VARCHAR2);
 END;
 $$
 CREATE OR REPLACE PACKAGE BODY bentostkinput_pkg AS
-  -- Field tn_field of a line whose fields are separated by | (or, when it has none, by commas).
-  FUNCTION line_field(tc_line VARCHAR2, tn_field NUMBER) RETURN VARCHAR2 AS
-    lc_separator VARCHAR2(1) := CASE WHEN INSTR(tc_line, '|') > 0 THEN '|' ELSE ',' END;
-  BEGIN
-    RETURN SUBSTRING_INDEX(SUBSTRING_INDEX(tc_line, lc_separator, tn_field), lc_separator, -1);
-  END;
-
-  -- Loads the file pc_filename from the server folder pc_servername into bentostkinput.
+  -- Loads the file pc_filename from the server folder pc_servername into bentostkinput, its fields separated by | (or,
+  -- in a line that has none, by commas).
   PROCEDURE upload_stk(pc_firm VARCHAR2, pc_financialyear VARCHAR2, pc_filename VARCHAR2, pc_servername VARCHAR2) AS
-    lc_text LONGTEXT := LOAD_FILE(CONCAT(TRIM(pc_servername), '/', TRIM(pc_filename)));
+    lc_text LONGTEXT := server_file(pc_servername, pc_filename);
     lc_line VARCHAR2(4000);
-    ln_end NUMBER;
+    lc_sep VARCHAR2(1);
   BEGIN
-    IF lc_text IS NULL THEN
-      SIGNAL SQLSTATE '45000' SET MESSAGE_TEXT = 'upload_stk: the file cannot be read';
-    END IF;
-    WHILE LENGTH(lc_text) > 0 LOOP
-      ln_end := INSTR(lc_text, CHR(10));
-      IF ln_end = 0 THEN ln_end := LENGTH(lc_text) + 1; END IF;
-      lc_line := REPLACE(SUBSTR(lc_text, 1, ln_end - 1), CHR(13), '');
-      lc_text := SUBSTR(lc_text, ln_end + 1);
+    FOR ln_line IN 1 .. LENGTH(lc_text) - NVL(LENGTH(REPLACE(lc_text, CHR(10), '')), 0) + 1 LOOP
+      lc_line := text_field(lc_text, ln_line, CHR(10));
+      lc_sep := CASE WHEN INSTR(lc_line, '|') > 0 THEN '|' ELSE ',' END;
       IF LENGTH(lc_line) > 0 THEN
         INSERT INTO bentostkinput VALUES (TRIM(pc_firm), TRIM(pc_financialyear), TRIM(pc_filename),
-          line_field(lc_line, 1), line_field(lc_line, 2), line_field(lc_line, 3), line_field(lc_line, 4), line_field(lc_line, 5), line_field(lc_line, 6),
-          line_field(lc_line, 7), line_field(lc_line, 8), line_field(lc_line, 9), line_field(lc_line, 10), line_field(lc_line, 11), line_field(lc_line, 12),
-          line_field(lc_line, 13), line_field(lc_line, 14), line_field(lc_line, 15), line_field(lc_line, 16), line_field(lc_line, 17), line_field(lc_line, 18),
-          line_field(lc_line, 19));
+          text_field(lc_line, 1, lc_sep), text_field(lc_line, 2, lc_sep), text_field(lc_line, 3, lc_sep), text_field(lc_line, 4, lc_sep),
+          text_field(lc_line, 5, lc_sep), text_field(lc_line, 6, lc_sep), text_field(lc_line, 7, lc_sep), text_field(lc_line, 8, lc_sep),
+          text_field(lc_line, 9, lc_sep), text_field(lc_line, 10, lc_sep), text_field(lc_line, 11, lc_sep), text_field(lc_line, 12, lc_sep),
+          text_field(lc_line, 13, lc_sep), text_field(lc_line, 14, lc_sep), text_field(lc_line, 15, lc_sep), text_field(lc_line, 16, lc_sep),
+          text_field(lc_line, 17, lc_sep), text_field(lc_line, 18, lc_sep), text_field(lc_line, 19, lc_sep));
       END IF;
     END LOOP;
   END;
@@ -195,3 +201,64 @@ CREATE TABLE IF NOT EXISTS trn_dpbatches (dpid VARCHAR2(16), clientid VARCHAR2(1
   filefield3 VARCHAR2(20));
 CREATE TABLE IF NOT EXISTS mst_counters (countertype NUMBER, lastupdno NUMBER);
 CREATE TABLE IF NOT EXISTS mst_security (exchangecode VARCHAR2(10), isinshortname VARCHAR2(20));
+
+-- Demat slips: the staged slips of an upload, the transaction uploads already made, and their loaders and handler.
+CREATE TABLE IF NOT EXISTS slipsthandler_hsh (uploadslip VARCHAR2(20), exchanger VARCHAR2(10), booktype VARCHAR2(10), slip_no VARCHAR2(20),
+  nooflots VARCHAR2(20), trade_dt DATE, isin VARCHAR2(12), scrip_cd VARCHAR2(20), upload_date DATE, dp_id VARCHAR2(16), dptype VARCHAR2(10),
+  settno_nse NUMBER, sett_no NUMBER, auto_migration_flg VARCHAR2(1), transtype VARCHAR2(10), payindate DATE, delbuy VARCHAR2(1),
+  payinflg VARCHAR2(1), clienttype VARCHAR2(10), ibtclient_code VARCHAR2(20), cp_beneficiaries_code VARCHAR2(20), cp_request_code VARCHAR2(20),
+  filler VARCHAR2(20), seqno NUMBER, party_code VARCHAR2(20), benficiaryaccno VARCHAR2(20), client_code1 VARCHAR2(20), client_code2 VARCHAR2(20),
+  define_information VARCHAR2(50), define_information1 VARCHAR2(50), define_information2 VARCHAR2(50), exception_memcode VARCHAR2(1),
+  slipflag VARCHAR2(1), downloadflag VARCHAR2(1), batchno NUMBER);
+CREATE TABLE IF NOT EXISTS demsttransactionupload (id VARCHAR2(20), downloadflag VARCHAR2(1), firm_cd VARCHAR2(10), financial_yr VARCHAR2(9),
+  pay_in_dt DATE, slip_id VARCHAR2(20));
+DELIMITER $$
+-- Stages each line of an uploaded slip file (uploadslip,slip_no,isin,scrip_cd,nooflots,trade_dt as YYYY-MM-DD,dp_id,dptype,
+-- party_code,benficiaryaccno) for the exchange and book type, as uploaded now.
+CREATE OR REPLACE PROCEDURE slipsthandler_load(pc_exc_cd VARCHAR2, pc_cbook_type VARCHAR2, pc_filename VARCHAR2, pc_filepath VARCHAR2) AS
+  lc_text LONGTEXT := server_file(pc_filepath, pc_filename);
+  lc_line VARCHAR2(4000);
+BEGIN
+  FOR ln_line IN 1 .. LENGTH(lc_text) - NVL(LENGTH(REPLACE(lc_text, CHR(10), '')), 0) + 1 LOOP
+    lc_line := text_field(lc_text, ln_line, CHR(10));
+    IF LENGTH(lc_line) > 0 THEN
+      INSERT INTO slipsthandler_hsh (uploadslip, slip_no, isin, scrip_cd, nooflots, trade_dt, dp_id, dptype, party_code, benficiaryaccno,
+        exchanger, booktype, upload_date)
+      VALUES (text_field(lc_line, 1, ','), text_field(lc_line, 2, ','), text_field(lc_line, 3, ','), text_field(lc_line, 4, ','),
+        text_field(lc_line, 5, ','), text_field(lc_line, 6, ','), text_field(lc_line, 7, ','), text_field(lc_line, 8, ','),
+        text_field(lc_line, 9, ','), text_field(lc_line, 10, ','), pc_exc_cd, pc_cbook_type, SYSDATE);
+    END IF;
+  END LOOP;
+END;
+$$
+CREATE OR REPLACE PROCEDURE sp_demattransactionupload(pc_firm_cd VARCHAR2, pc_year_cd VARCHAR2, pc_exc_cd VARCHAR2, pc_cbook_type VARCHAR2,
+  pc_filename VARCHAR2, pc_mainfilename VARCHAR2, pc_filepath VARCHAR2) AS
+BEGIN
+  slipsthandler_load(pc_exc_cd, pc_cbook_type, pc_filename, pc_filepath);
+END;
+$$
+CREATE OR REPLACE PROCEDURE sp_dmatslipcfsexpimp(pc_firm_cd VARCHAR2, pc_year_cd VARCHAR2, pc_exc_cd VARCHAR2, pc_cbook_type VARCHAR2,
+  pc_filename VARCHAR2, pc_mainfilename VARCHAR2, pc_filepath VARCHAR2) AS
+BEGIN
+  slipsthandler_load(pc_exc_cd, pc_cbook_type, pc_filename, pc_filepath);
+END;
+$$
+CREATE OR REPLACE PROCEDURE sp_dmatslipcfsexpimp1(pc_firm_cd VARCHAR2, pc_year_cd VARCHAR2, pc_exc_cd VARCHAR2, pc_cbook_type VARCHAR2,
+  pc_filename VARCHAR2, pc_mainfilename VARCHAR2, pc_filepath VARCHAR2) AS
+BEGIN
+  slipsthandler_load(pc_exc_cd, pc_cbook_type, pc_filename, pc_filepath);
+END;
+$$
+CREATE OR REPLACE PROCEDURE sp_dmatslipkarvy(pc_firm_cd VARCHAR2, pc_year_cd VARCHAR2, pc_exc_cd VARCHAR2, pc_cbook_type VARCHAR2,
+  pc_filename VARCHAR2, pc_mainfilename VARCHAR2, pc_filepath VARCHAR2) AS
+BEGIN
+  slipsthandler_load(pc_exc_cd, pc_cbook_type, pc_filename, pc_filepath);
+END;
+$$
+-- Hands the newly staged slips on to slip generation: flagged for slips, not downloaded, no exception.
+CREATE OR REPLACE PROCEDURE sp_dematstthandler_hsh AS
+BEGIN
+  UPDATE slipsthandler_hsh SET slipflag = '1', downloadflag = 'N', exception_memcode = 'N' WHERE slipflag IS NULL;
+END;
+$$
+DELIMITER ;

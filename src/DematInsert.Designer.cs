@@ -78,7 +78,7 @@ namespace DematInsertion {
             loManagedDataCommand.CommandText = "SP_DEMATSTTHANDLER_HSH";
             loManagedDataCommand.Parameters.Clear();
             loManagedDataCommand.ArrayBindCount = 0;
-            loManagedDataCommand.CommandType = CommandType.Text;
+            loManagedDataCommand.CommandType = CommandType.StoredProcedure;
             var lnupadetcount1 = loManagedDataCommand.ExecuteNonQuery();
             var loSql = string.Empty;
             try {
@@ -86,7 +86,7 @@ namespace DematInsertion {
                 var ldtbl = new System.Data.DataTable();
                 ldtbl = loLdAddon.getSettlementmaster(tnDatasessionid, settlementid, tcExchangecode, tcBooktypecode, 0,
                     DateTime.Now, loLdcommon);
-                if (loLdcommon.gcErrormessage.Substring(0, 2) != "00") {
+                if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK") {
                     if (loLdcommon.gcConn.State == ConnectionState.Open) {
                         loLdcommon.gcConn.Close();
                     }
@@ -107,6 +107,8 @@ namespace DematInsertion {
 
                 var lcpendingpayin = tcSource.Trim() == "EXCELUPLOAD" ? "2" : "1";
                 loSql = string.Empty;
+                loSql = loSql + "SELECT A.A,A.BOOKTYPE,A.SLIP_NO,A.QTY,A.SCRIP_CD,A.ISIN,A.TRADE_DT,A.UPLOAD_DT,A.DP_ID,A.DEPOSITORY,A.SETT_NO,C.MKT_TYPE,C.START_DT,C.END_DT,A.NOOFLOTS,A.AUTO_MIGRATION_FLG,A.MKTTYPE,A.PAYINDT,A.DELBUY,A.PAYINFLG,A.CLIENTTYPE,A.IBTCLIENT_CODE,A.CP_BENEFICIARIES_CODE,A.CP_REQUEST_CODE,A.FILLER,A.SEQNO,A.PARTY_CODE,A.BENFICIARYACCNO,A.CLIENT_CODE1,A.CLIENT_CODE2,B.SLIP_ID,A.EXCEPTION_MEMCODE FROM (";
+                loSql = loSql + "SELECT MAX(A.ID) ID,A.A,A.BOOKTYPE,A.SLIP_NO,A.QTY,A.SCRIP_CD,A.ISIN,A.TRADE_DT,A.UPLOAD_DT,A.DP_ID,A.DEPOSITORY,A.SETT_NO,A.NOOFLOTS,A.AUTO_MIGRATION_FLG,A.MKTTYPE,A.PAYINDT,A.DELBUY,A.PAYINFLG,A.CLIENTTYPE,A.IBTCLIENT_CODE,A.CP_BENEFICIARIES_CODE,A.CP_REQUEST_CODE,A.FILLER,A.SEQNO,A.PARTY_CODE,A.BENFICIARYACCNO,A.CLIENT_CODE1,A.CLIENT_CODE2,A.EXCEPTION_MEMCODE FROM (";
                 loSql = loSql +
                         "SELECT DISTINCT TRIM(UPLOADSLIP) ID,trim(EXCHANGER) a,TRIM(BOOKTYPE)  AS BOOKTYPE,slip_No,NVL(To_Number(TRIM(NOOFLOTS)),0) Qty, TRADE_DT,ISIN,SCRIP_CD,upload_date upload_dt, DP_ID,TRIM(DPTYPE) depository, ";
                 loSql += " (case when upload_date is null then nvl(settno_NSE,sett_no) else case when NVL(TRADE_DT,sysdate) between (select start_date from sett_mst where ctrl_exc_cd=:pc_exc_cd and ctrl_cbook_type=:pc_cbook_type and sett_status='N' AND trunc(sysdate) between trunc(start_date) and trunc(end_date)) and (select end_date from sett_mst where ctrl_exc_cd=:pc_exc_cd and ctrl_cbook_type=:pc_cbook_type and sett_status='N' AND trunc(sysdate) between trunc(start_date) and trunc(end_date))";
@@ -118,19 +120,17 @@ namespace DematInsertion {
                 loSql += " FILLER,SEQNO,PARTY_CODE,BENFICIARYACCNO,CLIENT_CODE1,CLIENT_CODE2,DEFINE_INFORMATION,DEFINE_INFORMATION1, ";
                 loSql += " DEFINE_INFORMATION2,exception_memcode FROM SLIPSTHANDLER_HSH WHERE SLIPFLAG = '1' AND DOWNLOADFLAG='N' AND NVL(BATCHNO,0)= 0 ";
                 loSql += " AND exception_memcode='N'";
-                loSql += ") GROUP BY A.A,A.BOOKTYPE,A.SLIP_NO,A.QTY,A.SCRIP_CD,A.ISIN,A.TRADE_DT,A.UPLOAD_DT,A.DP_ID,A.DEPOSITORY,A.SETT_NO, ";
-                loSql += "A.noofshares,A.AUTO_MIGRATION_FLG,A.MKTTYPE,A.PAYINDT,A.DELBUY,A.PAYINFLG,A.CLIENTTYPE,A.IBTCLIENT_CODE,A.CP_BENEFICIARIES_CODE,A.CP_REQUEST_CODE, ";
+                loSql += ") A GROUP BY A.A,A.BOOKTYPE,A.SLIP_NO,A.QTY,A.SCRIP_CD,A.ISIN,A.TRADE_DT,A.UPLOAD_DT,A.DP_ID,A.DEPOSITORY,A.SETT_NO, ";
+                loSql += "A.NOOFLOTS,A.AUTO_MIGRATION_FLG,A.MKTTYPE,A.PAYINDT,A.DELBUY,A.PAYINFLG,A.CLIENTTYPE,A.IBTCLIENT_CODE,A.CP_BENEFICIARIES_CODE,A.CP_REQUEST_CODE, ";
                 loSql += "A.FILLER,A.SEQNO,A.PARTY_CODE,A.BENFICIARYACCNO,A.CLIENT_CODE1,A.CLIENT_CODE2,'','','',A.EXCEPTION_MEMCODE ";
-                loSql = loSql + ") A Left Outer  JOIN demsttransactionupload B on  A.ID =B.ID,SETT_MST C ";
-                loSql = loSql + "where  A.SETT_NO= C.SETT_NO AND B.DOWNLOADFLAG(+)='N'";
-
-                loSql = loSql + " and B.FIRM_CD(+)=:pc_firm_cd and B.FINANCIAL_YR(+)= :pc_year_cd and CTRL_SETT_CD = " +
-                        settlementid + " and B.pay_in_dt(+)=TRUNC(sysdate) AND C.SETT_STATUS='N'";
+                loSql = loSql + ") A Left Outer  JOIN demsttransactionupload B on  A.ID =B.ID AND B.DOWNLOADFLAG='N'";
+                loSql = loSql + " and B.FIRM_CD=:pc_firm_cd and B.FINANCIAL_YR= :pc_year_cd and B.pay_in_dt=TRUNC(sysdate),SETT_MST C ";
+                loSql = loSql + "where  A.SETT_NO= C.SETT_NO and CTRL_SETT_CD = " + settlementid + " AND C.SETT_STATUS='N'";
                 loSql = loSql + "and A.exception_memcode='N'";
                 loSql += " GROUP BY A.A,A.BOOKTYPE,A.SLIP_NO,A.QTY,A.SCRIP_CD,A.ISIN,A.TRADE_DT,A.UPLOAD_DT,A.DP_ID,A.DEPOSITORY,A.SETT_NO, ";
-                loSql += "C.MKT_TYPE,C.START_DT,C.END_DT,A.noofshares,A.AUTO_MIGRATION_FLG,A.MKTTYPE,A.PAYINDT,A.DELBUY,A.PAYINFLG,A.CLIENTTYPE,A.IBTCLIENT_CODE,A.CP_BENEFICIARIES_CODE,A.CP_REQUEST_CODE, ";
+                loSql += "C.MKT_TYPE,C.START_DT,C.END_DT,A.NOOFLOTS,A.AUTO_MIGRATION_FLG,A.MKTTYPE,A.PAYINDT,A.DELBUY,A.PAYINFLG,A.CLIENTTYPE,A.IBTCLIENT_CODE,A.CP_BENEFICIARIES_CODE,A.CP_REQUEST_CODE, ";
                 loSql += "A.FILLER,A.SEQNO,A.PARTY_CODE,A.BENFICIARYACCNO,A.CLIENT_CODE1,A.CLIENT_CODE2,B.SLIP_ID ,A.EXCEPTION_MEMCODE";
-                loSql += " ORDER BY A.Booktype, A.TRADE_DT, A.SettlementNo,A.Scripcode";
+                loSql += " ORDER BY A.Booktype, A.TRADE_DT, A.SETT_NO,A.SCRIP_CD";
 
 
                 loLdcommon.moDataadapter = new Oracle.ManagedDataAccess.Client.OracleDataAdapter(loSql, loLdcommon.gcConn);
