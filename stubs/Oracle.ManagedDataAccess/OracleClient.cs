@@ -67,7 +67,6 @@ namespace Oracle.ManagedDataAccess.Client
 
     public sealed class OracleParameter : IDisposable
     {
-        public OracleParameter() { }
         public OracleParameter(string parameterName, object value) { ParameterName = parameterName; Value = value; }
         public OracleParameter(string parameterName, OracleDbType type) { ParameterName = parameterName; OracleDbType = type; }
         public OracleParameter(string parameterName, OracleDbType type, int size) : this(parameterName, type) { Size = size; }
