@@ -55,7 +55,7 @@ namespace Tests
 
         public void Dispose()
         {
-            foreach (string table in new[] { "sysaccounts", "client_master", "\"right\"" }) Db.Execute("delete from " + table);
+            Db.Delete("sysaccounts", "client_master", "\"right\"");
         }
 
         static string[] Accounts(DataTable clients) => clients.Rows.Cast<DataRow>().Select(row => (string)row["ACCOUNTNUMBER"]).ToArray();

@@ -20,7 +20,7 @@ namespace Tests
 
         public void Dispose()
         {
-            foreach (string table in new[] { "sett_mst", "isinmaster", "custodianholdingheader", "custodianholdingdetail" }) Db.Execute("delete from " + table);
+            Db.Delete("sett_mst", "isinmaster", "custodianholdingheader", "custodianholdingdetail");
         }
 
         static DataTable Convert(TempFolder folder, string file, string operation, Ldcommon.ldclasslibrary session, out string cdsl, out string nsdl) =>

@@ -30,7 +30,7 @@ namespace Tests
         public void Dispose()
         {
             Db.Execute("delete from sett_mst where ctrl_exc_cd = 'NSE'");
-            foreach (string table in Settlementtables) Db.Execute("delete from " + table);
+            Db.Delete(Settlementtables);
         }
 
         static DataTable Upload(TempFolder folder, Ldcommon.ldclasslibrary session, int settlement, int format)

@@ -23,7 +23,7 @@ namespace Tests
 
         public void Dispose()
         {
-            foreach (string table in new[] { "trn_dpslaves", "trn_dpbatches", "exchangeparameter", "mst_counters", "mst_security" }) Db.Execute("delete from " + table);
+            Db.Delete("trn_dpslaves", "trn_dpbatches", "exchangeparameter", "mst_counters", "mst_security");
         }
 
         static DataTable Holdings(int count) => Tables.Make("clientid,totalholding:Decimal,isincode,executiondate",

@@ -36,6 +36,12 @@ namespace Tests
             Execute("insert into sett_mst (ctrl_exc_cd, ctrl_cbook_type, sett_no, sett_status, start_date, end_date, ctrl_sett_cd) values (:e, :b, :s, 'N', :f, :t, 10)",
                 exchange, booktype, settlement, DateTime.Today.AddDays(-1), DateTime.Today.AddDays(1));
 
+        /// <summary>Removes a test's rows from the tables it filled.</summary>
+        public static void Delete(params string[] tables)
+        {
+            foreach (string table in tables) Execute("delete from " + table);
+        }
+
         public static int Execute(string sql, params object[] values)
         {
             using (OracleConnection connection = Open())

@@ -22,8 +22,7 @@ namespace Tests
 
         public void Dispose()
         {
-            foreach (string table in new[] { "sett_mst", "exchangeparameter", "axsmain.vw_entity", "axsmain.tbl_axsm_entity_exchange", "axsmain.tbl_axsm_exchange_details" })
-                Db.Execute("delete from " + table);
+            Db.Delete("sett_mst", "exchangeparameter", "axsmain.vw_entity", "axsmain.tbl_axsm_entity_exchange", "axsmain.tbl_axsm_exchange_details");
         }
 
         static string Trade(int number, string code, string client, int quantity, string value) =>

@@ -21,7 +21,7 @@ namespace Tests
 
         public void Dispose()
         {
-            foreach (string table in new[] { "sett_mst", "exchangeparameter", "companylist", "msajag.addongendemat" }) Db.Execute("delete from " + table);
+            Db.Delete("sett_mst", "exchangeparameter", "companylist", "msajag.addongendemat");
         }
 
         static DataTable Convert(TempFolder folder, Ldcommon.ldclasslibrary session, string operation, out string output)

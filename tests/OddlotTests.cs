@@ -18,7 +18,7 @@ namespace Tests
 
         public void Dispose()
         {
-            foreach (string table in new[] { "sett_mst", "companylist", "ppersonalfundobl" }) Db.Execute("delete from " + table);
+            Db.Delete("sett_mst", "companylist", "ppersonalfundobl");
         }
 
         static DataTable Convert(TempFolder folder, Ldcommon.ldclasslibrary session, DateTime start) =>
@@ -87,7 +87,7 @@ namespace Tests
 
         public void Dispose()
         {
-            foreach (string table in new[] { "client_accounts", "dclient_accounts", "shortagedetails" }) Db.Execute("delete from " + table);
+            Db.Delete("client_accounts", "dclient_accounts", "shortagedetails");
         }
 
         [Fact]

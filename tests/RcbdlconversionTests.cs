@@ -20,7 +20,7 @@ namespace Tests
 
         public void Dispose()
         {
-            foreach (string table in new[] { "sett_mst", "companylist", "isinmaster" }) Db.Execute("delete from " + table);
+            Db.Delete("sett_mst", "companylist", "isinmaster");
         }
 
         static string Fixed(int serial, string isin, int quantity) =>
