@@ -1,5 +1,6 @@
-// Loads a pay-in XML file (written with its inline schema) into the firm's pay-in table through SavePayinupload.
-// Usage: Example.exe <payin.xml> [source] [exchange] [booktype] [settlement]
+// Loads a pay-in XML file (written with its inline schema) into the firm's pay-in table through SavePayinupload,
+// for settlement 2024045 of exchange NSE, book type N.
+// Usage: Example.exe <payin.xml> [source, default pay_in]
 // The connection string and firm number come from the environment (DEMAT_CONNECTION, DEMAT_FIRM).
 using System;
 using Oracle.ManagedDataAccess.Client;
@@ -15,9 +16,8 @@ static class Program
             gcUserid = Environment.UserName,
         };
         loLdcommon.gcConn.Open();
-        string Arg(int index, string fallback) => args.Length > index ? args[index] : fallback;
-        bool llResult = new DematInsertion.DematInsert().SavePayinupload(1, Arg(1, "pay_in"), loLdcommon, "", Arg(2, "NSE"), Arg(3, "N"),
-            int.Parse(Arg(4, "2024045")), "NSDL", DateTime.Today, args[0], "", 0, new LdAddon.ldclasslibrary(), DateTime.Today, DateTime.Today, "", 0);
+        bool llResult = new DematInsertion.DematInsert().SavePayinupload(1, args.Length > 1 ? args[1] : "pay_in", loLdcommon, "", "NSE", "N", 2024045,
+            "NSDL", DateTime.Today, args[0], "", 0, new LdAddon.ldclasslibrary(), DateTime.Today, DateTime.Today, "", 0);
         Console.WriteLine(llResult + ": " + loLdcommon.gcErrormessage);
         return llResult ? 0 : 1;
     }
