@@ -15,9 +15,7 @@ namespace Tests
 
         public void Dispose()
         {
-            Db.Execute("delete from benmaster");
-            Db.Execute("delete from bentostkinput");
-            Db.Execute("delete from booking");
+            Db.Delete("benmaster", "bentostkinput", "booking");
         }
 
         static DataTable Bento(params object[][] rows) => Tables.Make(

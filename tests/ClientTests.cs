@@ -10,8 +10,7 @@ namespace Tests
     {
         public void Dispose()
         {
-            Db.Execute("delete from commondp.clientmaster");
-            Db.Execute("delete from nsdl_shares");
+            Db.Delete("commondp.clientmaster", "nsdl_shares");
         }
 
         [Fact]

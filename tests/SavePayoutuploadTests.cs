@@ -17,8 +17,7 @@ namespace Tests
         public void Dispose()
         {
             Db.Execute("delete from sett_mst where ctrl_exc_cd = 'NSE'");
-            Db.Execute("delete from dpmaster");
-            Db.Execute("delete from bentostkinput");
+            Db.Delete("dpmaster", "bentostkinput");
         }
 
         static DataTable Payout(params object[][] rows) => Tables.Make(

@@ -69,11 +69,17 @@ namespace Ldcommon
         public string setUserImportFilesstat(DateTime tdTransactiondate, string tcModule, string tcFilename, string tcExchangecode, string tcBooktypecode, int tnSettlement,
             int tnField1, int tnField2, long tnFilesize, DateTime tdLastwrite, int tnField3, int tnField4)
         {
-            var loCommand = new OracleCommand("insert into userimportfiles values (:transactiondate, :module, :filename, :exchangecode, :booktypecode, :settlement, :filesize, :lastwrite)", gcConn);
-            foreach (object loValue in new object[] { tdTransactiondate, tcModule, tcFilename, tcExchangecode, tcBooktypecode, tnSettlement, tnFilesize, tdLastwrite })
-                loCommand.Parameters.Add(new OracleParameter("value", loValue));
-            loCommand.ExecuteNonQuery();
+            Command("insert into userimportfiles values (:transactiondate, :module, :filename, :exchangecode, :booktypecode, :settlement, :filesize, :lastwrite)",
+                tdTransactiondate, tcModule, tcFilename, tcExchangecode, tcBooktypecode, tnSettlement, tnFilesize, tdLastwrite).ExecuteNonQuery();
             return "OK " + tdLastwrite.ToString("yyyyMMddHHmmss");
+        }
+
+        /// <summary>A command on gcConn with the values bound by position.</summary>
+        private OracleCommand Command(string tcSql, params object[] taValues)
+        {
+            var loCommand = new OracleCommand(tcSql, gcConn);
+            foreach (object loValue in taValues) loCommand.Parameters.Add(new OracleParameter("value", loValue));
+            return loCommand;
         }
 
         /// <summary>Fills a table from gcConn, binding the values by position; sets gcErrormessage to "OK" or the error.</summary>
@@ -81,10 +87,8 @@ namespace Ldcommon
         {
             try
             {
-                var loCommand = new OracleCommand(tcSql, gcConn);
-                foreach (object loValue in taValues) loCommand.Parameters.Add(new OracleParameter("value", loValue));
                 var loTable = new DataTable();
-                new OracleDataAdapter(loCommand).Fill(loTable);
+                new OracleDataAdapter(Command(tcSql, taValues)).Fill(loTable);
                 gcErrormessage = "OK";
                 return loTable;
             }
