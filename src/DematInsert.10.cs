@@ -831,7 +831,7 @@ namespace DematInsertion
                     DataRow[] rows = null;
 
 
-                    rows = ldtbl_entity.Select("security_code ='" + Convert.ToString(ldtbl2.Rows[i]["security_code"]) + "'");
+                    rows = ldtbl_entity.Select("security_code ='" + Convert.ToString(ldtbl2.Rows[i]["security_code"]) + "' and quantity > 0");
 
                     if (rows.Length != 0)
                     {

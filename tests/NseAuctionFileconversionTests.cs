@@ -30,7 +30,7 @@ namespace Tests
 
         DataTable Convert(TempFolder folder, Ldcommon.ldclasslibrary session, string operation, double penalty, out DataTable trades, out string file)
         {
-            File.WriteAllLines(folder.File("auction.csv"), new[] { "header", Trade(1001, "ABC", "CL01", 100, "100"), Trade(1002, "XYZ", "CL02", 30, "50"), Trade(1003, "XYZ", "CL01", 20, "40") });
+            File.WriteAllLines(folder.File("auction.csv"), new[] { "header", Trade(1001, "ABC", "CL01", 100, "100"), Trade(1002, "XYZ", "CL02", 30, "50"), Trade(1003, "XYZ", "CL01", 20, "40"), Trade(1004, "ABC", "CL02", 30, "60") });
             File.WriteAllLines(folder.File("report.csv"), new[] { "symbol,series,isin,payin,price,eligible,acf,totalqty", "ABC,BRS,INEABC01010,240.00,250.00,5000,4000,20" });
             return new DematInsert().NseAuctionFileconversion(1, "NSE", "N", 2021065, session, folder.File("auction.csv"), folder.File("report.csv"), DateTime.Today,
                 folder.Path, "", "", operation, new LdAddon.ldclasslibrary(), 0, penalty, 0, 0, 0.1, out trades, out file, 0, "", 0);
@@ -46,10 +46,10 @@ namespace Tests
                 DataTable report = Convert(folder, session, "AUC", 20, out DataTable trades, out string file);
 
                 Assert.True(report != null, session.gcErrormessage);
-                Assert.Equal("OK3", session.gcErrormessage);
+                Assert.Equal("OK4", session.gcErrormessage);
                 Assert.Equal(new object[] { "ABC", "BRS", "INEABC01010", 240m, 250m, 5000m, 4000m, 20m, 0m, 20m, DBNull.Value }, report.Rows.Cast<DataRow>().Single().ItemArray);
-                Assert.Equal(new[] { "120.1", "60.05", "48.04" }, trades.Rows.Cast<DataRow>().Select(row => row["valuearising"]));
-                Assert.Equal(new object[] { 20m, 30m, 20m }, trades.Rows.Cast<DataRow>().Select(row => row["quantity"]));
+                Assert.Equal(new[] { "120.1", "60.05", "48.04", "72.06" }, trades.Rows.Cast<DataRow>().Select(row => row["valuearising"]));
+                Assert.Equal(new object[] { 20m, 30m, 20m, 30m }, trades.Rows.Cast<DataRow>().Select(row => row["quantity"]));
                 string tail = ",I,S,E,D,SY,BE,OM,STK,250,BC,";
                 Assert.Equal(new[]
                 {
@@ -58,6 +58,7 @@ namespace Tests
                     "05-Apr-21_2,1001,101500,ABC,EQ,PT,12345,CL01,100,0,250.00,120.1,20,C1,N,S1,B1,O1,CU1,P2,ST,TT,OLW,OT" + tail + "12,,",
                     "05-Apr-21,1002,101500,XYZ,EQ,PT,12345,CL02,30,0,250.00,60.05,30,C1,N,S1,B1,O1,CU1,INEXYZ01010,ST,TT,OLW,OT" + tail + "0,,",
                     "05-Apr-21,1003,101500,XYZ,EQ,PT,12345,CL01,20,0,250.00,48.04,20,C1,N,S1,B1,O1,CU1,INEXYZ01010,ST,TT,OLW,OT" + tail + "0,,",
+                    "05-Apr-21_1,1004,101500,ABC,EQ,PT,12345,CL02,30,0,250.00,72.06,30,C1,N,S1,B1,O1,CU1,P2,ST,TT,OLW,OT" + tail + "12,,",
                 }, File.ReadAllLines(file));
                 Assert.StartsWith(folder.Path + "\\BSDADEMATCOMPETE_NSE_N_U1_", file);
             }
