@@ -113,7 +113,7 @@ namespace DematInsertion {
                         "SELECT DISTINCT TRIM(UPLOADSLIP) ID,trim(EXCHANGER) a,TRIM(BOOKTYPE)  AS BOOKTYPE,slip_No,NVL(To_Number(TRIM(NOOFLOTS)),0) Qty, TRADE_DT,ISIN,SCRIP_CD,upload_date upload_dt, DP_ID,TRIM(DPTYPE) depository, ";
                 loSql += " (case when upload_date is null then nvl(settno_NSE,sett_no) else case when NVL(TRADE_DT,sysdate) between (select start_date from sett_mst where ctrl_exc_cd=:pc_exc_cd and ctrl_cbook_type=:pc_cbook_type and sett_status='N' AND trunc(sysdate) between trunc(start_date) and trunc(end_date)) and (select end_date from sett_mst where ctrl_exc_cd=:pc_exc_cd and ctrl_cbook_type=:pc_cbook_type and sett_status='N' AND trunc(sysdate) between trunc(start_date) and trunc(end_date))";
                 loSql = loSql +
-                        " then (select sett_no from sett_mst where ctrl_exc_cd=:pc_exc_cd and ctrl_cbook_type=:pc_cbook_type and sett_status='N') else  nvl(settno_NSE,sett_no) end end) AS SETT_NO ";
+                        " then (select sett_no from sett_mst where ctrl_exc_cd=:pc_exc_cd and ctrl_cbook_type=:pc_cbook_type and sett_status='N' AND trunc(sysdate) between trunc(start_date) and trunc(end_date)) else  nvl(settno_NSE,sett_no) end end) AS SETT_NO ";
                 loSql += " ,NVL(To_NumBER(TRIM(NOOFLOTS)),0) AS NOOFLOTS,AUTO_MIGRATION_FLG,TRIM(TRANSTYPE) AS MKTTYPE,TO_CHAR(PAYINDATE,'YYYY-MM-DD') AS PAYINDT, ";
                 loSql += " NVL(DELBUY,'N') AS DELBUY,NVL(PAYINFLG,'" + lcpendingpayin +
                          "') AS PAYINFLG,TRIM(CLIENTTYPE) AS CLIENTTYPE,IBTCLIENT_CODE,CP_BENEFICIARIES_CODE,CP_REQUEST_CODE, ";
