@@ -168,7 +168,7 @@ namespace DematInsertion
                     dblOddlotqty = Convert.ToDouble(ldtOddlot.Rows[lopra]["Oddlotqty"]);
                     // Shortages are matched on the ISIN_code column against Clmtcmpid; INS rows
                     // take client groups at or above 500000 and all others take groups below it.
-                    // The comparison is on the quoted text '500000'.
+                    // Client_group is numeric, so the quoted '500000' is compared as a number.
                     var lldrSortage = ldtShort.Select("ISIN_code" + "='" +
                                                       Convert.ToString(ldtOddlot.Rows[lopra]["Clmtcmpid"]) +
                                                       "' And Client_group " + (Convert

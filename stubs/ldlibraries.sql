@@ -9,7 +9,7 @@ CREATE TABLE IF NOT EXISTS isinmaster (td_isin VARCHAR2(12), data_split VARCHAR2
 CREATE TABLE IF NOT EXISTS userimportfiles (transactiondate DATE, module VARCHAR2(10), filename VARCHAR2(100), exchangecode VARCHAR2(10),
   booktypecode VARCHAR2(10), settlement NUMBER, filesize NUMBER, lastwrite DATE);
 CREATE TABLE IF NOT EXISTS shortagedetails (exchange_code VARCHAR2(10), book_type VARCHAR2(10), sett_number NUMBER, branch_code VARCHAR2(10),
-  cl_accno VARCHAR2(20), isin_code VARCHAR2(12), client_group VARCHAR2(10), deliveryno NUMBER, cl_netqty_installment NUMBER,
+  cl_accno VARCHAR2(20), isin_code VARCHAR2(12), client_group NUMBER, deliveryno NUMBER, cl_netqty_installment NUMBER,
   balance_quantity NUMBER, status VARCHAR2(1));
 CREATE TABLE IF NOT EXISTS client_accounts (branch_code VARCHAR2(10), cl_accno VARCHAR2(20), mobileno VARCHAR2(15), exchange_code VARCHAR2(10),
   book_type VARCHAR2(10), sett_number NUMBER);

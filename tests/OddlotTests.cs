@@ -79,7 +79,7 @@ namespace Tests
             foreach (object[] shortage in new[]
             {
                 new object[] { "B1", "A1", "12345", "600000", 12, 6 }, new object[] { "B1", "A1", "12345", "600000", 20, 7 },
-                new object[] { "B2", "A2", "23456", "100000", 5, 3 }, new object[] { "B3", "A3", "23456", "100000", 9, 9 },
+                new object[] { "B2", "A2", "23456", "75000", 5, 3 }, new object[] { "B3", "A3", "23456", "100000", 9, 9 },
             })
                 Db.Execute("insert into shortagedetails values ('BSE', 'N', 2324145, :b, :a, :i, :g, :d, :q, :q, 'P')",
                     shortage[0], shortage[1], shortage[2], shortage[3], shortage[4], shortage[5], shortage[5]);
