@@ -35,8 +35,7 @@ namespace Tests
         [Fact]
         public void ReturnsAndCommitsThePendingSlips()
         {
-            Db.Execute("insert into sett_mst (ctrl_exc_cd, ctrl_cbook_type, sett_no, sett_status, start_date, end_date, ctrl_sett_cd) values ('NSE', 'N', 2024121, 'N', :f, :t, 10)",
-                DateTime.Today.AddDays(-9), DateTime.Today.AddDays(-7));
+            Db.OpenSettlement("NSE", "N", 2024121, -8);
             DataTable slips = Upload("KARVY", DateTime.Today, out Ldcommon.ldclasslibrary session);
 
             Assert.True(slips != null, session.gcErrormessage);

@@ -31,10 +31,10 @@ namespace Tests
             gcOracledmpdir = Environment.GetEnvironmentVariable("DEMAT_UPLOAD_DIR"),
         };
 
-        /// <summary>An open settlement of the exchange and book type from yesterday to tomorrow.</summary>
-        public static void OpenSettlement(string exchange, string booktype, int settlement) =>
+        /// <summary>An open settlement of the exchange and book type from the day before to the day after today shifted by days.</summary>
+        public static void OpenSettlement(string exchange, string booktype, int settlement, int days = 0) =>
             Execute("insert into sett_mst (ctrl_exc_cd, ctrl_cbook_type, sett_no, sett_status, start_date, end_date, ctrl_sett_cd) values (:e, :b, :s, 'N', :f, :t, 10)",
-                exchange, booktype, settlement, DateTime.Today.AddDays(-1), DateTime.Today.AddDays(1));
+                exchange, booktype, settlement, DateTime.Today.AddDays(days - 1), DateTime.Today.AddDays(days + 1));
 
         /// <summary>Removes a test's rows from the tables it filled.</summary>
         public static void Delete(params string[] tables)
