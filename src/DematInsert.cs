@@ -31,7 +31,7 @@ namespace DematInsertion
             {
                string lcErrormessage;
                DataTable loBenmaster=new DataTable();
-               loBenmaster = loLdaddon.getBenmaster(1, tnDatasessionid, "%", " where bendpcode=" + tcBendpcode + " and bendpid=" + tcBendpid, "", tcBackend, loLdcommon);
+               loBenmaster = loLdaddon.getBenmaster(1, tnDatasessionid, "%", " where bendpcode = :bendpcode and bendpid = :bendpid", "", tcBackend, loLdcommon, tcBendpcode, tcBendpid);
                if(loLdcommon.gcErrormessage.Substring(0,2) != "OK")
                {
                     if(loSw != null)
@@ -159,9 +159,9 @@ namespace DematInsertion
                                 +Convert.ToString(loBentoclifile.Rows[iLoop]["demataccno"])+"|"
                                 +Convert.ToString(loBentoclifile.Rows[iLoop]["bopcreatedby"])+"|"
                                 +(lcDpaccountid.Trim().Length>=30?lcDpaccountid.Trim().Substring(0,30):lcDpaccountid)+"|" 
-                                +Convert.ToString(Convert.ToDouble(loBentoclifile.Rows[iLoop]["isincode"]))+"|"
+                                +Convert.ToString(loBentoclifile.Rows[iLoop]["isincode"])+"|"
                                 +Convert.ToDateTime(loBentoclifile.Rows[iLoop]["tdate"]).ToString("yyyyMMdd") + "|"
-                                +(Convert.ToString(loBentoclifile.Rows[iLoop]["bopcreatedby"]).Substring(0,2)=="IN"?"I":"F") + "|"
+                                +(Convert.ToString(loBentoclifile.Rows[iLoop]["bopcreatedby"]).StartsWith("IN")?"I":"F") + "|"
                                 +Convert.ToString(loBentoclifile.Rows[iLoop]["borefno"])+"|"
                                 +Convert.ToString(loBentoclifile.Rows[iLoop]["borcvday"])+"|"
                                 +Convert.ToString(tnBenproductcode)+"|"+Convert.ToString(loBentoclifile.Rows[iLoop]["boseriesno"])
@@ -176,9 +176,9 @@ namespace DematInsertion
                                 +Convert.ToString(Convert.ToDouble(loBentoclifile.Rows[iLoop]["custodianquantity"]))+"|"
                                 + tcBendpcode+"|"+tcBendpid+"|"
                                 +(lcDpaccountid.Trim().Length>=30?lcDpaccountid.Trim().Substring(0,30):lcDpaccountid)+"|" 
-                                +Convert.ToString(Convert.ToDouble(loBentoclifile.Rows[iLoop]["isincode"]))+"|"
+                                +Convert.ToString(loBentoclifile.Rows[iLoop]["isincode"])+"|"
                                 +Convert.ToDateTime(loBentoclifile.Rows[iLoop]["tdate"]).ToString("yyyyMMdd") + "|"
-                                +(Convert.ToString(loBentoclifile.Rows[iLoop]["bopcreatedby"]).Substring(0,2)=="IN"?"I":"F") + "|"
+                                +(Convert.ToString(loBentoclifile.Rows[iLoop]["bopcreatedby"]).StartsWith("IN")?"I":"F") + "|"
                                 +Convert.ToString(loBentoclifile.Rows[iLoop]["borefno"])+"|"
                                 +Convert.ToString(loBentoclifile.Rows[iLoop]["borcvday"])+"|"
                                 +Convert.ToString(tnBenproductcode)+"|"+Convert.ToString(loBentoclifile.Rows[iLoop]["boseriesno"])
@@ -240,7 +240,7 @@ namespace DematInsertion
                 {
                     if(System.Text.RegularExpressions.Regex.Match(loErr.StackTrace,"\\.cs\\:line(.*)").Index>0)
                     {
-                        lnErrorLine=Convert.ToInt32(loErr.StackTrace.Substring(loErr.StackTrace.IndexOf(".cs:line",0)+6));
+                        lnErrorLine=Convert.ToInt32(System.Text.RegularExpressions.Regex.Match(loErr.StackTrace.Substring(loErr.StackTrace.IndexOf(".cs:line",0)+9),"^[0-9]+").Value);
                     }
                 }
                 loLdcommon.gcErrormessage = "ER-" + loErr.Message + System.Environment.NewLine + "Function:" +System.Reflection.MethodBase.GetCurrentMethod().Name+",Line No."+lnErrorLine.ToString();
@@ -365,7 +365,7 @@ namespace DematInsertion
                 {
                     if(Conversion.Val(System.Text.RegularExpressions.Regex.Match(loErr.StackTrace,"\\.cs\\:line(.*)").Index)>0)
                     {
-                        lnErrorLine=Convert.ToInt32(loErr.StackTrace.Substring(loErr.StackTrace.IndexOf(".cs:line",0)+6));
+                        lnErrorLine=Convert.ToInt32(System.Text.RegularExpressions.Regex.Match(loErr.StackTrace.Substring(loErr.StackTrace.IndexOf(".cs:line",0)+9),"^[0-9]+").Value);
                     }
                 }
                 loLdcommon.gcErrormessage = "ER-" + loErr.Message + System.Environment.NewLine + "Function:" +System.Reflection.MethodBase.GetCurrentMethod().Name +",Line No." + lnErrorLine.ToString();

@@ -10,7 +10,7 @@ namespace Tests
     {
         public BentocliinsertTests()
         {
-            Db.Execute("insert into benmaster (bendpcode, bendpid) values ('10000001', '12010900')");
+            Db.Execute("insert into benmaster (bendpcode, bendpid) values ('10000001', 'IN300095')");
         }
 
         public void Dispose()
@@ -27,26 +27,26 @@ namespace Tests
             using (var folder = new TempFolder())
             {
                 string xml = folder.Xml("bento.xml", Bento(
-                    new object[] { "101", "1", "5001", "0", "150", new DateTime(2024, 3, 15), "CLIENT01", "2", "1234567890123456", "1201090000012345", "INUSER", "12345", "BO0001", "S1" },
-                    new object[] { "102", "2", "5002", "0", "0", new DateTime(2024, 3, 15), "CLIENT02", "2", "1234567890123457", "1201090000012346", "INUSER", "12346", "BO0002", "S1" },
-                    new object[] { "103", "3", "5003", "0", "25.5", new DateTime(2024, 3, 16), "CLIENT03", "3", "1234567890123458", "1201090000012347", "FUSER", "12347", "BO0003", "S2" }));
+                    new object[] { "101", "1", "5001", "0", "150", new DateTime(2024, 3, 15), "CLIENT01", "2", "1234567890123456", "1201090000012345", "INUSER", "INE002A01018", "BO0001", "S1" },
+                    new object[] { "102", "2", "5002", "0", "0", new DateTime(2024, 3, 15), "CLIENT02", "2", "1234567890123457", "1201090000012346", "INUSER", "INE002A01026", "BO0002", "S1" },
+                    new object[] { "103", "3", "5003", "0", "25.5", new DateTime(2024, 3, 16), "CLIENT03", "3", "1234567890123458", "1201090000012347", "FUSER", "INE009A01021", "BO0003", "S2" }));
                 Ldcommon.ldclasslibrary session = Db.Session();
 
-                string result = new DematInsert().bentocliinsert("NSE", "R", session, folder.Path, xml, "12010900", "10000001", 7, 1, "B", new LdAddon.ldclasslibrary());
+                string result = new DematInsert().bentocliinsert("NSE", "R", session, folder.Path, xml, "IN300095", "10000001", 7, 1, "B", new LdAddon.ldclasslibrary());
 
                 Assert.True(result == "OK", session.gcErrormessage);
                 string[] lines =
                 {
-                    "NSE|R|101|1|20240315|CLIENT01|2|1234567890123456|150|1201090000012345|INUSER||12345|20240315|I|BO0001|2|7|S1|",
-                    "NSE|R|101|5001|20240315|CLIENT01|2|1234567890123456|150|10000001|12010900||12345|20240315|I|BO0001|2|7|S1|",
-                    "NSE|R|103|3|20240316|CLIENT03|3|1234567890123458|25.5|1201090000012347|FUSER||12347|20240316|F|BO0003|3|7|S2|",
-                    "NSE|R|103|5003|20240316|CLIENT03|3|1234567890123458|25.5|10000001|12010900||12347|20240316|F|BO0003|3|7|S2|",
+                    "NSE|R|101|1|20240315|CLIENT01|2|1234567890123456|150|1201090000012345|INUSER||INE002A01018|20240315|I|BO0001|2|7|S1|",
+                    "NSE|R|101|5001|20240315|CLIENT01|2|1234567890123456|150|10000001|IN300095||INE002A01018|20240315|I|BO0001|2|7|S1|",
+                    "NSE|R|103|3|20240316|CLIENT03|3|1234567890123458|25.5|1201090000012347|FUSER||INE009A01021|20240316|F|BO0003|3|7|S2|",
+                    "NSE|R|103|5003|20240316|CLIENT03|3|1234567890123458|25.5|10000001|IN300095||INE009A01021|20240316|F|BO0003|3|7|S2|",
                 };
                 Assert.Equal(lines, File.ReadAllLines(folder.File("InwardabsdtfromBenToNSE_R_U1_" + DateTime.Now.ToString("yyyyMMdd") + ".txt")));
                 DataTable loaded = Db.Query("select firmnumber, financialyear, trefnumber, slipno, quantity, accountno, dpid, dptype, productcode from bentostkinput order by trefnumber, slipno");
                 Assert.Equal(4, loaded.Rows.Count);
                 Assert.Equal(new object[] { Db.Firm, "2024-2025", "101", "1", "150", "1201090000012345", "INUSER", "I", "7" }, loaded.Rows[0].ItemArray);
-                Assert.Equal(new object[] { Db.Firm, "2024-2025", "103", "5003", "25.5", "10000001", "12010900", "F", "7" }, loaded.Rows[3].ItemArray);
+                Assert.Equal(new object[] { Db.Firm, "2024-2025", "103", "5003", "25.5", "10000001", "IN300095", "F", "7" }, loaded.Rows[3].ItemArray);
             }
         }
 
@@ -58,7 +58,7 @@ namespace Tests
                 string xml = folder.Xml("bento.xml", Bento());
                 Ldcommon.ldclasslibrary session = Db.Session();
 
-                Assert.Null(new DematInsert().bentocliinsert("NSE", "R", session, folder.Path, xml, "12010900", "10000002", 7, 1, "B", new LdAddon.ldclasslibrary()));
+                Assert.Null(new DematInsert().bentocliinsert("NSE", "R", session, folder.Path, xml, "IN300095", "10000002", 7, 1, "B", new LdAddon.ldclasslibrary()));
                 Assert.Equal("Empty Bend point id. Please check and try again.", session.gcErrormessage);
             }
         }

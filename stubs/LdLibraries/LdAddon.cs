@@ -18,9 +18,9 @@ namespace LdAddon
             => loLdcommon.Query("select * from exchangeparameter where exchangecode = :exchange and operation = :operation",
                 tcExchangecode, string.IsNullOrEmpty(tcOperation) ? tcSuboperation : tcOperation);
 
-        /// <summary>The ben master rows that the caller's where-clause selects.</summary>
-        public DataTable getBenmaster(int tnMode, int tnDatasessionid, string tcField, string tcWhere, string tcOrder, string tcBackend, Ldcommon.ldclasslibrary loLdcommon)
-            => loLdcommon.Query("select * from benmaster " + tcWhere);
+        /// <summary>The ben master rows that the caller's where-clause selects, its values bound by position.</summary>
+        public DataTable getBenmaster(int tnMode, int tnDatasessionid, string tcField, string tcWhere, string tcOrder, string tcBackend, Ldcommon.ldclasslibrary loLdcommon, params object[] taValues)
+            => loLdcommon.Query("select * from benmaster " + tcWhere, taValues);
 
         public DataTable getcompanylisttable(int tnMode, int tnActive, string tcField, string tcKey, string tcWhere, string tcOrder, Ldcommon.ldclasslibrary loLdcommon)
             => loLdcommon.Query("select * from companylist");
