@@ -543,8 +543,8 @@ namespace DematInsertion
                                 oracleCommand.Parameters.Add(oracleParameter24).Value = list25.ToArray();
                                 oracleCommand.Parameters.Add(oracleParameter13).Value = list20.ToArray();
                                 oracleCommand.Parameters.Add(oracleParameter14).Value = list21.ToArray();
-                                oracleCommand.Parameters.Add(oracleParameter17).Value = list19.ToArray();
-                                oracleCommand.Parameters.Add(oracleParameter18).Value = list18.ToArray();
+                                oracleCommand.Parameters.Add(oracleParameter17).Value = list18.ToArray();
+                                oracleCommand.Parameters.Add(oracleParameter18).Value = list19.ToArray();
                                 oracleCommand.Parameters.Add(oracleParameter19).Value = list22.ToArray();
                                 oracleCommand.Parameters.Add(oracleParameter20).Value = list11.ToArray();
                                 oracleCommand.Parameters.Add(oracleParameter21).Value = list24.ToArray();

@@ -49,12 +49,12 @@ namespace Tests
                     + " cursegment_type, cltrefno, depository_participantcode from " + table + " order by bo_id, settlement_no1");
                 Assert.Equal(4, rows.Rows.Count);
                 Assert.Equal(new object[] { "1201090000012345", 100m, 2024046m, new DateTime(2024, 3, 5), "N", 12.5m, 0m, "TR1", "ORD1", 11m, 2m, "EX1", "P", 1m, "A",
-                    new DateTime(2024, 3, 5), "PO1", "CL01", 300095m }, rows.Rows[0].ItemArray);
+                    new DateTime(2024, 3, 5), "CL01", "PO1", 300095m }, rows.Rows[0].ItemArray);
                 Assert.Equal(new object[] { "1201090000012345", 100m, 2024047m, new DateTime(2024, 3, 5), "M", 0m, 12.5m, "TD1", "R1", 11m, 7m, "C", "D", 1m, "A",
-                    new DateTime(2024, 3, 8), "PO1", "CL01", 0m }, rows.Rows[1].ItemArray);
+                    new DateTime(2024, 3, 8), "CL01", "PO1", 0m }, rows.Rows[1].ItemArray);
                 // An empty record_type derives the direction ("C": drcr_type differs from counterparty_id) and takes the delivery date.
                 Assert.Equal(new object[] { "1201090000054321", 40m, 2024047m, new DateTime(2024, 3, 6), "M", 0m, 0.5m, "TD2", DBNull.Value, 11m, 8m, "C", "C", 0m, "C",
-                    new DateTime(2024, 3, 9, 10, 0, 0), "PO2", "CL02", 0m }, rows.Rows[3].ItemArray);
+                    new DateTime(2024, 3, 9, 10, 0, 0), "CL02", "PO2", 0m }, rows.Rows[3].ItemArray);
             }
         }
 
