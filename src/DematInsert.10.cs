@@ -1053,7 +1053,7 @@ namespace DematInsertion
             {
                 // This runs after every return, including early ones, so the connection is always
                 // disposed and set to null when the method ends.
-                loLdcommon.moDataadapter.Dispose();
+                loLdcommon.moDataadapter?.Dispose();
                 loLdcommon.moDataadapter = null;
                 loLdcommon.gcConn.Dispose();
                 loLdcommon.gcConn = null;

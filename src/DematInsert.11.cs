@@ -225,7 +225,7 @@ namespace DematInsertion
             {
                 // Runs after both the success and catch returns. The validation returns above the
                 // try only close the connection and do not dispose it.
-                loLdcommon.moDataadapter.Dispose();
+                loLdcommon.moDataadapter?.Dispose();
                 loLdcommon.moDataadapter = null;
                 loLdcommon.gcConn.Dispose();
                 loLdcommon.gcConn = null;

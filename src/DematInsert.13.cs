@@ -799,10 +799,10 @@ namespace DematInsertion
                 }
                 finally
                 {
-                    // This runs on every return path, including the early ones. If moDataadapter
-                    // or gcConn is already null, this throws a NullReferenceException that
-                    // replaces the method's result.
-                    loLdcommon.moDataadapter.Dispose();
+                    // This runs on every return path, including the early ones. If gcConn is
+                    // already null, this throws a NullReferenceException that replaces the
+                    // method's result.
+                    loLdcommon.moDataadapter?.Dispose();
                     loLdcommon.moDataadapter = null;
                     loLdcommon.gcConn.Dispose();
                     loLdcommon.gcConn = null;

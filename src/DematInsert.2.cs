@@ -1100,7 +1100,7 @@ namespace DematInsertion
                 // Runs after every exit from the try, including the early returns inside it. The
                 // adapter and the connection are disposed and both fields on loLdcommon are set to
                 // null.
-                loLdcommon.moDataadapter.Dispose();
+                loLdcommon.moDataadapter?.Dispose();
                 loLdcommon.moDataadapter = null;
                 loLdcommon.gcConn.Dispose();
                 loLdcommon.gcConn = null;

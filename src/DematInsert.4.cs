@@ -392,7 +392,7 @@ namespace DematInsertion
                 // Runs on every path inside the try, including the early returns. It disposes the
                 // shared adapter and connection and sets them to null, so the caller must supply a
                 // new connection before the next call.
-                loLdcommon.moDataadapter.Dispose(); loLdcommon.moDataadapter = null;
+                loLdcommon.moDataadapter?.Dispose(); loLdcommon.moDataadapter = null;
                 loLdcommon.gcConn.Dispose(); loLdcommon.gcConn = null;
             }
 

@@ -664,7 +664,7 @@ namespace DematInsertion
                 // The finally block runs on every return, including the early ones. It disposes
                 // the caller's shared connection and adapter and clears both, so the caller must
                 // supply a new connection before using the library again.
-                loLdcommon.moDataadapter.Dispose();
+                loLdcommon.moDataadapter?.Dispose();
                 loLdcommon.moDataadapter = null;
                 loLdcommon.gcConn.Dispose();
                 loLdcommon.gcConn = null;

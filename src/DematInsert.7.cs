@@ -358,7 +358,7 @@ namespace DematInsertion
                 // The finally block disposes and clears the adapter and connection on every path,
                 // including the early returns, so the caller has to open a new connection before
                 // any further database call.
-                loLdcommon.moDataadapter.Dispose();
+                loLdcommon.moDataadapter?.Dispose();
                 loLdcommon.moDataadapter = null;
                 loLdcommon.gcConn.Dispose();
                 loLdcommon.gcConn = null;

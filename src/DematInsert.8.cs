@@ -431,7 +431,7 @@ namespace DematInsertion
                 return null;
             }
             finally
-            {loLdcommon.moDataadapter.Dispose(); loLdcommon.moDataadapter = null; loLdcommon.gcConn.Dispose(); loLdcommon.gcConn = null;}
+            {loLdcommon.moDataadapter?.Dispose(); loLdcommon.moDataadapter = null; loLdcommon.gcConn.Dispose(); loLdcommon.gcConn = null;}
         }
     }
 }

@@ -701,7 +701,7 @@ namespace DematInsertion
             {
                 // This runs on every exit, including the early null returns, so the caller cannot
                 // reuse loLdcommon.gcConn or moDataadapter afterwards.
-                loLdcommon.moDataadapter.Dispose();
+                loLdcommon.moDataadapter?.Dispose();
                 loLdcommon.moDataadapter = null;
                 loLdcommon.gcConn.Dispose();
                 loLdcommon.gcConn = null;

@@ -437,7 +437,7 @@ namespace DematInsertion
             {
                 // This runs on every return, including the early validation exits. If no query
                 // ran, moDataadapter may still be whatever the caller left in it.
-                loLdcommon.moDataadapter.Dispose();
+                loLdcommon.moDataadapter?.Dispose();
                 loLdcommon.moDataadapter = null;
                 loLdcommon.gcConn.Dispose();
                 loLdcommon.gcConn = null;

@@ -72,6 +72,7 @@ namespace Tests
             using (var folder = new TempFolder())
             {
                 Ldcommon.ldclasslibrary session = Db.Session();
+                session.moDataadapter = null; // as an earlier call on the same session leaves it
 
                 Assert.Null(Convert(folder, "", "33", session, out string cdsl, out string nsdl));
                 Assert.Equal("16340 : Please Select PRN File", session.gcErrormessage);

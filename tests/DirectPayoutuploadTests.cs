@@ -76,6 +76,7 @@ namespace Tests
             using (var folder = new TempFolder())
             {
                 Ldcommon.ldclasslibrary session = Db.Session();
+                session.moDataadapter = null; // as an earlier call on the same session leaves it
 
                 Assert.Null(Upload(folder, session, 2024052, 0));
                 Assert.Equal(ErrorMessageDisplaying.ErrMsg(session, 1018), session.gcErrormessage);

@@ -70,6 +70,7 @@ namespace Tests
             using (var folder = new TempFolder())
             {
                 Ldcommon.ldclasslibrary session = Db.Session();
+                session.moDataadapter = null; // as an earlier call on the same session leaves it
 
                 Assert.Null(Convert(folder, session, "EOD", 20, out DataTable trades, out string file));
                 Assert.Equal("Auction file conversion properties not set", session.gcErrormessage);

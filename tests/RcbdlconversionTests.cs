@@ -73,6 +73,7 @@ namespace Tests
             using (var folder = new TempFolder())
             {
                 Ldcommon.ldclasslibrary session = Db.Session();
+                session.moDataadapter = null; // as an earlier call on the same session leaves it
 
                 Assert.Null(Convert(folder, "", session, 0, out string output));
                 Assert.StartsWith("14205: ", session.gcErrormessage);
