@@ -1014,13 +1014,13 @@ namespace DematInsertion
             catch (Exception exc)
             {
                 Int32 intTracemark = 0;
-                // The line number is taken from the end of the stack trace. When line information
-                // is absent, the trace mark stays 0.
+                // The line number is taken from the first ":line" of the stack trace. When line
+                // information is absent, the trace mark stays 0.
                 if (Regex.IsMatch(exc.StackTrace, @":line\s\d+$") == true)
                 {
                     if (Regex.Match(exc.StackTrace, @":line\s\d+$").Index > 0)
                     {
-                        intTracemark = Convert.ToInt32(exc.StackTrace.Substring(exc.StackTrace.IndexOf(@":line", 0) + 6));
+                        intTracemark = Convert.ToInt32(Regex.Match(exc.StackTrace.Substring(exc.StackTrace.IndexOf(@":line", 0) + 6), "^[0-9]+").Value);
                     }
                 }
                 loLdcommon.gcErrormessage = "Error:" + exc.Message + Environment.NewLine + @"--Ref " + MethodBase.GetCurrentMethod().Name + @" trace" + intTracemark.ToString();

@@ -207,7 +207,7 @@ namespace DematInsertion
                 {
                     if (Regex.Match(ex.StackTrace, "line ([0-9]+)").Index > 0)
                     {
-                        lnLineNo = Convert.ToInt32(ex.StackTrace.Substring((ex.StackTrace.IndexOf("line", 0) + 6)));
+                        lnLineNo = Convert.ToInt32(Regex.Match(ex.StackTrace, "line ([0-9]+)").Groups[1].Value);
                     }
                 }
                 loLdcommon.gcErrormessage = "Error: " + ex.Message + Environment.NewLine  +

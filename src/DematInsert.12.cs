@@ -257,7 +257,7 @@ namespace DematInsertion
                 {
                     if (Regex.Match(ex.StackTrace, "\\blinenumber:").Index > 0)
                     {
-                        lcLing = Convert.ToInt32(ex.StackTrace.Substring(ex.StackTrace.IndexOf("linenumber:", 0) + 6));
+                        lcLing = Convert.ToInt32(Regex.Match(ex.StackTrace.Substring(ex.StackTrace.IndexOf("linenumber:", 0) + 11), "^[0-9]+").Value);
                     }
                 }
                 loLdcommon.gcErrormessage = "Error in loading table. " + ex.Message + Environment.NewLine + "Error in Class:" + MethodBase.GetCurrentMethod().Name + "Line Number:" + lcLing.ToString();

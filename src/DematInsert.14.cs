@@ -334,7 +334,7 @@ namespace DematInsertion
                 int nerrorno = 0;
                 if (System.Text.RegularExpressions.Regex.IsMatch(error.StackTrace, "ScriptModule"))
                     if (System.Text.RegularExpressions.Regex.Match(error.StackTrace, "ScriptModule").Index > 0)
-                        nerrorno = Convert.ToInt32(error.StackTrace.Substring(error.StackTrace.IndexOf("blc:line", 0) + 6));
+                        nerrorno = Convert.ToInt32(System.Text.RegularExpressions.Regex.Match(error.StackTrace.Substring(error.StackTrace.IndexOf("blc:line", 0) + 9), "^[0-9]+").Value);
                 loLdcommon.gcErrormessage = "Error # : " + error.Message + System.Environment.NewLine + "File : " + MethodBase.GetCurrentMethod().Name + "  Line # : " + nerrorno.ToString();
                 loLdcommon.WriteToErrorLog(MethodBase.GetCurrentMethod().Name, error.StackTrace, loLdcommon.gcErrormessage, loLdcommon.gcFirmnumber, loLdcommon.gcUserid, lccommand);
                 if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); }

@@ -685,7 +685,7 @@ namespace DematInsertion
                 {
                     if (System.Text.RegularExpressions.Regex.Match(lcException.StackTrace, ":line").Index > 0)
                     {
-                        linenumber = Convert.ToInt32(lcException.StackTrace.Substring(lcException.StackTrace.IndexOf(":line", 0) + 6));
+                        linenumber = Convert.ToInt32(System.Text.RegularExpressions.Regex.Match(lcException.StackTrace.Substring(lcException.StackTrace.IndexOf(":line", 0) + 6), "^[0-9]+").Value);
                     }
                 }
 

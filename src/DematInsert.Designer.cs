@@ -181,9 +181,9 @@ namespace DematInsertion {
                     if (System.Text.RegularExpressions.Regex.Match(
                         lobjException.StackTrace,
                         @"(Host.cs.[0-9]* :)").Index > 0) {
-                        lnlineno = Convert.ToInt32(
+                        lnlineno = Convert.ToInt32(System.Text.RegularExpressions.Regex.Match(
                             lobjException.StackTrace.Substring(
-                                lobjException.StackTrace.IndexOf("Host.cs", 0) + 6));
+                                lobjException.StackTrace.IndexOf("Host.cs", 0) + 8), "^[0-9]+").Value);
                     }
                 }
 

@@ -408,14 +408,13 @@ namespace DematInsertion
             catch (Exception loE)
             {
                 int lnline = 0;
-                // The line number is taken from the text after the first "line" in the stack
-                // trace. If any other text follows the number, Convert.ToInt32 throws from inside
-                // this catch block.
+                // The line number is taken from the digits after the first "line " in the stack
+                // trace.
                 if (System.Text.RegularExpressions.Regex.IsMatch(loE.StackTrace, "line"))
                 {
                     if (System.Text.RegularExpressions.Regex.Match(loE.StackTrace, "line").Index > 0)
                     {
-                        lnline = Convert.ToInt32(loE.StackTrace.Substring(loE.StackTrace.IndexOf("line", 0) + 6));
+                        lnline = Convert.ToInt32(System.Text.RegularExpressions.Regex.Match(loE.StackTrace.Substring(loE.StackTrace.IndexOf("line", 0) + 5), "^[0-9]+").Value);
                     }
                 }
 
