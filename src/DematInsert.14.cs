@@ -36,6 +36,10 @@ namespace DematInsertion
 
             #endregion
 
+            DataTable ldt_tmp = new DataTable();
+            var lccommand = string.Empty;
+            try
+            {
             var tsFilestamp = loLdcommon.setUserImportFilesstat(tdTransactiondate, "456701", tcMainFilename, tcExchangecode, tcBooktypecode, tnSettlement, 0, 0, new FileInfo(tcFilelocation + tcFilename).Length, File.GetLastWriteTime(tcFilelocation + tcFilename), 0, 0).Substring(3);
             
             OracleClient.OracleTransaction loOraTransaction = null;
@@ -141,10 +145,6 @@ namespace DematInsertion
             if (loOraTransaction != null)
                 loOraTransaction.Dispose();
 
-            DataTable ldt_tmp = new DataTable();
-            var lccommand = string.Empty;
-            try
-            {
                 #region Read Settlementmaster
                 var tnRepairsokseries = 10;
                 DataTable ldtbl_settlementdetils = new DataTable();

@@ -26,6 +26,8 @@ namespace DematInsertion {
                 return null;
             }
 
+            var loSql = string.Empty;
+            try {
             var loinsDematinsert = loLdcommon.gcConn.BeginTransaction();
             var loManagedDataCommand = new Oracle.ManagedDataAccess.Client.OracleCommand();
             if (tcSource == "EXCELUPLOAD") {
@@ -80,8 +82,6 @@ namespace DematInsertion {
             loManagedDataCommand.ArrayBindCount = 0;
             loManagedDataCommand.CommandType = CommandType.StoredProcedure;
             var lnupadetcount1 = loManagedDataCommand.ExecuteNonQuery();
-            var loSql = string.Empty;
-            try {
                 var settlementid = 10;
                 var ldtbl = new System.Data.DataTable();
                 ldtbl = loLdAddon.getSettlementmaster(tnDatasessionid, settlementid, tcExchangecode, tcBooktypecode, 0,

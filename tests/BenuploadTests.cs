@@ -61,5 +61,15 @@ namespace Tests
             Assert.Equal("There is no data for generation of slips", session.gcErrormessage);
             Assert.Empty(Db.Query("select * from slipsthandler_hsh").Rows);
         }
+
+        [Fact]
+        public void UnreadableFileIsReportedAndReleasesTheConnection()
+        {
+            Ldcommon.ldclasslibrary session = Db.Session();
+
+            Assert.Null(new DematInsert().Benupload(1, "NSE", "N", "KARVY", session, "", 0, "missing.txt", folder, new LdAddon.ldclasslibrary(), "missing.txt"));
+            Assert.StartsWith("00-ERRM-", session.gcErrormessage);
+            Assert.Null(session.gcConn);
+        }
     }
 }
