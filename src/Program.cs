@@ -157,9 +157,9 @@ namespace DematInsertion
                 // The schema comes from the XML file itself, so every column read below must be
                 // present in the file, or the column lookup throws.
                 XmlReadMode mode = loDt.ReadXml(tcPayoutxmlfile);
-                // Sorting by counter account groups rows of the same account next to each other.
+                // Sorting by counter account and BO groups rows of the same pair next to each other.
                 // The netting loop below depends on this, because it sums only an adjacent run.
-                loDt.DefaultView.Sort = "COUNTER_ACCOUNT_NUMBER";
+                loDt.DefaultView.Sort = "COUNTER_ACCOUNT_NUMBER, COUNTER_BO";
                 // The sorted view is copied into a new table so that row indexes follow the sorted
                 // order.
                 loDt = loDt.DefaultView.ToTable();
@@ -203,6 +203,7 @@ namespace DematInsertion
                         if (llPreviouscaccno != Convert.ToInt64(loDt.Rows[llI]["COUNTER_ACCOUNT_NUMBER"]) || lcPreviouscboid != Convert.ToString(loDt.Rows[llI]["COUNTER_BO"]) || Convert.ToInt64(loDt.Rows[llI]["COUNTER_ACCOUNT_NUMBER"]) == 0)
                         {
                             loSql = " select count(*) as lnCount, nvl(max(pDPTrxno), 0) as pDPTrxno from dpmaster where cltdpno = :cltdpno";
+                            loLdcommon.moDataadapter?.Dispose();
                             loLdcommon.moDataadapter = new OracleDataAdapter(loSql, loLdcommon.gcConn);
                             loLdcommon.moDataadapter.SelectCommand.Parameters.Add("cltdpno", Convert.ToString(loDt.Rows[llI]["COUNTER_BO"]));
                             loLdcommon.moDataadapter.Fill(loTempDt);
@@ -215,8 +216,8 @@ namespace DematInsertion
                                 {
                                     if (Convert.ToInt64(loDt.Rows[llI]["COUNTER_ACCOUNT_NUMBER"]) != 0)
                                     {
-                                        // Sums PAYOUT_DEST_QTY forward while the account and BO
-                                        // stay the same. For example, three adjacent rows for one
+                                        // Sums the unflagged PAYOUT_DEST_QTY forward while the account
+                                        // and BO stay the same. For example, three adjacent rows for one
                                         // account with quantities 100, 50 and 25 give one netted
                                         // line of 175.
                                         for (int paloI = llI; paloI <= loDt.Rows.Count - 1; paloI++)
@@ -226,7 +227,8 @@ namespace DematInsertion
                                                 break;
                                             }
 
-                                            ldNetqty = ldNetqty + Convert.ToDouble(loDt.Rows[paloI]["PAYOUT_DEST_QTY"]);
+                                            if (Convert.ToInt32(loDt.Rows[paloI]["BENEFIT_FLAG"]) == 0)
+                                                ldNetqty = ldNetqty + Convert.ToDouble(loDt.Rows[paloI]["PAYOUT_DEST_QTY"]);
                                         }
 
                                         blNetqty = true;
@@ -248,6 +250,7 @@ namespace DematInsertion
                             // For rows inside a run already netted, the table is filled again so
                             // that loTempDt.Rows[0] exists for the second line below.
                             loSql = "select count(*) as lnCount from dpmaster where dpCode = ''";
+                            loLdcommon.moDataadapter?.Dispose();
                             loLdcommon.moDataadapter = new OracleDataAdapter(loSql, loLdcommon.gcConn);
                             loLdcommon.moDataadapter.Fill(loTempDt);
                         }
@@ -275,6 +278,7 @@ namespace DematInsertion
                         // Rows[0] from the latest fill.
                         loTempDt.Clear();
                         loSql = " select count(*) as lnCount, nvl(max(pDPTrxno), 0) as pDPTrxno from dpmaster where cltdpno = :cltdpno";
+                        loLdcommon.moDataadapter?.Dispose();
                         loLdcommon.moDataadapter = new OracleDataAdapter(loSql, loLdcommon.gcConn);
                         loLdcommon.moDataadapter.SelectCommand.Parameters.Add("cltdpno", Convert.ToString(loDt.Rows[llI]["COUNTER_BO"]));
                         int lnf = loLdcommon.moDataadapter.Fill(loTempDt);

@@ -47,21 +47,25 @@ namespace Tests
         public void NetsEachAccountRunIntoASummaryLine()
         {
             Ldcommon.ldclasslibrary session = Db.Session();
+            // Account 100 has a second BO between its rows and a flagged row, neither of which splits or adds to the BO's netted line.
             string[] lines = Run("GENERAL", Payout(Row(200, 0, "1201090000000002", 30, "3", "Pending"), Row(100, 0, "1201090000000001", 60, "1", "Available For Delivery"),
-                Row(300, 1, "1201090000000003", 90, "4", "Pending"), Row(100, 0, "1201090000000001", 40, "2", "Credited To Hold")), false, session, out bool result);
+                Row(100, 0, "1201090000000009", 10, "6", "Pending"), Row(300, 1, "1201090000000003", 90, "4", "Pending"),
+                Row(100, 0, "1201090000000001", 40, "2", "Credited To Hold"), Row(100, 1, "1201090000000001", 500, "5", "Pending")), false, session, out bool result);
 
             Assert.True(result, session.gcErrormessage);
-            Assert.Equal("Sent Payout to the CDSL Server For 4", session.gcErrormessage);
+            Assert.Equal("Sent Payout to the CDSL Server For 6", session.gcErrormessage);
             Assert.Equal(new[]
             {
                 "1,REF1,5,1,7,20240315,,INE002A01018,12010900,1201090000000001,100,100,20240315,1200000000000001,1200000000000001,11,2024045",
                 "1,REF1,5,1,7,20240315,,INE002A01018,12010901,1201090000000001,60,CLRACC1,CLRBO1,,20240320,1200000000000001,DASB1,BRK1,11,DSP1,REM1,,",
                 "2,REF2,5,1,7,20240315,,INE002A01018,12010901,1201090000000001,40,CLRACC2,CLRBO2,,20240320,1200000000000001,DASB2,BRK1,11,DSP1,REM2,,",
+                "6,REF6,5,0,0,20240315,,INE002A01018,12010900,1201090000000009,10,100,20240315,1200000000000001,1200000000000001,11,2024045",
+                "6,REF6,5,0,0,20240315,,INE002A01018,12010901,1201090000000009,10,OTHACC6,OTHBO6,,20240320,1200000000000001,DASC6,BRK1,11,DSP1,REM6,,",
                 "3,REF3,5,0,0,20240315,,INE002A01018,12010900,1201090000000002,30,200,20240315,1200000000000001,1200000000000001,11,2024045",
                 "3,REF3,5,0,0,20240315,,INE002A01018,12010901,1201090000000002,30,OTHACC3,OTHBO3,,20240320,1200000000000001,DASC3,BRK1,11,DSP1,REM3,,",
             }, lines);
             DataTable loaded = Db.Query("select firmnumber, exchangecode from bentostkinput order by exchangecode");
-            Assert.Equal(5, loaded.Rows.Count);
+            Assert.Equal(7, loaded.Rows.Count);
             Assert.Equal(Db.Firm, loaded.Rows[0]["firmnumber"]);
         }
 
