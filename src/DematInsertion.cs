@@ -273,7 +273,7 @@ namespace DematInsertion
                     {
                         ldash = rcbdlfiletopost.ReadLine();
                         double _;
-                        if (double.TryParse(ldash.Substring(60, 12), out _))
+                        if (ldash.Length >= 124 && double.TryParse(ldash.Substring(60, 12), out _))
                         {
                             if (String.IsNullOrEmpty(ldash.Substring(108, 16).Trim()))
                             {
@@ -639,6 +639,7 @@ namespace DematInsertion
                     ldtModulevariables = null;
                     ldtCompany?.Rows.Clear();
                     ldtCompany = null;
+                    rcbdlfiletopost?.Dispose();
                     tblreturn = null;
                     return tblreturn;
                 }
@@ -743,7 +744,7 @@ namespace DematInsertion
                     loOraclecommand.CommandText = lcquery;
                     loOraclecommand.CommandType = CommandType.Text;
                     loOraclecommand.BindByName = true;
-                    loOraclecommand.ArrayBindCount = (int)Convert.ToInt16(lstisin.Count());
+                    loOraclecommand.ArrayBindCount = lstisin.Count();
 
                     OracleParameter loOracleparameterisin = new OracleParameter(init(26581), OracleDbType.Char, 10, ParameterDirection.Input);
                     OracleParameter loOracleparameterbksrslno = new OracleParameter(init(26606), OracleDbType.Char, 12, ParameterDirection.Input);
@@ -798,6 +799,7 @@ namespace DematInsertion
                 }
 
                 tblNotpltopl = ldtmatchingdata.Copy();
+                tblreturn = ldtfiledata.Copy();
                 ldtmatchingdata?.Rows.Clear();
                 ldtmatchingdata?.Dispose();
                 ldtIsinmast?.Rows.Clear();
@@ -819,8 +821,6 @@ namespace DematInsertion
                 loOraclecommand.Parameters?.Clear();
                 loOraclecommand?.Dispose();
                 loOraclecommand = null;
-
-                tblreturn = ldtfiledata;
 
                 return tblreturn;
             }
