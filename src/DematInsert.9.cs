@@ -113,11 +113,11 @@ namespace DematInsertion
                 lcQuery += " And   a.clientid= :clientid";
 
                 // BindByName makes the ":dpid" and ":clientid" placeholders match by name rather
-                // than by position. The dpid value is taken from tcOperation and clientid from
+                // than by position. The dpid value is taken from tcDpCode and clientid from
                 // tcGroupCode.
                 Oracle.ManagedDataAccess.Client.OracleCommand loCommand = new Oracle.ManagedDataAccess.Client.OracleCommand(lcQuery, loLdcommon.gcConn);
                 loCommand.BindByName = true;
-                loCommand.Parameters.Add(new Oracle.ManagedDataAccess.Client.OracleParameter("dpid", tcOperation.Trim()));
+                loCommand.Parameters.Add(new Oracle.ManagedDataAccess.Client.OracleParameter("dpid", tcDpCode.Trim()));
                 loCommand.Parameters.Add(new Oracle.ManagedDataAccess.Client.OracleParameter("clientid", tcGroupCode.Trim()));
                 loLdcommon.moDataadapter = new Oracle.ManagedDataAccess.Client.OracleDataAdapter(loCommand);
                 loLdcommon.moDataadapter.Fill(tblDpIdfields);
@@ -365,14 +365,16 @@ namespace DematInsertion
                                 // clientid must convert to an int here and on every row, or the
                                 // run ends in the catch block.
                                 int lnFirstClient = System.Convert.ToInt32(tblDpc9.Rows[0]["clientid"]);
+                                int lnPreviousClient = lnFirstClient;
                                 for (int tblrow = 0; tblrow <= tblDpc9.Rows.Count - 1; tblrow++)
                                 {
                                     // The sequence restarts at 1 on every row whose client differs
-                                    // from the first row's client, and keeps counting up on rows
-                                    // that match it.
-                                    if (System.Convert.ToInt32(tblDpc9.Rows[tblrow]["clientid"]) != lnFirstClient)
+                                    // from the previous row's client, and keeps counting up on rows
+                                    // of the same client.
+                                    if (System.Convert.ToInt32(tblDpc9.Rows[tblrow]["clientid"]) != lnPreviousClient)
                                     {
                                         i = 1;
+                                        lnPreviousClient = System.Convert.ToInt32(tblDpc9.Rows[tblrow]["clientid"]);
                                     }
                                     lcAddOn = "99";
                                     // Every branch leaves the add-on empty, so the "99" set just

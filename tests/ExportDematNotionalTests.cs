@@ -11,10 +11,10 @@ namespace Tests
     {
         public ExportDematNotionalTests()
         {
+            Db.Execute("insert into trn_dpslaves (dpid, clientid) values ('IN120109', 'SC')");
+            Db.Execute("insert into trn_dpbatches values ('IN120109', 'SC', 'A', 'B', 'C')");
             foreach (string operation in new[] { "DBTF", "DBFR" })
             {
-                Db.Execute("insert into trn_dpslaves (dpid, clientid) values (:o, 'SC')", operation);
-                Db.Execute("insert into trn_dpbatches values (:o, 'SC', 'A', 'B', 'C')", operation);
                 Db.Execute("insert into exchangeparameter (exchangecode, operation, dpid, cmbpid, filefield3, entrydate) values ('NSE', :o, 'CDSL', 'CM123', '12010900', '')", operation);
             }
             Db.Execute("insert into mst_counters values (17001, 42)");
@@ -60,13 +60,17 @@ namespace Tests
         {
             using (var folder = new TempFolder())
             {
-                string[][] files = Export(folder, Holdings(2), 0, 1, "CDSL", "DBFR", out string result);
+                DataTable holdings = Holdings(2);
+                holdings.Rows.Add("00067890", 400m, "", "2024-03-05");
+                string[][] files = Export(folder, holdings, 0, 1, "CDSL", "DBFR", out string result);
 
+                // The sequence counts each client's rows.
                 Assert.Equal(new[]
                 {
-                    "2812010900000000023000000000220240305",
+                    "2812010900000000033000000000320240305",
                     "90000000012345123450112425404524254045CM12300012345000000000100" + "0000000020240305",
                     "90000000012345123450112425404524254045CM12300067890000000000250" + "0000000020240305",
+                    "90000000012345123450222425404524254045CM12300067890000000000400" + "0000000020240305",
                 }, files.Single());
             }
         }
