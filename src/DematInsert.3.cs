@@ -53,7 +53,7 @@ namespace DematInsertion
                     // Context must hold at least 16 characters, split into two 8-character fields;
                     // shorter text throws and the method returns null. A quantity of 5.0 is
                     // written as 5.
-                    with_2.WriteLine((Convert.ToString(lcDt.Rows[lnRowNumber]["conawaycode"]) + "," + Convert.ToDateTime(lcDt.Rows[lnRowNumber]["trandate"]).ToString("yyyyMMdd") + ",") + Convert.ToString(Convert.ToInt32(lcDt.Rows[lnRowNumber]["sernum"])) + "," + Convert.ToString(lcDt.Rows[lnRowNumber]["context"]).Substring(0, 8) + "," + Convert.ToString(lcDt.Rows[lnRowNumber]["context"]).Substring(8, 8) + "," + Convert.ToString(Convert.ToDouble(lcDt.Rows[lnRowNumber]["quantity"])) + "," + Convert.ToString(lcDt.Rows[lnRowNumber]["task"]) + "," + Convert.ToString(Convert.ToInt32(lcDt.Rows[lnRowNumber]["lot"])));
+                    with_2.WriteLine((Convert.ToString(lcDt.Rows[lnRowNumber]["conawaycode"]) + "," + Convert.ToDateTime(lcDt.Rows[lnRowNumber]["trandate"]).ToString("yyyyMMdd") + ",") + Convert.ToString(Convert.ToInt32(lcDt.Rows[lnRowNumber]["sernum"])) + "," + Convert.ToString(lcDt.Rows[lnRowNumber]["context"]).Substring(0, 8) + "," + Convert.ToString(lcDt.Rows[lnRowNumber]["context"]).Substring(8, 8) + "," + Convert.ToString(Convert.ToDouble(lcDt.Rows[lnRowNumber]["quantity"]), System.Globalization.CultureInfo.InvariantCulture) + "," + Convert.ToString(lcDt.Rows[lnRowNumber]["task"]) + "," + Convert.ToString(Convert.ToInt32(lcDt.Rows[lnRowNumber]["lot"])));
                 }
                 if (object.ReferenceEquals(s2, null) == false) {
                     s2.Close();
