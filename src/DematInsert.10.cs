@@ -650,7 +650,7 @@ namespace DematInsertion
                         // Report lines are used only when field 4, the auction price, is numeric
                         // and the series is BRS or BRO. This also drops the header-like lines that
                         // have no price.
-                        if (double.TryParse(fields[4], out double result))
+                        if (fields.Length > 4 && double.TryParse(fields[4], out double result))
                         {
                             if (fields[1] == "BRS" || fields[1] == "BRO")
                             {
@@ -714,14 +714,14 @@ namespace DematInsertion
                                     {
                                         ldr["auc_all_remaining"] = "0";
                                     }
-                                    if (Convert.ToDouble(ldr["auction_price"]) != 0)
+                                    if (Convert.ToDouble(ldr["auction_price"]) != 0 && !ldr.IsNull("auc_all_outstanding_eligible") && !ldr.IsNull("auc_all_outstanding_acf"))
                                     {
 
                                         // The auto close value is the larger of eligible and acf
                                         // outstanding, divided by the auction price and rounded to
                                         // 2 places. For example, eligible 5000, acf 4000 and price
-                                        // 250 give 20.00. A zero price yields 0, so the division
-                                        // never runs on zero.
+                                        // 250 give 20.00. A zero price, or a blank eligible or acf
+                                        // value, yields 0, so the division never runs on zero.
                                         if (Convert.ToDouble(ldr["auc_all_outstanding_eligible"]) > Convert.ToDouble(ldr["auc_all_outstanding_acf"]))
                                         {
                                             ldr["auction_auto_close"] = Math.Round(Convert.ToDouble(ldr["auc_all_outstanding_eligible"]) / Convert.ToDouble(ldr["auction_price"]), 2);
@@ -741,7 +741,7 @@ namespace DematInsertion
                                     ldr["auc_all_shortage_qty"] = 0;
 
 
-                                    if (Convert.ToDouble(ldr["auction_price"]) != 0)
+                                    if (Convert.ToDouble(ldr["auction_price"]) != 0 && !ldr.IsNull("auc_all_outstanding_eligible") && !ldr.IsNull("auc_all_outstanding_acf"))
                                     {
 
                                         if (Convert.ToDouble(ldr["auc_all_outstanding_eligible"]) > Convert.ToDouble(ldr["auc_all_outstanding_acf"]))

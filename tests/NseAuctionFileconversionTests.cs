@@ -31,7 +31,8 @@ namespace Tests
         DataTable Convert(TempFolder folder, Ldcommon.ldclasslibrary session, string operation, double penalty, out DataTable trades, out string file)
         {
             File.WriteAllLines(folder.File("auction.csv"), new[] { "header", Trade(1001, "ABC", "CL01", 100, "100"), Trade(1002, "XYZ", "CL02", 30, "50"), Trade(1003, "XYZ", "CL01", 20, "40"), Trade(1004, "ABC", "CL02", 30, "60") });
-            File.WriteAllLines(folder.File("report.csv"), new[] { "symbol,series,isin,payin,price,eligible,acf,totalqty", "ABC,BRS,INEABC01010,240.00,250.00,5000,4000,20" });
+            File.WriteAllLines(folder.File("report.csv"), new[] { "symbol,series,isin,payin,price,eligible,acf,totalqty", "ABC,BRS,INEABC01010,240.00,250.00,5000,4000,20",
+                "XYZ,BRS,INEXYZ01010,240.00,250.00,,4000,20" });
             return new DematInsert().NseAuctionFileconversion(1, "NSE", "N", 2021065, session, folder.File("auction.csv"), folder.File("report.csv"), DateTime.Today,
                 folder.Path, "", "", operation, new LdAddon.ldclasslibrary(), 0, penalty, 0, 0, 0.1, out trades, out file, 0, "", 0);
         }
@@ -47,7 +48,9 @@ namespace Tests
 
                 Assert.True(report != null, session.gcErrormessage);
                 Assert.Equal("OK4", session.gcErrormessage);
-                Assert.Equal(new object[] { "ABC", "BRS", "INEABC01010", 240m, 250m, 5000m, 4000m, 20m, 0m, 20m, DBNull.Value }, report.Rows.Cast<DataRow>().Single().ItemArray);
+                Assert.Equal(new object[] { "ABC", "BRS", "INEABC01010", 240m, 250m, 5000m, 4000m, 20m, 0m, 20m, DBNull.Value }, report.Rows[0].ItemArray);
+                // A blank eligible value marks the line and gives it no auto close value.
+                Assert.Equal(new object[] { "XYZ", "BRS", "INEXYZ01010", 240m, 250m, DBNull.Value, 4000m, 20m, 0m, 0m, "0" }, report.Rows[1].ItemArray);
                 Assert.Equal(new[] { "120.1", "60.05", "48.04", "72.06" }, trades.Rows.Cast<DataRow>().Select(row => row["valuearising"]));
                 Assert.Equal(new object[] { 20m, 30m, 20m, 30m }, trades.Rows.Cast<DataRow>().Select(row => row["quantity"]));
                 string tail = ",I,S,E,D,SY,BE,OM,STK,250,BC,";
