@@ -155,11 +155,11 @@ namespace DematInsertion
 
                      if (tnCommonfileformat == 0)
                      {
-                         // Only lines whose open quantity field parses as a number are taken.
-                         // Blank or text lines are skipped without error.
-                         if (double.TryParse(lcReadlines[4], out double result) == true)
+                         // Only lines with all 7 fields whose open quantity field parses as a
+                         // number are taken. Blank or text lines are skipped without error.
+                         if (lcReadlines.Length > 6 && double.TryParse(lcReadlines[4], out double result) == true)
                          {
-                             if ((tcBooktypecode.Trim() == "R" || tcBooktypecode.Trim() == "NR" || tcBooktypecode.Trim() == "A") && (lcReadlines[2] != "Q" && lcReadlines[2] != "002")
+                             if ((tcBooktypecode.Trim() == "R" || tcBooktypecode.Trim() == "NR" || tcBooktypecode.Trim() == "A") && (lcReadlines[1] != "Q" && lcReadlines[1] != "002")
                                  || (tcBooktypecode.Trim() == "M" || tcBooktypecode.Trim() == "AM") && (lcReadlines[1] == "Q" || lcReadlines[1] == "002")
                                  || (tcBooktypecode.Trim() == "M" || tcBooktypecode.Trim() == "AM") && lcReadlines[2] == "INSERT")
                              {
@@ -195,7 +195,7 @@ namespace DematInsertion
                      }
                      else
                      {
-                         if (double.TryParse(lcReadlines[16], out double result) == true)
+                         if (lcReadlines.Length > 18 && double.TryParse(lcReadlines[16], out double result) == true)
                          {
                              // In the common format, only CF records are considered.
                              if (System.Convert.ToString(lcReadlines[14]) == "CF")

@@ -28,7 +28,7 @@ namespace Tests
         {
             File.WriteAllLines(folder.File("squareoff.csv"), new[]
             {
-                "isin,member,type,qty,open,exec,bal", "INE002A01018,12345,D,100,100,0,100", "INE009A01021,12345,D,50,50,0,50", "INE467B01029,12345,Q,30,30,0,30",
+                "isin,member,type,qty,open,exec,bal", "INE002A01018,12345,D,100,100,0,100", "INE009A01021,12345,D,50,50,0,50", "INE467B01029,Q,D,30,30,0,30", "",
             });
             return new DematInsert().NseSquareoffconversion(1, "NSE", "R", 2024051, session, folder.File("squareoff.csv"), new DateTime(2024, 3, 15), folder.Path, "", "",
                 operation, new LdAddon.ldclasslibrary(), 0, out output, 1, 0);
