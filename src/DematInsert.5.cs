@@ -484,7 +484,7 @@ namespace DematInsertion
                                 // A status of "IN" selects the CDSL book type and any other status
                                 // selects the NSDL one. This must stay in step with the "IN" test
                                 // that picks the output file below.
-                                lodatarowexprnconvert["depositorydpid"] = (Convert.ToString(lodatatableconvertedtext.Rows[m]["status"]) == "IN" ? tcCdslbooktype : tcNsdlbooktype);
+                                lodatarowexprnconvert["depositorydpid"] = (Convert.ToString(lodatatableconvertedtext.Rows[m]["status"]).Trim() == "IN" ? tcCdslbooktype : tcNsdlbooktype);
                                 lodatarowexprnconvert["settlementnumber"] = tnSettlement;
                                 lodatarowexprnconvert["craefno"] = lodatatableconvertedtext.Rows[m]["craefno"];
                                 lodatarowexprnconvert["lastlineno"] = lodatatableconvertedtext.Rows[m]["lineno"];
@@ -518,9 +518,9 @@ namespace DematInsertion
                 {
                     for (int n = lnphysicalinstructionmasterdata; n <= lodatatablephysicalinstruction.Rows.Count - 1; n++)
                     {
-                        // Unlike the test that fills depositorydpid, this status is trimmed. A
-                        // status with padding, such as "IN ", goes to the CDSL file here but gets
-                        // the NSDL book type above.
+                        // Like the test that fills depositorydpid, this status is trimmed, so a
+                        // status with padding, such as "IN ", goes to the CDSL file with the CDSL
+                        // book type.
                         if (Convert.ToString(lodatatablephysicalinstruction.Rows[n]["status"]).Trim() == "IN")
                         {
                             // Each instruction is written as fourteen tilde-separated fields with
