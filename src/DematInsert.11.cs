@@ -81,7 +81,7 @@ namespace DematInsertion
                 sqlcmd = sqlcmd + "''  As  Prodcode, ";
                 sqlcmd = sqlcmd + "''  As Dp_Id,";
                 sqlcmd = sqlcmd + "''  As Ben_Acct, ";
-                sqlcmd = sqlcmd + "''  As Qty, ";
+                sqlcmd = sqlcmd + "0   As Qty, ";
                 sqlcmd = sqlcmd + "''  As Isin_No, ";
                 sqlcmd = sqlcmd + "''  As Folio_No, ";
                 sqlcmd = sqlcmd + "''  As Nominee, ";
@@ -89,8 +89,8 @@ namespace DematInsertion
                 sqlcmd = sqlcmd + "''  As Ref_Type, ";
                 sqlcmd = sqlcmd + "''  As Ref_No, ";
                 sqlcmd = sqlcmd + "''  As Cmr_No, ";
-                sqlcmd = sqlcmd + "0   As Cmr_Date, ";
-                sqlcmd = sqlcmd + "0   As Sign_Date, ";
+                sqlcmd = sqlcmd + "''  As Cmr_Date, ";
+                sqlcmd = sqlcmd + "''  As Sign_Date, ";
                 sqlcmd = sqlcmd + "''  As Hldr_Name, ";
                 sqlcmd = sqlcmd + "''  As Hld_Name2, ";
                 sqlcmd = sqlcmd + "''  As Hld_Name3, ";
@@ -175,7 +175,7 @@ namespace DematInsertion
                 loLdcommon.moDataadapter = new OracleDataAdapter(loCommand);
                 Int32 loDatasetrec = loLdcommon.moDataadapter.Fill(dt);
 
-                if (dt.Rows.Count == 0)
+                if (dt.Rows.Count <= 1)
                 {
                     if (loLdcommon.gcConn.State == ConnectionState.Open)
                     {

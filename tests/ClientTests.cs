@@ -29,7 +29,7 @@ namespace Tests
             Assert.True(holdings != null, session.gcErrormessage);
             Assert.Equal("Successfully fetched  dataset of  - 3", session.gcErrormessage);
             Assert.Equal(new[] { "2", "1", "0" }, holdings.Rows.Cast<DataRow>().Select(row => Convert.ToString(row["DOCSEQ"])));
-            Assert.Equal(new[] { "50", "100", "" }, holdings.Rows.Cast<DataRow>().Select(row => Convert.ToString(row["QTY"])));
+            Assert.Equal(new[] { "50", "100", "0" }, holdings.Rows.Cast<DataRow>().Select(row => Convert.ToString(row["QTY"])));
             Assert.Equal("IN30012310000001", holdings.Rows[0]["REQUEST_REQNO"]);
             Assert.Equal("A SHAH", holdings.Rows[0]["HLDR_NAME"]);
             Assert.Null(session.gcConn);
@@ -84,6 +84,11 @@ namespace Tests
             session.gaSubbranchho = new[] { "B1", "B2" };
 
             Assert.Equal(new[] { "C001", "C002" }, Accounts(new DematInsert().getClientlisttable(0, 1, "1", session, "")));
+            // A sub-branch login without sub-branches sees no clients.
+            session = Db.Session();
+            session.gcBranchid = "M01";
+            session.gnSubho = 1;
+            Assert.Empty(Accounts(new DematInsert().getClientlisttable(0, 1, "1", session, "")));
         }
 
         [Fact]
