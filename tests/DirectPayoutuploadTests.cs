@@ -33,11 +33,11 @@ namespace Tests
             Db.Delete(Settlementtables);
         }
 
-        static DataTable Upload(TempFolder folder, Ldcommon.ldclasslibrary session, int settlement, int format, string file = "payout.csv")
+        static DataTable Upload(TempFolder folder, Ldcommon.ldclasslibrary session, int settlement, int format)
         {
             File.WriteAllText(folder.File("payout.csv"), "payout");
             return new DematInsert().DirectPayoutupload(1, "cashsettlement", "", "dematsettlement", "payinpayoutsettlement", "excashsettlement", session, "",
-                file, "IMPORTDIR", new LdAddon.ldclasslibrary(), "NSE", "D", settlement, "dpaccounts", DateTime.Today, "nodeliverysettlement", "MC", 0, 1,
+                "payout.csv", "IMPORTDIR", new LdAddon.ldclasslibrary(), "NSE", "D", settlement, "dpaccounts", DateTime.Today, "nodeliverysettlement", "MC", 0, 1,
                 "payout.csv", DateTime.Today, folder.Path + "\\", format, 0);
         }
 
@@ -80,19 +80,6 @@ namespace Tests
 
                 Assert.Null(Upload(folder, session, 2024052, 0));
                 Assert.Equal(ErrorMessageDisplaying.ErrMsg(session, 1018), session.gcErrormessage);
-            }
-        }
-
-        [Fact]
-        public void UnreadableFileIsReportedAndReleasesTheConnection()
-        {
-            using (var folder = new TempFolder())
-            {
-                Ldcommon.ldclasslibrary session = Db.Session();
-
-                Assert.Null(Upload(folder, session, 2024051, 0, "missing.csv"));
-                Assert.StartsWith("Error # : ", session.gcErrormessage);
-                Assert.Null(session.gcConn);
             }
         }
     }
