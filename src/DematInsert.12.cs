@@ -59,12 +59,11 @@ namespace DematInsertion
                                     }
                                     else
                                     {
-                                        strbranch = strbranch + " 'XXXXXXXXX')";
                                         break;
                                     }
                                 }
-                                if (loLdcommon.gaSubbranchho.Length == 0)
-                                    strbranch = strbranch + " 'XXXXXXXXX')";
+                                // The list is closed once, after its last entry or when it has none.
+                                strbranch = strbranch + " 'XXXXXXXXX')";
                                 //For the filteration for Family filter
                                 if (loLdcommon.gnFamilyfilter == 1 || loLdcommon.gnSubFamilyfilter == 1 || loLdcommon.gnDealerfilter == 1 || loLdcommon.gnTeamleaderfilter == 1 || loLdcommon.gnIntroducerfilter == 1 || loLdcommon.gnRelationshipfilter == 1 || loLdcommon.gnCurDealerfilter == 1 || loLdcommon.gnCrossdealerfilter == 1)
                                 {
