@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using System.Globalization;
 using System.Collections.Generic;
 using Microsoft.VisualBasic;
-using Microsoft.VisualBasic.CompilerServices;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using Oracle.ManagedDataAccess.Client;
@@ -47,68 +46,68 @@ namespace DematInsertion
                 return false;
             }
             DataTable dataTable = new DataTable();
-            string text = "";
+            string lcSql = "";
             OracleCommand oracleCommand = loLdcommon.gcConn.CreateCommand();
             OracleTransaction oracleTransaction = null;
-            int num;
+            int lnInstructiontype;
             // Integer arithmetic in this block is checked, so an overflow while building the
             // arrays throws and lands in the catch instead of wrapping.
             checked
             {
-                bool result2;
+                bool llResult;
                 try
                 {
-                    num = 0;
+                    lnInstructiontype = 0;
                     // The source name is trimmed but compared case-sensitively. "Pay_In" would not
                     // match "pay_in" and would be rejected as a wrong source file.
-                    string text2 = tcSource.Trim();
-                    // num becomes the INSTRUCTIONTYPE stored on every inserted row. It also drives
+                    string lcSource = tcSource.Trim();
+                    // lnInstructiontype becomes the INSTRUCTIONTYPE stored on every inserted row. It also drives
                     // the direction and cltrefno rules for rows with an empty record_type.
-                    if (Operators.CompareString(text2, "pay_in", false) == 0)
+                    if (lcSource == "pay_in")
                     {
-                        num = 11;
+                        lnInstructiontype = 11;
                     }
-                    else if (Operators.CompareString(text2, "Pay_In_Modi", false) == 0)
+                    else if (lcSource == "Pay_In_Modi")
                     {
-                        num = 2;
+                        lnInstructiontype = 2;
                     }
-                    else if (Operators.CompareString(text2, "Pay_In_Modify", false) == 0)
+                    else if (lcSource == "Pay_In_Modify")
                     {
-                        num = 2;
+                        lnInstructiontype = 2;
                     }
-                    else if (Operators.CompareString(text2, "PinCloExp", false) == 0)
+                    else if (lcSource == "PinCloExp")
                     {
-                        num = 4;
+                        lnInstructiontype = 4;
                     }
-                    else if (Operators.CompareString(text2, "Depository_Outv", false) == 0)
+                    else if (lcSource == "Depository_Outv")
                     {
-                        num = 9;
+                        lnInstructiontype = 9;
                     }
-                    else if (Operators.CompareString(text2, "PayinautoupdEXP", false) == 0)
+                    else if (lcSource == "PayinautoupdEXP")
                     {
-                        num = 3;
+                        lnInstructiontype = 3;
                     }
-                    else if (Operators.CompareString(text2, "PayinNsccaEXP", false) == 0)
+                    else if (lcSource == "PayinNsccaEXP")
                     {
-                        num = 5;
+                        lnInstructiontype = 5;
                     }
-                    else if (Operators.CompareString(text2, "PayinNsdlEXP", false) == 0)
+                    else if (lcSource == "PayinNsdlEXP")
                     {
-                        num = 5;
+                        lnInstructiontype = 5;
                     }
-                    else if (Operators.CompareString(text2, "PayinCdslEXP", false) == 0)
+                    else if (lcSource == "PayinCdslEXP")
                     {
-                        num = 5;
+                        lnInstructiontype = 5;
                     }
-                    else if (Operators.CompareString(text2, "Reco_Nse", false) == 0)
+                    else if (lcSource == "Reco_Nse")
                     {
-                        num = 10;
+                        lnInstructiontype = 10;
                     }
                     else
                     {
                         // Any name not listed above is rejected before the settlement lookup runs.
                         // Only "Ccmatchingnsdl" falls through, mapped to 18.
-                        if (Operators.CompareString(text2, "Ccmatchingnsdl", false) != 0)
+                        if (lcSource != "Ccmatchingnsdl")
                         {
                             // This early return runs inside try, so the finally still disposes and
                             // nulls gcConn and moDataadapter.
@@ -130,16 +129,16 @@ namespace DematInsertion
                             oracleCommand = null;
                             return false;
                         }
-                        num = 18;
+                        lnInstructiontype = 18;
                     }
-                    int num2 = 10;
+                    int lnProductsegment = 10;
                     // The settlement is checked against DateTime.Now rather than
                     // tdTransactiondate.
-                    DataTable settlementmaster = loLdAddon.getSettlementmaster(tnDatasessionid, num2, tcExchangecode, tcBooktypecode, tnSettlement, DateTime.Now, loLdcommon);
+                    DataTable settlementmaster = loLdAddon.getSettlementmaster(tnDatasessionid, lnProductsegment, tcExchangecode, tcBooktypecode, tnSettlement, DateTime.Now, loLdcommon);
                     // getSettlementmaster reports success through gcErrormessage starting with
                     // "OK". A message shorter than two characters makes Substring throw, and the
                     // catch turns that into a logged failure.
-                    if (Operators.CompareString(loLdcommon.gcErrormessage.Substring(0, 2), "OK", false) != 0)
+                    if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK")
                     {
                         if (loLdcommon.gcConn.State == ConnectionState.Open)
                         {
@@ -155,7 +154,7 @@ namespace DematInsertion
                             dataTable.Dispose();
                         }
                         dataTable = null;
-                        result2 = false;
+                        llResult = false;
                     }
                     else if (settlementmaster.Rows.Count == 0)
                     {
@@ -174,7 +173,7 @@ namespace DematInsertion
                             dataTable.Dispose();
                         }
                         dataTable = null;
-                        result2 = false;
+                        llResult = false;
                     }
                     else if (!File.Exists(tcPayinxmlfile))
                     {
@@ -193,7 +192,7 @@ namespace DematInsertion
                             dataTable.Dispose();
                         }
                         dataTable = null;
-                        result2 = false;
+                        llResult = false;
                     }
                     else
                     {
@@ -215,150 +214,149 @@ namespace DematInsertion
                             // exactly two entries per file row, so all of them stay at 2 × rows in
                             // the same order. Adding a value to one list without its pair shifts
                             // every later row out of alignment.
-                            List<string> list = new List<string>();
-                            List<string> list2 = new List<string>();
-                            List<int> list3 = new List<int>();
-                            List<string> list4 = new List<string>();
-                            List<string> list5 = new List<string>();
-                            List<string> list6 = new List<string>();
-                            List<DateTime> list7 = new List<DateTime>();
-                            List<DateTime> list8 = new List<DateTime>();
-                            List<string> list9 = new List<string>();
-                            List<string> list10 = new List<string>();
-                            List<int> list11 = new List<int>();
-                            List<string> list12 = new List<string>();
-                            List<double> list13 = new List<double>();
-                            List<double> list14 = new List<double>();
-                            List<long> list15 = new List<long>();
-                            List<long> list16 = new List<long>();
-                            List<long> list17 = new List<long>();
-                            List<string> list18 = new List<string>();
-                            List<string> list19 = new List<string>();
-                            List<string> list20 = new List<string>();
-                            List<DateTime> list21 = new List<DateTime>();
-                            List<string> list22 = new List<string>();
-                            List<int> list23 = new List<int>();
-                            List<int> list24 = new List<int>();
-                            List<long> list25 = new List<long>();
-                            string text3 = string.Empty;
-                            // With an empty file num3 is -1, so the loop does not run. The lists
+                            List<string> lstboid = new List<string>();
+                            List<string> lstisin = new List<string>();
+                            List<int> lstquantity = new List<int>();
+                            List<string> lstdptype = new List<string>();
+                            List<string> lstdpid = new List<string>();
+                            List<string> lstpoolid = new List<string>();
+                            List<DateTime> lsttransactiondate = new List<DateTime>();
+                            List<DateTime> lstuploaddate = new List<DateTime>();
+                            List<string> lstorderno = new List<string>();
+                            List<string> lsttradeid = new List<string>();
+                            List<int> lstinstructiontype = new List<int>();
+                            List<string> lstexchangecount = new List<string>();
+                            List<double> lstisinrate = new List<double>();
+                            List<double> lstisinrate1 = new List<double>();
+                            List<long> lstsettlementno = new List<long>();
+                            List<long> lstsettlementno1 = new List<long>();
+                            List<long> lstparticipantcd = new List<long>();
+                            List<string> lstcltrefno = new List<string>();
+                            List<string> lstcursegmenttype = new List<string>();
+                            List<string> lstdirection = new List<string>();
+                            List<DateTime> lstexpectedpayoutdate = new List<DateTime>();
+                            List<string> lstactiontype = new List<string>();
+                            List<int> lstactivestatus = new List<int>();
+                            List<int> lstrelationship = new List<int>();
+                            List<long> lstparticipantcode = new List<long>();
+                            string lcCltrefno = string.Empty;
+                            // With an empty file the loop does not run. The lists
                             // stay empty, the insert is skipped, the empty transaction is
                             // committed, and the result reports "00Uploaded  :0".
-                            int num3 = dataTable.Rows.Count - 1;
-                            for (int i = 0; i <= num3; i++)
+                            for (int i = 0; i <= dataTable.Rows.Count - 1; i++)
                             {
                                 // Formatting to yyyyMMdd and parsing back drops the time of day,
                                 // so 2024-03-05 14:30 becomes 2024-03-05 00:00.
-                                DateTime d = Convert.ToDateTime(dataTable.Rows[i]["date_pay_out"]);
-                                DateTime dateTime = DateTime.ParseExact(d.ToString("yyyyMMdd"), "yyyyMMdd", new CultureInfo("en-IN"));
-                                // date_pay_out is read again, so dateTime and dateTime2 always
+                                DateTime ldDatepayout = Convert.ToDateTime(dataTable.Rows[i]["date_pay_out"]);
+                                DateTime ldTransactiondate = DateTime.ParseExact(ldDatepayout.ToString("yyyyMMdd"), "yyyyMMdd", new CultureInfo("en-IN"));
+                                // date_pay_out is read again, so ldTransactiondate and ldPayoutdate always
                                 // hold the same date.
-                                d = Convert.ToDateTime(dataTable.Rows[i]["date_pay_out"]);
-                                DateTime dateTime2 = DateTime.ParseExact(d.ToString("yyyyMMdd"), "yyyyMMdd", new CultureInfo("en-IN"));
-                                text3 = Convert.ToString(dataTable.Rows[i]["pay_out_id"]);
+                                ldDatepayout = Convert.ToDateTime(dataTable.Rows[i]["date_pay_out"]);
+                                DateTime ldPayoutdate = DateTime.ParseExact(ldDatepayout.ToString("yyyyMMdd"), "yyyyMMdd", new CultureInfo("en-IN"));
+                                lcCltrefno = Convert.ToString(dataTable.Rows[i]["pay_out_id"]);
                                 // Default direction is "A". It is switched to "C" only for rows
                                 // with an empty record_type whose drcr_type differs from
                                 // counterparty_id.
-                                string text4 = "A";
+                                string lcDirection = "A";
                                 // Rows whose record_type is filled use the caller's payout date,
                                 // truncated to midnight, as the expected payout date of the second
                                 // row. Empty record_type rows use tdDeliveryoutdate, which is
                                 // taken without truncation.
-                                DateTime dateTime3 = DateTime.ParseExact(tdPayoutdate.ToString("yyyyMMdd"), "yyyyMMdd", new CultureInfo("en-IN"));
-                                int num4 = Convert.ToInt32(dataTable.Rows[i]["active_status"]);
+                                DateTime ldExpectedpayoutdate = DateTime.ParseExact(tdPayoutdate.ToString("yyyyMMdd"), "yyyyMMdd", new CultureInfo("en-IN"));
+                                int lnActivestatus = Convert.ToInt32(dataTable.Rows[i]["active_status"]);
                                 // An empty record_type marks a row whose direction, cltrefno and
                                 // expected date are derived here rather than taken from the file.
                                 if (string.IsNullOrEmpty(Convert.ToString(dataTable.Rows[i]["record_type"])))
                                 {
-                                    if (Operators.CompareString(Convert.ToString(dataTable.Rows[i]["drcr_type"]), Convert.ToString(dataTable.Rows[i]["counterparty_id"]), false) != 0)
+                                    if (Convert.ToString(dataTable.Rows[i]["drcr_type"]) != Convert.ToString(dataTable.Rows[i]["counterparty_id"]))
                                     {
-                                        text4 = "C";
+                                        lcDirection = "C";
                                     }
                                     // The single | evaluates every comparison, which changes
                                     // nothing here because they have no side effects. Only sources
                                     // 3, 5, 9 and 10 with direction "A" get cltrefno "PA", and
                                     // source 10 also forces active status 1.
-                                    if ((num == 3 | num == 5 | num == 10 | num == 9) && Operators.CompareString(text4, "A", false) == 0)
+                                    if ((lnInstructiontype == 3 | lnInstructiontype == 5 | lnInstructiontype == 10 | lnInstructiontype == 9) && lcDirection == "A")
                                     {
-                                        text3 = "PA";
-                                        if (num == 10)
+                                        lcCltrefno = "PA";
+                                        if (lnInstructiontype == 10)
                                         {
-                                            num4 = 1;
+                                            lnActivestatus = 1;
                                         }
                                     }
-                                    else if (Operators.CompareString(text4, "A", false) == 0)
+                                    else if (lcDirection == "A")
                                     {
-                                        text3 = "CD";
+                                        lcCltrefno = "CD";
                                     }
-                                    dateTime3 = tdDeliveryoutdate;
+                                    ldExpectedpayoutdate = tdDeliveryoutdate;
                                 }
                                 // First row of the pair: SETTLEMENT_NO1 is settlement_no + 1, the
                                 // rate goes in INSTRUCTION_ISINRATE, direction is always "A", and
                                 // the action type is always "P". Example: settlement 2024045 gives
                                 // 2024046 here.
-                                list.Add(Convert.ToString(dataTable.Rows[i]["bo_id"]));
-                                list2.Add(Convert.ToString(dataTable.Rows[i]["isin"]));
-                                list3.Add(Convert.ToInt32(dataTable.Rows[i]["quantity"]));
-                                list15.Add(Convert.ToInt64(dataTable.Rows[i]["settlement_no"]));
+                                lstboid.Add(Convert.ToString(dataTable.Rows[i]["bo_id"]));
+                                lstisin.Add(Convert.ToString(dataTable.Rows[i]["isin"]));
+                                lstquantity.Add(Convert.ToInt32(dataTable.Rows[i]["quantity"]));
+                                lstsettlementno.Add(Convert.ToInt64(dataTable.Rows[i]["settlement_no"]));
                                 // The + 1 is checked, so a settlement_no of long.MaxValue throws
                                 // an OverflowException.
-                                list16.Add(Convert.ToInt64(dataTable.Rows[i]["settlement_no"]) + 1L);
-                                list5.Add(Convert.ToString(dataTable.Rows[i]["dp_id"]));
-                                list12.Add(Convert.ToString(dataTable.Rows[i]["exchange_count_id"]));
-                                list7.Add(dateTime);
-                                list8.Add(dateTime2);
-                                list6.Add(Convert.ToString(dataTable.Rows[i]["pool_id"]));
-                                list13.Add(Convert.ToDouble(dataTable.Rows[i]["isinrate"]));
-                                list14.Add(0.0);
-                                list9.Add(Convert.ToString(dataTable.Rows[i]["order_no"]));
-                                list10.Add(Convert.ToString(dataTable.Rows[i]["trade_id"]));
-                                // Filled with participantcd but never bound, as is list17 on the
-                                // second row. list25 below is what the insert uses.
-                                list17.Add(Convert.ToInt64(dataTable.Rows[i]["participantcd"]));
-                                list20.Add("A");
-                                list21.Add(dateTime2);
-                                list19.Add(Convert.ToString(dataTable.Rows[i]["clientid"]));
-                                list18.Add(text3);
-                                list22.Add("P");
-                                list11.Add(num);
-                                list24.Add(Convert.ToInt32(dataTable.Rows[i]["relationship"]));
-                                list4.Add(Convert.ToString(dataTable.Rows[i]["dp_type"]));
-                                list23.Add(num4);
-                                list25.Add(Convert.ToInt64(dataTable.Rows[i]["participantcd"]));
+                                lstsettlementno1.Add(Convert.ToInt64(dataTable.Rows[i]["settlement_no"]) + 1L);
+                                lstdpid.Add(Convert.ToString(dataTable.Rows[i]["dp_id"]));
+                                lstexchangecount.Add(Convert.ToString(dataTable.Rows[i]["exchange_count_id"]));
+                                lsttransactiondate.Add(ldTransactiondate);
+                                lstuploaddate.Add(ldPayoutdate);
+                                lstpoolid.Add(Convert.ToString(dataTable.Rows[i]["pool_id"]));
+                                lstisinrate.Add(Convert.ToDouble(dataTable.Rows[i]["isinrate"]));
+                                lstisinrate1.Add(0.0);
+                                lstorderno.Add(Convert.ToString(dataTable.Rows[i]["order_no"]));
+                                lsttradeid.Add(Convert.ToString(dataTable.Rows[i]["trade_id"]));
+                                // Filled with participantcd but never bound, as is lstparticipantcd on the
+                                // second row. lstparticipantcode below is what the insert uses.
+                                lstparticipantcd.Add(Convert.ToInt64(dataTable.Rows[i]["participantcd"]));
+                                lstdirection.Add("A");
+                                lstexpectedpayoutdate.Add(ldPayoutdate);
+                                lstcursegmenttype.Add(Convert.ToString(dataTable.Rows[i]["clientid"]));
+                                lstcltrefno.Add(lcCltrefno);
+                                lstactiontype.Add("P");
+                                lstinstructiontype.Add(lnInstructiontype);
+                                lstrelationship.Add(Convert.ToInt32(dataTable.Rows[i]["relationship"]));
+                                lstdptype.Add(Convert.ToString(dataTable.Rows[i]["dp_type"]));
+                                lstactivestatus.Add(lnActivestatus);
+                                lstparticipantcode.Add(Convert.ToInt64(dataTable.Rows[i]["participantcd"]));
                                 // Second row of the pair: SETTLEMENT_NO1 is settlement_no + 2, so
                                 // 2024045 gives 2024047. The rate moves to INSTRUCTION_ISIN_RATE1
                                 // with 0 in the first rate. ORDER_NO takes record_type, TRADE_ID
                                 // takes trade_day_1, RELATIONSHIP takes client_code and DP_TYPE
                                 // takes market_type.
-                                list.Add(Convert.ToString(dataTable.Rows[i]["bo_id"]));
-                                list2.Add(Convert.ToString(dataTable.Rows[i]["isin"]));
-                                list3.Add(Convert.ToInt32(dataTable.Rows[i]["quantity"]));
-                                list15.Add(Convert.ToInt64(dataTable.Rows[i]["settlement_no"]));
-                                list16.Add(Convert.ToInt64(dataTable.Rows[i]["settlement_no"]) + 2L);
-                                list5.Add(Convert.ToString(dataTable.Rows[i]["dp_id"]));
-                                list12.Add(Convert.ToString(dataTable.Rows[i]["counterparty_id"]));
-                                list7.Add(dateTime);
-                                list8.Add(dateTime2);
-                                list6.Add(Convert.ToString(dataTable.Rows[i]["pool_id"]));
-                                list13.Add(0.0);
-                                list14.Add(Convert.ToDouble(dataTable.Rows[i]["isinrate"]));
-                                list9.Add(Convert.ToString(dataTable.Rows[i]["record_type"]));
-                                list10.Add(Convert.ToString(dataTable.Rows[i]["trade_day_1"]));
-                                list17.Add(0L);
+                                lstboid.Add(Convert.ToString(dataTable.Rows[i]["bo_id"]));
+                                lstisin.Add(Convert.ToString(dataTable.Rows[i]["isin"]));
+                                lstquantity.Add(Convert.ToInt32(dataTable.Rows[i]["quantity"]));
+                                lstsettlementno.Add(Convert.ToInt64(dataTable.Rows[i]["settlement_no"]));
+                                lstsettlementno1.Add(Convert.ToInt64(dataTable.Rows[i]["settlement_no"]) + 2L);
+                                lstdpid.Add(Convert.ToString(dataTable.Rows[i]["dp_id"]));
+                                lstexchangecount.Add(Convert.ToString(dataTable.Rows[i]["counterparty_id"]));
+                                lsttransactiondate.Add(ldTransactiondate);
+                                lstuploaddate.Add(ldPayoutdate);
+                                lstpoolid.Add(Convert.ToString(dataTable.Rows[i]["pool_id"]));
+                                lstisinrate.Add(0.0);
+                                lstisinrate1.Add(Convert.ToDouble(dataTable.Rows[i]["isinrate"]));
+                                lstorderno.Add(Convert.ToString(dataTable.Rows[i]["record_type"]));
+                                lsttradeid.Add(Convert.ToString(dataTable.Rows[i]["trade_day_1"]));
+                                lstparticipantcd.Add(0L);
                                 // Only this second row carries the derived direction and expected
                                 // payout date. The first row always has "A" and the pay-out date.
-                                list20.Add(text4);
-                                list21.Add(dateTime3);
-                                list19.Add(Convert.ToString(dataTable.Rows[i]["clientid"]));
-                                list18.Add(text3);
-                                list22.Add(Convert.ToString(dataTable.Rows[i]["action_type"]));
-                                list11.Add(num);
-                                list24.Add(Convert.ToInt32(dataTable.Rows[i]["client_code"]));
-                                list4.Add(Convert.ToString(dataTable.Rows[i]["market_type"]));
-                                list23.Add(num4);
+                                lstdirection.Add(lcDirection);
+                                lstexpectedpayoutdate.Add(ldExpectedpayoutdate);
+                                lstcursegmenttype.Add(Convert.ToString(dataTable.Rows[i]["clientid"]));
+                                lstcltrefno.Add(lcCltrefno);
+                                lstactiontype.Add(Convert.ToString(dataTable.Rows[i]["action_type"]));
+                                lstinstructiontype.Add(lnInstructiontype);
+                                lstrelationship.Add(Convert.ToInt32(dataTable.Rows[i]["client_code"]));
+                                lstdptype.Add(Convert.ToString(dataTable.Rows[i]["market_type"]));
+                                lstactivestatus.Add(lnActivestatus);
                                 // The participant code is 0 on the second row, so only the first
                                 // row of each pair records it.
-                                list25.Add(0L);
+                                lstparticipantcode.Add(0L);
                             }
                             oracleCommand.CommandType = CommandType.Text;
                             // The transaction starts only after the whole file has been converted.
@@ -366,194 +364,138 @@ namespace DematInsertion
                             oracleTransaction = loLdcommon.gcConn.BeginTransaction();
                             oracleCommand.Transaction = oracleTransaction;
                             oracleCommand.BindByName = true;
-                            OracleParameter oracleParameter = new OracleParameter("bo_id", OracleDbType.Char);
-                            OracleParameter oracleParameter2 = new OracleParameter("isin", OracleDbType.Char);
+                            OracleParameter loOraparaBoid = new OracleParameter("bo_id", OracleDbType.Char);
+                            OracleParameter loOraparaIsin = new OracleParameter("isin", OracleDbType.Char);
                             // quantity, the settlement numbers, instructiontype, relationship,
                             // activestatus and participantcode are declared as NChar but bound to
                             // numeric arrays. The provider converts each value when it binds it.
-                            OracleParameter oracleParameter3 = new OracleParameter("quantity", OracleDbType.NChar);
-                            OracleParameter oracleParameter4 = new OracleParameter("settlement_no", OracleDbType.NChar);
-                            OracleParameter oracleParameter5 = new OracleParameter("settlement_no1", OracleDbType.NChar);
-                            OracleParameter oracleParameter6 = new OracleParameter("dp_id", OracleDbType.Char);
-                            OracleParameter oracleParameter7 = new OracleParameter("exchangecount", OracleDbType.Char);
-                            OracleParameter oracleParameter8 = new OracleParameter("pool_id", OracleDbType.Char);
-                            OracleParameter oracleParameter9 = new OracleParameter("instruction_isinrate", OracleDbType.Double);
-                            OracleParameter oracleParameter10 = new OracleParameter("instruction_isin_rate1", OracleDbType.Double);
-                            OracleParameter oracleParameter11 = new OracleParameter("trade_id", OracleDbType.Char);
-                            OracleParameter oracleParameter12 = new OracleParameter("order_no", OracleDbType.Char);
-                            OracleParameter oracleParameter13 = new OracleParameter("direction", OracleDbType.Char);
-                            OracleParameter oracleParameter14 = new OracleParameter("expectedpayoutdate", OracleDbType.Date);
-                            OracleParameter oracleParameter15 = new OracleParameter("transaction_date", OracleDbType.Date);
-                            OracleParameter oracleParameter16 = new OracleParameter("uploaddate", OracleDbType.Date);
-                            OracleParameter oracleParameter17 = new OracleParameter("cltrefno", OracleDbType.Char);
-                            OracleParameter oracleParameter18 = new OracleParameter("cursegmenttype", OracleDbType.Char);
+                            OracleParameter loOraparaQuantity = new OracleParameter("quantity", OracleDbType.NChar);
+                            OracleParameter loOraparaSettlementno = new OracleParameter("settlement_no", OracleDbType.NChar);
+                            OracleParameter loOraparaSettlementno1 = new OracleParameter("settlement_no1", OracleDbType.NChar);
+                            OracleParameter loOraparaDpid = new OracleParameter("dp_id", OracleDbType.Char);
+                            OracleParameter loOraparaExchangecount = new OracleParameter("exchangecount", OracleDbType.Char);
+                            OracleParameter loOraparaPoolid = new OracleParameter("pool_id", OracleDbType.Char);
+                            OracleParameter loOraparaIsinrate = new OracleParameter("instruction_isinrate", OracleDbType.Double);
+                            OracleParameter loOraparaIsinrate1 = new OracleParameter("instruction_isin_rate1", OracleDbType.Double);
+                            OracleParameter loOraparaTradeid = new OracleParameter("trade_id", OracleDbType.Char);
+                            OracleParameter loOraparaOrderno = new OracleParameter("order_no", OracleDbType.Char);
+                            OracleParameter loOraparaDirection = new OracleParameter("direction", OracleDbType.Char);
+                            OracleParameter loOraparaExpectedpayoutdate = new OracleParameter("expectedpayoutdate", OracleDbType.Date);
+                            OracleParameter loOraparaTransactiondate = new OracleParameter("transaction_date", OracleDbType.Date);
+                            OracleParameter loOraparaUploaddate = new OracleParameter("uploaddate", OracleDbType.Date);
+                            OracleParameter loOraparaCltrefno = new OracleParameter("cltrefno", OracleDbType.Char);
+                            OracleParameter loOraparaCursegmenttype = new OracleParameter("cursegmenttype", OracleDbType.Char);
                             // "uploaddate" is created and disposed but never added to the command.
                             // UPLOAD_DT_TM takes sysdate instead.
-                            OracleParameter oracleParameter19 = new OracleParameter("action_type", OracleDbType.Char);
-                            OracleParameter oracleParameter20 = new OracleParameter("instructiontype", OracleDbType.NChar);
-                            OracleParameter oracleParameter21 = new OracleParameter("relationship", OracleDbType.NChar);
-                            OracleParameter oracleParameter22 = new OracleParameter("dp_type", OracleDbType.Char);
-                            OracleParameter oracleParameter23 = new OracleParameter("activestatus", OracleDbType.NChar);
-                            OracleParameter oracleParameter24 = new OracleParameter("participantcode", OracleDbType.NChar);
+                            OracleParameter loOraparaActiontype = new OracleParameter("action_type", OracleDbType.Char);
+                            OracleParameter loOraparaInstructiontype = new OracleParameter("instructiontype", OracleDbType.NChar);
+                            OracleParameter loOraparaRelationship = new OracleParameter("relationship", OracleDbType.NChar);
+                            OracleParameter loOraparaDptype = new OracleParameter("dp_type", OracleDbType.Char);
+                            OracleParameter loOraparaActivestatus = new OracleParameter("activestatus", OracleDbType.NChar);
+                            OracleParameter loOraparaParticipantcode = new OracleParameter("participantcode", OracleDbType.NChar);
                             // Skipping the insert on an empty list avoids ExecuteNonQuery with an
                             // ArrayBindCount of 0.
-                            if (list.Count > 0)
+                            if (lstboid.Count > 0)
                             {
-                                string text5 = text;
                                 // The schema name is the firm number followed by "werks_nsdl", so
                                 // firm 12 writes to 12werks_nsdl.payin_upload. gcFirmnumber is
                                 // concatenated directly into the SQL text.
-                                text = text5 + "INSERT INTO " + loLdcommon.gcFirmnumber;
-                                text5 = text;
-                                text = text5 + "werks_nsdl.payin_upload " + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + "(" + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + "BO_ID," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + "ISIN," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + "QUANTITY," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + "SETTLEMENT_NO," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + "SETTLEMENT_NO1," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + "TRANSACTION_DATE," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + "DP_TYPE," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + "DP_ID," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + "POOL_ID," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + "INSTRUCTION_ISINRATE," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + "INSTRUCTION_ISIN_RATE1," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + "TRADE_ID," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + "ORDER_NO," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + "INSTRUCTIONTYPE," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + "RELATIONSHIP," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + "EXCHANGE_COUNT_ID,ACTION_TYPE," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + "ACTIVE_STATUS," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + "DIRECTION ," + Environment.NewLine;
-                                text5 = text;
+                                lcSql += "INSERT INTO " + loLdcommon.gcFirmnumber;
+                                lcSql += "werks_nsdl.payin_upload " + Environment.NewLine;
+                                lcSql += "(" + Environment.NewLine;
+                                lcSql += "BO_ID," + Environment.NewLine;
+                                lcSql += "ISIN," + Environment.NewLine;
+                                lcSql += "QUANTITY," + Environment.NewLine;
+                                lcSql += "SETTLEMENT_NO," + Environment.NewLine;
+                                lcSql += "SETTLEMENT_NO1," + Environment.NewLine;
+                                lcSql += "TRANSACTION_DATE," + Environment.NewLine;
+                                lcSql += "DP_TYPE," + Environment.NewLine;
+                                lcSql += "DP_ID," + Environment.NewLine;
+                                lcSql += "POOL_ID," + Environment.NewLine;
+                                lcSql += "INSTRUCTION_ISINRATE," + Environment.NewLine;
+                                lcSql += "INSTRUCTION_ISIN_RATE1," + Environment.NewLine;
+                                lcSql += "TRADE_ID," + Environment.NewLine;
+                                lcSql += "ORDER_NO," + Environment.NewLine;
+                                lcSql += "INSTRUCTIONTYPE," + Environment.NewLine;
+                                lcSql += "RELATIONSHIP," + Environment.NewLine;
+                                lcSql += "EXCHANGE_COUNT_ID,ACTION_TYPE," + Environment.NewLine;
+                                lcSql += "ACTIVE_STATUS," + Environment.NewLine;
+                                lcSql += "DIRECTION ," + Environment.NewLine;
                                 // CREATED_BY is always the literal 1. CREATED_DT and UPLOAD_DT_TM
                                 // use the database server's sysdate, not the client clock.
-                                text = text5 + "CREATED_BY," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + "CREATED_DT," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + "UPLOAD_DT_TM," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + "EXPECTED_PAYOUT_DATE," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + "CURSEGMENT_TYPE," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + "CLTREFNO," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + "DEPOSITORY_PARTICIPANTCODE," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + "BLOCK_RECORD" + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + ") " + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + "values(:bo_id," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + ":isin," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + ":quantity," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + ":settlement_no," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + ":settlement_no1," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + ":transaction_date," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + ":dp_type," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + ":dp_id," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + ":pool_id," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + ":instruction_isinrate," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + ":instruction_isin_rate1," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + ":trade_id," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + ":order_no," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + ":instructiontype," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + ":relationship," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + ":exchangecount,:action_type," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + ":activestatus," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + ":direction," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + "1," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + "sysdate," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + "sysdate," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + ":expectedpayoutdate," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + ":cursegmenttype," + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + ":cltrefno," + Environment.NewLine;
-                                text5 = text;
+                                lcSql += "CREATED_BY," + Environment.NewLine;
+                                lcSql += "CREATED_DT," + Environment.NewLine;
+                                lcSql += "UPLOAD_DT_TM," + Environment.NewLine;
+                                lcSql += "EXPECTED_PAYOUT_DATE," + Environment.NewLine;
+                                lcSql += "CURSEGMENT_TYPE," + Environment.NewLine;
+                                lcSql += "CLTREFNO," + Environment.NewLine;
+                                lcSql += "DEPOSITORY_PARTICIPANTCODE," + Environment.NewLine;
+                                lcSql += "BLOCK_RECORD" + Environment.NewLine;
+                                lcSql += ") " + Environment.NewLine;
+                                lcSql += "values(:bo_id," + Environment.NewLine;
+                                lcSql += ":isin," + Environment.NewLine;
+                                lcSql += ":quantity," + Environment.NewLine;
+                                lcSql += ":settlement_no," + Environment.NewLine;
+                                lcSql += ":settlement_no1," + Environment.NewLine;
+                                lcSql += ":transaction_date," + Environment.NewLine;
+                                lcSql += ":dp_type," + Environment.NewLine;
+                                lcSql += ":dp_id," + Environment.NewLine;
+                                lcSql += ":pool_id," + Environment.NewLine;
+                                lcSql += ":instruction_isinrate," + Environment.NewLine;
+                                lcSql += ":instruction_isin_rate1," + Environment.NewLine;
+                                lcSql += ":trade_id," + Environment.NewLine;
+                                lcSql += ":order_no," + Environment.NewLine;
+                                lcSql += ":instructiontype," + Environment.NewLine;
+                                lcSql += ":relationship," + Environment.NewLine;
+                                lcSql += ":exchangecount,:action_type," + Environment.NewLine;
+                                lcSql += ":activestatus," + Environment.NewLine;
+                                lcSql += ":direction," + Environment.NewLine;
+                                lcSql += "1," + Environment.NewLine;
+                                lcSql += "sysdate," + Environment.NewLine;
+                                lcSql += "sysdate," + Environment.NewLine;
+                                lcSql += ":expectedpayoutdate," + Environment.NewLine;
+                                lcSql += ":cursegmenttype," + Environment.NewLine;
+                                lcSql += ":cltrefno," + Environment.NewLine;
                                 // tnBlockrecord is inlined into the SQL as a literal, so every row
                                 // of one call gets the same BLOCK_RECORD.
-                                text = text5 + " :participantcode, " + tnBlockrecord.ToString() + Environment.NewLine;
-                                text5 = text;
-                                text = text5 + ")";
-                                oracleCommand.CommandText = text;
-                                // The array size comes from list12. This only works because every
+                                lcSql += " :participantcode, " + tnBlockrecord.ToString() + Environment.NewLine;
+                                lcSql += ")";
+                                oracleCommand.CommandText = lcSql;
+                                // The array size comes from lstexchangecount. This only works because every
                                 // bound list has the same length, two per file row.
-                                oracleCommand.ArrayBindCount = list12.Count<string>();
+                                oracleCommand.ArrayBindCount = lstexchangecount.Count;
                                 oracleCommand.BindByName = true;
                                 // With BindByName, the order of Add calls does not have to match
                                 // the placeholder order. Each parameter name must still match its
                                 // placeholder exactly.
                                 oracleCommand.Parameters.Clear();
-                                oracleCommand.Parameters.Add(oracleParameter).Value = list.ToArray();
-                                oracleCommand.Parameters.Add(oracleParameter2).Value = list2.ToArray();
-                                oracleCommand.Parameters.Add(oracleParameter3).Value = list3.ToArray();
-                                oracleCommand.Parameters.Add(oracleParameter4).Value = list15.ToArray();
-                                oracleCommand.Parameters.Add(oracleParameter5).Value = list16.ToArray();
-                                oracleCommand.Parameters.Add(oracleParameter15).Value = list7.ToArray();
-                                oracleCommand.Parameters.Add(oracleParameter6).Value = list5.ToArray();
-                                oracleCommand.Parameters.Add(oracleParameter7).Value = list12.ToArray();
-                                oracleCommand.Parameters.Add(oracleParameter8).Value = list6.ToArray();
-                                oracleCommand.Parameters.Add(oracleParameter9).Value = list13.ToArray();
-                                oracleCommand.Parameters.Add(oracleParameter10).Value = list14.ToArray();
-                                oracleCommand.Parameters.Add(oracleParameter11).Value = list10.ToArray();
-                                oracleCommand.Parameters.Add(oracleParameter12).Value = list9.ToArray();
-                                oracleCommand.Parameters.Add(oracleParameter24).Value = list25.ToArray();
-                                oracleCommand.Parameters.Add(oracleParameter13).Value = list20.ToArray();
-                                oracleCommand.Parameters.Add(oracleParameter14).Value = list21.ToArray();
-                                oracleCommand.Parameters.Add(oracleParameter17).Value = list18.ToArray();
-                                oracleCommand.Parameters.Add(oracleParameter18).Value = list19.ToArray();
-                                oracleCommand.Parameters.Add(oracleParameter19).Value = list22.ToArray();
-                                oracleCommand.Parameters.Add(oracleParameter20).Value = list11.ToArray();
-                                oracleCommand.Parameters.Add(oracleParameter21).Value = list24.ToArray();
-                                oracleCommand.Parameters.Add(oracleParameter22).Value = list4.ToArray();
-                                oracleCommand.Parameters.Add(oracleParameter23).Value = list23.ToArray();
+                                oracleCommand.Parameters.Add(loOraparaBoid).Value = lstboid.ToArray();
+                                oracleCommand.Parameters.Add(loOraparaIsin).Value = lstisin.ToArray();
+                                oracleCommand.Parameters.Add(loOraparaQuantity).Value = lstquantity.ToArray();
+                                oracleCommand.Parameters.Add(loOraparaSettlementno).Value = lstsettlementno.ToArray();
+                                oracleCommand.Parameters.Add(loOraparaSettlementno1).Value = lstsettlementno1.ToArray();
+                                oracleCommand.Parameters.Add(loOraparaTransactiondate).Value = lsttransactiondate.ToArray();
+                                oracleCommand.Parameters.Add(loOraparaDpid).Value = lstdpid.ToArray();
+                                oracleCommand.Parameters.Add(loOraparaExchangecount).Value = lstexchangecount.ToArray();
+                                oracleCommand.Parameters.Add(loOraparaPoolid).Value = lstpoolid.ToArray();
+                                oracleCommand.Parameters.Add(loOraparaIsinrate).Value = lstisinrate.ToArray();
+                                oracleCommand.Parameters.Add(loOraparaIsinrate1).Value = lstisinrate1.ToArray();
+                                oracleCommand.Parameters.Add(loOraparaTradeid).Value = lsttradeid.ToArray();
+                                oracleCommand.Parameters.Add(loOraparaOrderno).Value = lstorderno.ToArray();
+                                oracleCommand.Parameters.Add(loOraparaParticipantcode).Value = lstparticipantcode.ToArray();
+                                oracleCommand.Parameters.Add(loOraparaDirection).Value = lstdirection.ToArray();
+                                oracleCommand.Parameters.Add(loOraparaExpectedpayoutdate).Value = lstexpectedpayoutdate.ToArray();
+                                oracleCommand.Parameters.Add(loOraparaCltrefno).Value = lstcltrefno.ToArray();
+                                oracleCommand.Parameters.Add(loOraparaCursegmenttype).Value = lstcursegmenttype.ToArray();
+                                oracleCommand.Parameters.Add(loOraparaActiontype).Value = lstactiontype.ToArray();
+                                oracleCommand.Parameters.Add(loOraparaInstructiontype).Value = lstinstructiontype.ToArray();
+                                oracleCommand.Parameters.Add(loOraparaRelationship).Value = lstrelationship.ToArray();
+                                oracleCommand.Parameters.Add(loOraparaDptype).Value = lstdptype.ToArray();
+                                oracleCommand.Parameters.Add(loOraparaActivestatus).Value = lstactivestatus.ToArray();
                                 // One round trip inserts every row. If any row fails, the whole
                                 // array fails, nothing is committed, and the catch reports the
                                 // error.
-                                int result3 = oracleCommand.ExecuteNonQuery();
+                                oracleCommand.ExecuteNonQuery();
                             }
                             // The connection is closed in the catch without an explicit rollback.
                             // Uncommitted rows are never kept because Commit is the only path that
@@ -589,175 +531,175 @@ namespace DematInsertion
                             {
                                 settlementmaster.Dispose();
                             }
-                            if (oracleParameter != null)
+                            if (loOraparaBoid != null)
                             {
-                                oracleParameter.Dispose();
+                                loOraparaBoid.Dispose();
                             }
-                            if (oracleParameter2 != null)
+                            if (loOraparaIsin != null)
                             {
-                                oracleParameter2.Dispose();
+                                loOraparaIsin.Dispose();
                             }
-                            if (oracleParameter3 != null)
+                            if (loOraparaQuantity != null)
                             {
-                                oracleParameter3.Dispose();
+                                loOraparaQuantity.Dispose();
                             }
-                            if (oracleParameter4 != null)
+                            if (loOraparaSettlementno != null)
                             {
-                                oracleParameter4.Dispose();
+                                loOraparaSettlementno.Dispose();
                             }
-                            if (oracleParameter5 != null)
+                            if (loOraparaSettlementno1 != null)
                             {
-                                oracleParameter5.Dispose();
+                                loOraparaSettlementno1.Dispose();
                             }
-                            if (oracleParameter6 != null)
+                            if (loOraparaDpid != null)
                             {
-                                oracleParameter6.Dispose();
+                                loOraparaDpid.Dispose();
                             }
-                            if (oracleParameter7 != null)
+                            if (loOraparaExchangecount != null)
                             {
-                                oracleParameter7.Dispose();
+                                loOraparaExchangecount.Dispose();
                             }
-                            if (oracleParameter8 != null)
+                            if (loOraparaPoolid != null)
                             {
-                                oracleParameter8.Dispose();
+                                loOraparaPoolid.Dispose();
                             }
-                            if (oracleParameter9 != null)
+                            if (loOraparaIsinrate != null)
                             {
-                                oracleParameter9.Dispose();
+                                loOraparaIsinrate.Dispose();
                             }
-                            if (oracleParameter10 != null)
+                            if (loOraparaIsinrate1 != null)
                             {
-                                oracleParameter10.Dispose();
+                                loOraparaIsinrate1.Dispose();
                             }
-                            if (oracleParameter11 != null)
+                            if (loOraparaTradeid != null)
                             {
-                                oracleParameter11.Dispose();
+                                loOraparaTradeid.Dispose();
                             }
-                            if (oracleParameter12 != null)
+                            if (loOraparaOrderno != null)
                             {
-                                oracleParameter12.Dispose();
+                                loOraparaOrderno.Dispose();
                             }
-                            if (oracleParameter13 != null)
+                            if (loOraparaDirection != null)
                             {
-                                oracleParameter13.Dispose();
+                                loOraparaDirection.Dispose();
                             }
-                            if (oracleParameter14 != null)
+                            if (loOraparaExpectedpayoutdate != null)
                             {
-                                oracleParameter14.Dispose();
+                                loOraparaExpectedpayoutdate.Dispose();
                             }
-                            if (oracleParameter15 != null)
+                            if (loOraparaTransactiondate != null)
                             {
-                                oracleParameter15.Dispose();
+                                loOraparaTransactiondate.Dispose();
                             }
-                            if (oracleParameter16 != null)
+                            if (loOraparaUploaddate != null)
                             {
-                                oracleParameter16.Dispose();
+                                loOraparaUploaddate.Dispose();
                             }
-                            if (oracleParameter17 != null)
+                            if (loOraparaCltrefno != null)
                             {
-                                oracleParameter17.Dispose();
+                                loOraparaCltrefno.Dispose();
                             }
-                            if (oracleParameter18 != null)
+                            if (loOraparaCursegmenttype != null)
                             {
-                                oracleParameter18.Dispose();
+                                loOraparaCursegmenttype.Dispose();
                             }
-                            if (oracleParameter19 != null)
+                            if (loOraparaActiontype != null)
                             {
-                                oracleParameter19.Dispose();
+                                loOraparaActiontype.Dispose();
                             }
-                            if (oracleParameter20 != null)
+                            if (loOraparaInstructiontype != null)
                             {
-                                oracleParameter20.Dispose();
+                                loOraparaInstructiontype.Dispose();
                             }
-                            if (oracleParameter21 != null)
+                            if (loOraparaRelationship != null)
                             {
-                                oracleParameter21.Dispose();
+                                loOraparaRelationship.Dispose();
                             }
-                            if (oracleParameter22 != null)
+                            if (loOraparaDptype != null)
                             {
-                                oracleParameter22.Dispose();
+                                loOraparaDptype.Dispose();
                             }
-                            if (oracleParameter23 != null)
+                            if (loOraparaActivestatus != null)
                             {
-                                oracleParameter23.Dispose();
+                                loOraparaActivestatus.Dispose();
                             }
-                            if (oracleParameter24 != null)
+                            if (loOraparaParticipantcode != null)
                             {
-                                oracleParameter24.Dispose();
+                                loOraparaParticipantcode.Dispose();
                             }
-                            oracleParameter = null;
-                            oracleParameter2 = null;
-                            oracleParameter3 = null;
-                            oracleParameter4 = null;
-                            oracleParameter5 = null;
-                            oracleParameter6 = null;
-                            oracleParameter7 = null;
-                            oracleParameter8 = null;
-                            oracleParameter9 = null;
-                            oracleParameter10 = null;
-                            oracleParameter11 = null;
-                            oracleParameter12 = null;
-                            oracleParameter13 = null;
-                            oracleParameter14 = null;
-                            oracleParameter15 = null;
-                            oracleParameter17 = null;
-                            oracleParameter18 = null;
-                            oracleParameter19 = null;
-                            oracleParameter20 = null;
-                            oracleParameter21 = null;
-                            oracleParameter22 = null;
-                            oracleParameter23 = null;
-                            oracleParameter24 = null;
-                            list.Clear();
-                            list2.Clear();
-                            list3.Clear();
-                            list4.Clear();
-                            list5.Clear();
-                            list6.Clear();
-                            list7.Clear();
-                            list8.Clear();
-                            list9.Clear();
-                            list10.Clear();
-                            list11.Clear();
-                            list12.Clear();
-                            list13.Clear();
-                            list14.Clear();
-                            list15.Clear();
-                            list16.Clear();
-                            list17.Clear();
-                            list18.Clear();
-                            list19.Clear();
-                            list20.Clear();
-                            list21.Clear();
-                            list22.Clear();
-                            list23.Clear();
-                            list24.Clear();
-                            list25.Clear();
-                            list = null;
-                            list2 = null;
-                            list3 = null;
-                            list4 = null;
-                            list5 = null;
-                            list6 = null;
-                            list7 = null;
-                            list8 = null;
-                            list9 = null;
-                            list10 = null;
-                            list11 = null;
-                            list12 = null;
-                            list13 = null;
-                            list14 = null;
-                            list15 = null;
-                            list16 = null;
-                            list17 = null;
-                            list18 = null;
-                            list19 = null;
-                            list20 = null;
-                            list21 = null;
-                            list22 = null;
-                            list23 = null;
-                            list24 = null;
-                            list25 = null;
+                            loOraparaBoid = null;
+                            loOraparaIsin = null;
+                            loOraparaQuantity = null;
+                            loOraparaSettlementno = null;
+                            loOraparaSettlementno1 = null;
+                            loOraparaDpid = null;
+                            loOraparaExchangecount = null;
+                            loOraparaPoolid = null;
+                            loOraparaIsinrate = null;
+                            loOraparaIsinrate1 = null;
+                            loOraparaTradeid = null;
+                            loOraparaOrderno = null;
+                            loOraparaDirection = null;
+                            loOraparaExpectedpayoutdate = null;
+                            loOraparaTransactiondate = null;
+                            loOraparaCltrefno = null;
+                            loOraparaCursegmenttype = null;
+                            loOraparaActiontype = null;
+                            loOraparaInstructiontype = null;
+                            loOraparaRelationship = null;
+                            loOraparaDptype = null;
+                            loOraparaActivestatus = null;
+                            loOraparaParticipantcode = null;
+                            lstboid.Clear();
+                            lstisin.Clear();
+                            lstquantity.Clear();
+                            lstdptype.Clear();
+                            lstdpid.Clear();
+                            lstpoolid.Clear();
+                            lsttransactiondate.Clear();
+                            lstuploaddate.Clear();
+                            lstorderno.Clear();
+                            lsttradeid.Clear();
+                            lstinstructiontype.Clear();
+                            lstexchangecount.Clear();
+                            lstisinrate.Clear();
+                            lstisinrate1.Clear();
+                            lstsettlementno.Clear();
+                            lstsettlementno1.Clear();
+                            lstparticipantcd.Clear();
+                            lstcltrefno.Clear();
+                            lstcursegmenttype.Clear();
+                            lstdirection.Clear();
+                            lstexpectedpayoutdate.Clear();
+                            lstactiontype.Clear();
+                            lstactivestatus.Clear();
+                            lstrelationship.Clear();
+                            lstparticipantcode.Clear();
+                            lstboid = null;
+                            lstisin = null;
+                            lstquantity = null;
+                            lstdptype = null;
+                            lstdpid = null;
+                            lstpoolid = null;
+                            lsttransactiondate = null;
+                            lstuploaddate = null;
+                            lstorderno = null;
+                            lsttradeid = null;
+                            lstinstructiontype = null;
+                            lstexchangecount = null;
+                            lstisinrate = null;
+                            lstisinrate1 = null;
+                            lstsettlementno = null;
+                            lstsettlementno1 = null;
+                            lstparticipantcd = null;
+                            lstcltrefno = null;
+                            lstcursegmenttype = null;
+                            lstdirection = null;
+                            lstexpectedpayoutdate = null;
+                            lstactiontype = null;
+                            lstactivestatus = null;
+                            lstrelationship = null;
+                            lstparticipantcode = null;
                             if (dataTable != null)
                             {
                                 dataTable.Rows.Clear();
@@ -767,35 +709,35 @@ namespace DematInsertion
                                 dataTable.Dispose();
                             }
                             dataTable = null;
-                            result2 = true;
+                            llResult = true;
                         }
                     }
                 }
                 catch (Exception ex)
                 {
                     // The line number is taken from the first "line N" in the stack trace, which
-                    // appears only when debug symbols are present. Otherwise num5 stays 0.
-                    int num5 = 0;
+                    // appears only when debug symbols are present. Otherwise lnErrorLine stays 0.
+                    int lnErrorLine = 0;
                     if (Regex.IsMatch(ex.StackTrace, "line\\s+(\\d+)"))
                     {
                         if (Regex.Match(ex.StackTrace, "line\\s+(\\d+)").Index > 0)
                         {
-                            num5 = Convert.ToInt32(Regex.Match(ex.StackTrace, "line\\s+(\\d+)").Groups[1].Value);
+                            lnErrorLine = Convert.ToInt32(Regex.Match(ex.StackTrace, "line\\s+(\\d+)").Groups[1].Value);
                         }
                     }
                     // The error text is the message, the method name and the line, each preceded
                     // by "3". A leading "3" instead of "00" marks failure to callers that check
                     // the prefix.
-                    loLdcommon.gcErrormessage = "3" + ex.Message + Environment.NewLine + "3" + MethodInfo.GetCurrentMethod().Name + "3" + num5;
+                    loLdcommon.gcErrormessage = "3" + ex.Message + Environment.NewLine + "3" + MethodInfo.GetCurrentMethod().Name + "3" + lnErrorLine;
                     // The SQL text built so far is logged with the error. It is empty if the
                     // failure happened before the insert was built.
-                    loLdcommon.WriteToErrorLog(MethodInfo.GetCurrentMethod().Name, ex.StackTrace, loLdcommon.gcErrormessage, loLdcommon.gcFirmnumber, loLdcommon.gcUserid, text);
+                    loLdcommon.WriteToErrorLog(MethodInfo.GetCurrentMethod().Name, ex.StackTrace, loLdcommon.gcErrormessage, loLdcommon.gcFirmnumber, loLdcommon.gcUserid, lcSql);
                     if (loLdcommon.gcConn.State == ConnectionState.Open)
                     {
                         loLdcommon.gcConn.Close();
                     }
-                    result2 = false;
-                    return result2;
+                    llResult = false;
+                    return llResult;
                 }
                 finally
                 {
@@ -807,7 +749,7 @@ namespace DematInsertion
                     loLdcommon.gcConn.Dispose();
                     loLdcommon.gcConn = null;
                 }
-                return result2;
+                return llResult;
             }
         }
     }
