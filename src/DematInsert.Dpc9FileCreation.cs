@@ -13,17 +13,16 @@ namespace DematInsertion
         /// </summary>
         public string dpc9FileCreation(ldclasslibrary loLdcommon, string tcFilepath, string tcDpc9XmlFile, out string tcdpc9file)
         {
-            StreamWriter s2 = null;
+            StreamWriter loSw = null;
             tcdpc9file = string.Empty;
             try {
                 string lcRootDirectory;
-                DataTable lcDt;
+                DataTable loDt;
                 string dpc9file;
-                lcDt = new DataTable();
-                var with_1 = lcDt;
+                loDt = new DataTable();
                 // A DataTable cannot infer a schema, so the XML must carry one inline or this
                 // throws.
-                XmlReadMode lcXmlReadMode = with_1.ReadXml(tcDpc9XmlFile);
+                XmlReadMode lcXmlReadMode = loDt.ReadXml(tcDpc9XmlFile);
                 lcRootDirectory = string.Empty;
                 if (string.IsNullOrWhiteSpace(tcFilepath)) {
                     lcRootDirectory = Path.GetTempPath();
@@ -36,34 +35,33 @@ namespace DematInsertion
                     if (loLdcommon.gcConn.State == ConnectionState.Open) {
                         loLdcommon.gcConn.Close();
                     }
-                    if (object.ReferenceEquals(lcDt, null) == false) {
-                        lcDt.Rows.Clear();
-                        lcDt.Dispose();
+                    if (loDt != null) {
+                        loDt.Rows.Clear();
+                        loDt.Dispose();
                     }
                     return null;
                 }
                 // StreamWriter overwrites, so a second run on the same day by the same user
                 // replaces the earlier file.
                 dpc9file = lcRootDirectory + @"\DPC9_" + DateTime.Now.ToString("yyMMdd") + "_" + loLdcommon.gcUserid.Trim() + ".iif";
-                s2 = new StreamWriter(dpc9file);
+                loSw = new StreamWriter(dpc9file);
                 // An empty table still yields an empty file and success.
-                for (int lnRowNumber = 0; lnRowNumber <= lcDt.Rows.Count - 1; lnRowNumber++)
+                for (int lnRowNumber = 0; lnRowNumber <= loDt.Rows.Count - 1; lnRowNumber++)
                 {
-                    var with_2 = s2;
                     // Context must hold at least 16 characters, split into two 8-character fields;
                     // shorter text throws and the method returns null. A quantity of 5.0 is
                     // written as 5.
-                    with_2.WriteLine((Convert.ToString(lcDt.Rows[lnRowNumber]["conawaycode"]) + "," + Convert.ToDateTime(lcDt.Rows[lnRowNumber]["trandate"]).ToString("yyyyMMdd") + ",") + Convert.ToString(Convert.ToInt32(lcDt.Rows[lnRowNumber]["sernum"])) + "," + Convert.ToString(lcDt.Rows[lnRowNumber]["context"]).Substring(0, 8) + "," + Convert.ToString(lcDt.Rows[lnRowNumber]["context"]).Substring(8, 8) + "," + Convert.ToString(Convert.ToDouble(lcDt.Rows[lnRowNumber]["quantity"]), System.Globalization.CultureInfo.InvariantCulture) + "," + Convert.ToString(lcDt.Rows[lnRowNumber]["task"]) + "," + Convert.ToString(Convert.ToInt32(lcDt.Rows[lnRowNumber]["lot"])));
+                    loSw.WriteLine((Convert.ToString(loDt.Rows[lnRowNumber]["conawaycode"]) + "," + Convert.ToDateTime(loDt.Rows[lnRowNumber]["trandate"]).ToString("yyyyMMdd") + ",") + Convert.ToString(Convert.ToInt32(loDt.Rows[lnRowNumber]["sernum"])) + "," + Convert.ToString(loDt.Rows[lnRowNumber]["context"]).Substring(0, 8) + "," + Convert.ToString(loDt.Rows[lnRowNumber]["context"]).Substring(8, 8) + "," + Convert.ToString(Convert.ToDouble(loDt.Rows[lnRowNumber]["quantity"]), System.Globalization.CultureInfo.InvariantCulture) + "," + Convert.ToString(loDt.Rows[lnRowNumber]["task"]) + "," + Convert.ToString(Convert.ToInt32(loDt.Rows[lnRowNumber]["lot"])));
                 }
-                if (object.ReferenceEquals(s2, null) == false) {
-                    s2.Close();
+                if (loSw != null) {
+                    loSw.Close();
                 }
                 // Nulling the writer tells the catch and finally that it is already closed.
-                s2 = null;
+                loSw = null;
                 tcdpc9file = dpc9file;
-                if (object.ReferenceEquals(lcDt, null) == false) {
-                    lcDt.Rows.Clear();
-                    lcDt.Dispose();
+                if (loDt != null) {
+                    loDt.Rows.Clear();
+                    loDt.Dispose();
                 }
                 return "";
             }  catch (Exception ex) {
@@ -79,14 +77,14 @@ namespace DematInsertion
                 if (loLdcommon.gcConn.State == ConnectionState.Open) {
                     loLdcommon.gcConn.Close();
                 }
-                if (object.ReferenceEquals(s2, null) == false) {
-                    s2.Close();
+                if (loSw != null) {
+                    loSw.Close();
                 }
-                s2 = null;
+                loSw = null;
                 return null;
             } finally {
-                if (object.ReferenceEquals(s2, null) == false) {
-                    s2.Dispose();
+                if (loSw != null) {
+                    loSw.Dispose();
                 }
             }
         }
