@@ -13,7 +13,7 @@ namespace DematInsertion
         public DataTable DirectPayoutupload(int tnDatasessionid, string tcCashsettlementfilter, string tcPhysicalsettlementfilter, string tcDematsettlementfilter, string tcPayinpayoutsettlementfilter, string tcExCashsettlementfilter, Ldcommon.ldclasslibrary loLdcommon, string tcDematdetails, string tcFilename, string tcFileDirectory, LdAddon.ldclasslibrary loLdAddon, string tcExchangecode, string tcBooktypecode, int tnSettlement, string tcDepository, DateTime tdLedgerupto, string tcNodeliverysettlementfilter, string tcExchangeOperation,int tnNextSettlement, int tnSettlementtype, string tcMainFilename, DateTime tdTransactiondate, string tcFilelocation, int tnCommonFileformat, int tnAsbadetails)
         {
 
-            #region Checkchron
+            #region 64 Bit Checking
             if (Environment.Is64BitOperatingSystem)
             {
                 if (!Environment.Is64BitProcess)
@@ -106,21 +106,21 @@ namespace DematInsertion
             loOracommand.Parameters.Add(loOraparaSettlementno).Value = tnSettlement;
             OracleClient.OracleParameter loOraparasettype = new OracleClient.OracleParameter("tnSettype", OracleClient.OracleDbType.Int32);
             loOracommand.Parameters.Add(loOraparasettype).Value = tnSettlementtype;
-            OracleClient.OracleParameter loOraparaBooktype;
+            OracleClient.OracleParameter loOraparaRetVal;
             if ((tcBooktypecode == "D" || tcBooktypecode == "B"))
             {
-                OracleClient.OracleParameter loOraparaBooktype1 = new OracleClient.OracleParameter("tcbooktype", OracleClient.OracleDbType.Char, 2);
-                loOracommand.Parameters.Add(loOraparaBooktype1).Value = tcBooktypecode;
+                OracleClient.OracleParameter loOraparaBooktype = new OracleClient.OracleParameter("tcbooktype", OracleClient.OracleDbType.Char, 2);
+                loOracommand.Parameters.Add(loOraparaBooktype).Value = tcBooktypecode;
             }
             else
             {
-                OracleClient.OracleParameter loOraparaBooktype1 = new OracleClient.OracleParameter("tcbooktype", OracleClient.OracleDbType.Char, 2);
-                loOracommand.Parameters.Add(loOraparaBooktype1).Value = ' ';
+                OracleClient.OracleParameter loOraparaBooktype = new OracleClient.OracleParameter("tcbooktype", OracleClient.OracleDbType.Char, 2);
+                loOracommand.Parameters.Add(loOraparaBooktype).Value = ' ';
             }
-            loOraparaBooktype = new OracleClient.OracleParameter("tcRetVal", OracleClient.OracleDbType.Char);
-            loOracommand.Parameters.Add(loOraparaBooktype).Value = tsFilestamp;
+            loOraparaRetVal = new OracleClient.OracleParameter("tcRetVal", OracleClient.OracleDbType.Char);
+            loOracommand.Parameters.Add(loOraparaRetVal).Value = tsFilestamp;
 
-            int tnStatus = loOracommand.ExecuteNonQuery();
+            loOracommand.ExecuteNonQuery();
             loOraTransaction.Commit();
             if (loOraparaFirmnumber != null)
                 loOraparaFirmnumber.Dispose();
@@ -146,9 +146,9 @@ namespace DematInsertion
                 loOraTransaction.Dispose();
 
                 #region Read Settlementmaster
-                var tnRepairsokseries = 10;
+                var lnProductsegment = 10;
                 DataTable ldtbl_settlementdetils = new DataTable();
-                ldtbl_settlementdetils = loLdAddon.getSettlementmaster(tnDatasessionid, tnRepairsokseries, tcExchangecode, tcBooktypecode, tnSettlement, DateTime.Now, loLdcommon);
+                ldtbl_settlementdetils = loLdAddon.getSettlementmaster(tnDatasessionid, lnProductsegment, tcExchangecode, tcBooktypecode, tnSettlement, DateTime.Now, loLdcommon);
                 if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK")
                 {
                     if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); }
