@@ -151,7 +151,7 @@ namespace DematInsertion
 
 
 
-                DataTable ldtbl_exchangeparameters = loLdAddon.getExchangeparameter(2, 1, "", "", "N", "AUC", tcExchangecode, "", loLdcommon);
+                DataTable ldtbl_exchangeparameters = loLdAddon.getExchangeparameter(2, 1, "", "", "N", Constants.gc_auction_operation, tcExchangecode, "", loLdcommon);
                 // The called methods report success only through gcErrormessage starting with
                 // "OK". The message must be at least 2 characters long, or Substring throws and
                 // the catch block handles it.
@@ -194,9 +194,9 @@ namespace DematInsertion
                 }
 
 
-                // Book type 5 is fixed here regardless of the tcBooktype argument.
-                int booktype = 5;
-                ldtbl1 = loLdAddon.getSettlementmaster(tnDatasessionid, booktype, tcExchangecode, tcBooktypecode, tnSettlement, DateTime.Now, loLdcommon);
+                // Product segment 5 is fixed here regardless of the tcBooktype argument.
+                int lnProductsegment = 5;
+                ldtbl1 = loLdAddon.getSettlementmaster(tnDatasessionid, lnProductsegment, tcExchangecode, tcBooktypecode, tnSettlement, DateTime.Now, loLdcommon);
                 if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK")
                 {
                     if (loLdcommon.gcConn.State == ConnectionState.Open)
@@ -263,7 +263,7 @@ namespace DematInsertion
                 loEntitycommand.Parameters.Add("booktypecode", tcBooktypecode);
                 loEntitycommand.Parameters.Add("settlement", tnSettlement);
                 loLdcommon.moDataadapter = new OracleDataAdapter(loEntitycommand);
-                int dem = loLdcommon.moDataadapter.Fill(ldtbl_entity);
+                loLdcommon.moDataadapter.Fill(ldtbl_entity);
 
                 string FilePathToCreate;
                 FilePathToCreate = string.Empty;
@@ -528,7 +528,7 @@ namespace DematInsertion
                     cSqlstring = cSqlstring + " FROM axsmain.tbl_axsm_exchange_trade_upload_file ats, axsmain.tbl_axsm_exchange_trade_upload ate    ";
                     cSqlstring = cSqlstring + "             WHERE ate.EXCHANGE_TRADE_UPLOAD_ID = ats.EXCHANGE_TRADE_UPLOAD_ID";
                     loLdcommon.moDataadapter = new OracleDataAdapter(cSqlstring, loLdcommon.gcConn);
-                    int fobg = loLdcommon.moDataadapter.Fill(ldtbl3);
+                    loLdcommon.moDataadapter.Fill(ldtbl3);
 
                     reader = File.OpenText(tcFobgfile);
                     hd = reader.ReadLine(); //this is the header
@@ -637,7 +637,7 @@ namespace DematInsertion
                 cSqlstring = cSqlstring + " 	  from dual ";
                 cSqlstring = cSqlstring + " 	  where 1 = 2 ";
                 loLdcommon.moDataadapter = new OracleDataAdapter(cSqlstring, loLdcommon.gcConn);
-                int vm = loLdcommon.moDataadapter.Fill(ldtbl);
+                loLdcommon.moDataadapter.Fill(ldtbl);
 
                 // The report file is optional, and without it no trade gets an auto close floor.
                 if (File.Exists(tcReportfile))
@@ -967,7 +967,7 @@ namespace DematInsertion
                                 Convert.ToString(ldtbl2.Rows[i]["strike_time"]) + "," +
                                 Convert.ToString(ldtbl2.Rows[i]["ltp"]) + "," +
                                 Convert.ToString(ldtbl2.Rows[i]["bankclient"]) + "," +
-                                Convert.ToString("0") + "," +
+                                "0" + "," +
                                 Convert.ToString(ldtbl2.Rows[i]["stt"]) + ",";
                         sw.WriteLine(lcstring);
                     }
