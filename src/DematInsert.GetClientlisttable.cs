@@ -253,15 +253,15 @@ namespace DematInsertion
             }
             catch (Exception ex)
             {
-                int lcLing = 0;
+                int lnErrorLine = 0;
                 if (Regex.IsMatch(ex.StackTrace, "\\blinenumber:"))
                 {
                     if (Regex.Match(ex.StackTrace, "\\blinenumber:").Index > 0)
                     {
-                        lcLing = Convert.ToInt32(Regex.Match(ex.StackTrace.Substring(ex.StackTrace.IndexOf("linenumber:", 0) + 11), "^[0-9]+").Value);
+                        lnErrorLine = Convert.ToInt32(Regex.Match(ex.StackTrace.Substring(ex.StackTrace.IndexOf("linenumber:", 0) + 11), "^[0-9]+").Value);
                     }
                 }
-                loLdcommon.gcErrormessage = "Error in loading table. " + ex.Message + Environment.NewLine + "Error in Class:" + MethodBase.GetCurrentMethod().Name + "Line Number:" + lcLing.ToString();
+                loLdcommon.gcErrormessage = "Error in loading table. " + ex.Message + Environment.NewLine + "Error in Class:" + MethodBase.GetCurrentMethod().Name + "Line Number:" + lnErrorLine.ToString();
                 if (loLdcommon.gcConn.State == System.Data.ConnectionState.Open)
                 {
                     loLdcommon.gcConn.Close();
