@@ -19,7 +19,7 @@ namespace DematInsertion
     /// </summary>
     public partial class DematInsert : BLL.BllDisposable
     {
-        #region Namespace
+        #region getClientmasterdetails
 
         /// <summary>
         /// Returns null on every failure with the reason in gcErrormessage. Any call that gets past
@@ -170,10 +170,10 @@ namespace DematInsertion
                 loCommand.Parameters.Add("internalcode", tcInternalcode);
                 // The date is sent as text (day, short month name, four-digit year), so Oracle
                 // turns it into a date using the session's date format.
-                loCommand.Parameters.Add("ledgerupto", Convert.ToDateTime(tdLedgerupto).ToString("dd/MMM/yyyy"));
+                loCommand.Parameters.Add("ledgerupto", tdLedgerupto.ToString("dd/MMM/yyyy"));
 
                 loLdcommon.moDataadapter = new OracleDataAdapter(loCommand);
-                Int32 loDatasetrec = loLdcommon.moDataadapter.Fill(dt);
+                loLdcommon.moDataadapter.Fill(dt);
 
                 if (dt.Rows.Count <= 1)
                 {
