@@ -237,7 +237,7 @@ namespace DematInsertion
                 #region Execute The Query
                 loLdcommon.moDataadapter = new OracleDataAdapter(lcSqlstatement, loLdcommon.gcConn);
                 loLdcommon.moDataadapter.SelectCommand.Parameters.Add("firmnumber", loLdcommon.gcFirmnumber);
-                int lnproofoptionsmasterdata = loLdcommon.moDataadapter.Fill(lodatatableconvertedtext);
+                int lnconvertedtextmasterdata = loLdcommon.moDataadapter.Fill(lodatatableconvertedtext);
                 #endregion
                 DataTable lodtisinmaster = new DataTable();
                 lodtisinmaster = loLdmasters.getIsinmaster(1, 1, "", "", "", tcBackend, 1, loLdcommon);
@@ -457,9 +457,9 @@ namespace DematInsertion
                         i++;
                     }
                 }
-                bool mandatoryfalg = false;
+                bool mandatoryflag = false;
                 int j = 1;
-                for (int m = lnproofoptionsmasterdata; m <= lodatatableconvertedtext.Rows.Count - 1; m++)
+                for (int m = lnconvertedtextmasterdata; m <= lodatatableconvertedtext.Rows.Count - 1; m++)
                 {
                     // Only rows with no message go on to instruction building. The counter j
                     // advances for every such row, even when its quantity is zero and no
@@ -505,7 +505,7 @@ namespace DematInsertion
                                 // message get here. The appended text therefore reads exactly
                                 // "ISIN Not Maintained".
                                 lodatatableconvertedtext.Rows[m]["message"] = Convert.ToString(lodatatableconvertedtext.Rows[m]["message"]).Trim() + "ISIN Not Maintained";
-                                mandatoryfalg = true;
+                                mandatoryflag = true;
                             }
                         }
                         j++;
@@ -514,7 +514,7 @@ namespace DematInsertion
                 // One row without an ISIN entry blocks writing to both depository files. The files
                 // still exist, left empty because the writers were already created, and their
                 // paths are still returned with a success status.
-                if (mandatoryfalg == false)
+                if (mandatoryflag == false)
                 {
                     for (int n = lnphysicalinstructionmasterdata; n <= lodatatablephysicalinstruction.Rows.Count - 1; n++)
                     {
