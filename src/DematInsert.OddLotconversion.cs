@@ -41,7 +41,7 @@ namespace DematInsertion
             StreamWriter ioStreamWritesuccess = null;
             StreamWriter ioStreamWritefailed = null;
             StreamReader ioStreamReader = null;
-            string lcResult = string.Empty;
+            string lcSqlstring = string.Empty;
             int lnSegmentcode;
             DataTable loDt;
             string lcOddlotoutfile ;
@@ -297,7 +297,7 @@ namespace DematInsertion
                 #endregion settlement date
 
 
-                lcResult = string.Empty;
+                lcSqlstring = string.Empty;
 
                 // A blank output path falls back to the user's temp folder.
                 if (tcFilepath.Trim() == "")
@@ -313,7 +313,7 @@ namespace DematInsertion
                 // message of its own.
                 if (Directory.Exists(tcFilepath) == false)
                 {
-                    if (Convert.ToBoolean(loLdcommon.Createdirectory(tcFilepath)) == false)
+                    if (loLdcommon.Createdirectory(tcFilepath) == false)
                     {
                         if (ioStreamReader != null)
                         {
@@ -489,8 +489,8 @@ namespace DematInsertion
             }
 
 
-            // The flags argument adds 1 and 16 as shorts, giving 17.
-            loCompany = loLdcommon.CompanyForExchange_Booktype(tcExchangecode, tcBooktypecode, 0, "shortname", (short)1, (short)1, "shortname", (short)1 + (short)16);
+            // The flags argument adds 1 and 16, giving 17.
+            loCompany = loLdcommon.CompanyForExchange_Booktype(tcExchangecode, tcBooktypecode, 0, "shortname", 1, 1, "shortname", 1 + 16);
             if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK")
             {
                 if (loLdcommon.gcConn.State == ConnectionState.Open)
@@ -531,22 +531,22 @@ namespace DematInsertion
             loCompany.PrimaryKey = new DataColumn[] { loCompany.Columns["accountcode"] };
 
 
-             lcResult = string.Empty;
+             lcSqlstring = string.Empty;
              // Every obligation row is fetched with no filter. The converted holdings are then
              // merged in memory, and nothing is written back to the database.
-             lcResult = " Select CCDClientID,Instrumentcode as InstrumentCode,OB,BH,BS,SH,SS,tri,Interoprt,decR,RC,LP, ";
-             lcResult = lcResult + " ptri,pInterop,pdesmat,psettlem,pTeffer,pRemat,PrecDeliv,CB, ";
-             lcResult = lcResult + "tot_cash,realized_profi,intraday_margi,spread_profit_, ";
-             lcResult = lcResult + "vesterday_acc_x,to_day_acc_x, transaction_x,cashspread_profit, ";
-             lcResult = lcResult + "spotprice,OpeningSpAmt,BuyQty,BuyAmount,SaleQty,SaleAmount, ";
-             lcResult = lcResult + "TransferInQty,InterOprtInAmt,DematRemat,SettlementObl,AdjQty, ";
-             lcResult = lcResult + "CurrentDayTransfers,OpeningBalance,RecDelAmount,Tot_CashObl, ";
-             lcResult = lcResult + "CashSpreadMTM,PenaltyAmount,BDPCloseoutAmount,BDPCloseoutQty,MarginPayable,GstAmount,Participantcode,Company,companycode ";
-             lcResult = lcResult + " From ppersonalfundobl term_funds ";
+             lcSqlstring = " Select CCDClientID,Instrumentcode as InstrumentCode,OB,BH,BS,SH,SS,tri,Interoprt,decR,RC,LP, ";
+             lcSqlstring = lcSqlstring + " ptri,pInterop,pdesmat,psettlem,pTeffer,pRemat,PrecDeliv,CB, ";
+             lcSqlstring = lcSqlstring + "tot_cash,realized_profi,intraday_margi,spread_profit_, ";
+             lcSqlstring = lcSqlstring + "vesterday_acc_x,to_day_acc_x, transaction_x,cashspread_profit, ";
+             lcSqlstring = lcSqlstring + "spotprice,OpeningSpAmt,BuyQty,BuyAmount,SaleQty,SaleAmount, ";
+             lcSqlstring = lcSqlstring + "TransferInQty,InterOprtInAmt,DematRemat,SettlementObl,AdjQty, ";
+             lcSqlstring = lcSqlstring + "CurrentDayTransfers,OpeningBalance,RecDelAmount,Tot_CashObl, ";
+             lcSqlstring = lcSqlstring + "CashSpreadMTM,PenaltyAmount,BDPCloseoutAmount,BDPCloseoutQty,MarginPayable,GstAmount,Participantcode,Company,companycode ";
+             lcSqlstring = lcSqlstring + " From ppersonalfundobl term_funds ";
 
 
                 // The adapter is stored on the shared object so the finally block can dispose it.
-                loLdcommon.moDataadapter = new Oracle.ManagedDataAccess.Client.OracleDataAdapter(lcResult, loLdcommon.gcConn);
+                loLdcommon.moDataadapter = new Oracle.ManagedDataAccess.Client.OracleDataAdapter(lcSqlstring, loLdcommon.gcConn);
                 loDtClients = new DataTable();
                 int ln_Resultcount1 = loLdcommon.moDataadapter.Fill(loDtClients);
 
@@ -671,7 +671,7 @@ namespace DematInsertion
                     loDt.Dispose();
                 }
                 loDt = null;
-                lcResult = null;
+                lcSqlstring = null;
                 return loDtClients;
 
 
@@ -692,7 +692,7 @@ namespace DematInsertion
                 loLdcommon.gcErrormessage = "0901 Unhandled Exception Occurred : " + lcException.Message + Environment.NewLine + "Error Occured in " + MethodBase.GetCurrentMethod().Name + " At " + " Line number : " + linenumber;
                 // The last SQL text, or an empty string, is logged with the error to help trace
                 // the failing step.
-                loLdcommon.WriteToErrorLog(MethodBase.GetCurrentMethod().Name, lcException.StackTrace, loLdcommon.gcErrormessage, loLdcommon.gcFirmnumber, loLdcommon.gcUserid, lcResult);
+                loLdcommon.WriteToErrorLog(MethodBase.GetCurrentMethod().Name, lcException.StackTrace, loLdcommon.gcErrormessage, loLdcommon.gcFirmnumber, loLdcommon.gcUserid, lcSqlstring);
 
                 if (ioStreamWritesuccess != null)
                 {
