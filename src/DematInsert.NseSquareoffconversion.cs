@@ -57,7 +57,7 @@ namespace DematInsertion
 
             StreamWriter loStreamwriter = null;
             StreamReader loStreamreader = null;
-            string lcErrorfile=string.Empty;
+            string lcSqlstring=string.Empty;
             string lcPath, lcRow;
   
             DataTable ResultView;
@@ -93,7 +93,7 @@ namespace DematInsertion
                  // The "context" column of the first EOD row is written into every output line.
                  var pcResultview1 = loLdAddon.getExchangeparameter(2, 1, "", "", "exchangedp", "EOD", tcExchangecode, "", loLdcommon);
                 if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK") { if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); } pcResultview1?.Rows?.Clear(); pcResultview1?.Dispose(); ResultView?.Rows?.Clear(); ResultView?.Dispose(); return null; }
-                 if (pcResultview1.Rows.Count == 0) { loLdcommon.gcErrormessage = "LD2542:Failed to retrieve Exchange Parameter 'EOD' record for exchangecode " + tcExchangecode; if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); } pcResultview1?.Rows?.Clear();pcResultview1?.Dispose();; ResultView?.Rows?.Clear(); ResultView?.Dispose(); lcErrorfile = null; return null; }
+                 if (pcResultview1.Rows.Count == 0) { loLdcommon.gcErrormessage = "LD2542:Failed to retrieve Exchange Parameter 'EOD' record for exchangecode " + tcExchangecode; if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); } pcResultview1?.Rows?.Clear();pcResultview1?.Dispose();; ResultView?.Rows?.Clear(); ResultView?.Dispose(); lcSqlstring = null; return null; }
 
                  
                 lcPath = string.Empty;
@@ -103,26 +103,26 @@ namespace DematInsertion
                 if (!Directory.Exists(lcPath))
                 {
                     if (!loLdcommon.Createdirectory(lcPath))
-                    { pcResultview1?.Rows?.Clear(); pcResultview1?.Dispose(); ResultView?.Rows?.Clear(); ResultView?.Dispose(); lcErrorfile = null; return null; }
+                    { pcResultview1?.Rows?.Clear(); pcResultview1?.Dispose(); ResultView?.Rows?.Clear(); ResultView?.Dispose(); lcSqlstring = null; return null; }
                 }
 
                 var loHolding = new DataTable();
-                 lcErrorfile=string.Empty;
+                 lcSqlstring=string.Empty;
 
 
-                 lcErrorfile = "select a.hfcode,a.acno,a.isin,nvl(a.coacode,'0') as coacode,a.batchno,nvl(b.shortname,' ') as shortname,a.qty as balqty ";
-                 lcErrorfile = lcErrorfile + "from msajag.addongendemat a,camast b  ";
-                 lcErrorfile = lcErrorfile + "where a.processid=4 ";
-                 lcErrorfile = lcErrorfile + "and a.isin = b.isin (+) ";
-                 lcErrorfile = lcErrorfile + "and  a.firmnumber= :firmnumber ";
-                 lcErrorfile = lcErrorfile + "and  a.exchangecode= :exchangecode ";
-                 lcErrorfile = lcErrorfile + "and  a.booktypecode= :booktypecode ";
-                 lcErrorfile = lcErrorfile + "and  a.settlementno= :settlementno ";
+                 lcSqlstring = "select a.hfcode,a.acno,a.isin,nvl(a.coacode,'0') as coacode,a.batchno,nvl(b.shortname,' ') as shortname,a.qty as balqty ";
+                 lcSqlstring = lcSqlstring + "from msajag.addongendemat a,camast b  ";
+                 lcSqlstring = lcSqlstring + "where a.processid=4 ";
+                 lcSqlstring = lcSqlstring + "and a.isin = b.isin (+) ";
+                 lcSqlstring = lcSqlstring + "and  a.firmnumber= :firmnumber ";
+                 lcSqlstring = lcSqlstring + "and  a.exchangecode= :exchangecode ";
+                 lcSqlstring = lcSqlstring + "and  a.booktypecode= :booktypecode ";
+                 lcSqlstring = lcSqlstring + "and  a.settlementno= :settlementno ";
                 // The close-out mode picks the holdings. With 0, only DEL holdings in batch 11 are
                 // used; with any other value, DEM holdings are used. The file filter further down
                 // applies the same DEL/DEM split.
-                if (tnCreditcloseout == 0) { lcErrorfile = lcErrorfile + "and Trim(a.coacode)='DEL' and trim(a.batchno)='11' "; } else { lcErrorfile = lcErrorfile + "and Trim(a.coacode)='DEM' "; }
-                 var loHoldingadapter = new Oracle.ManagedDataAccess.Client.OracleDataAdapter(lcErrorfile, loLdcommon.gcConn);
+                if (tnCreditcloseout == 0) { lcSqlstring = lcSqlstring + "and Trim(a.coacode)='DEL' and trim(a.batchno)='11' "; } else { lcSqlstring = lcSqlstring + "and Trim(a.coacode)='DEM' "; }
+                 var loHoldingadapter = new Oracle.ManagedDataAccess.Client.OracleDataAdapter(lcSqlstring, loLdcommon.gcConn);
                  // BindByName is needed because parameters are matched by name, not by their
                  // position in the SQL.
                  loHoldingadapter.SelectCommand.BindByName = true;
@@ -133,11 +133,11 @@ namespace DematInsertion
                  loLdcommon.moDataadapter = loHoldingadapter;
                  loLdcommon.moDataadapter.Fill(loHolding);
 
-                 lcErrorfile=string.Empty;
-                 lcErrorfile = "select settlementstartdate,settlementenddate,'' as isin,'' as cmid,'' as transactiontype,'' as quantity,'' as open_quantity,'' as exec_quantity,'' as bal_quantity,'' as remarks ";
-                 lcErrorfile = lcErrorfile + "from msajag.settlement where 1 = 2 ";
+                 lcSqlstring=string.Empty;
+                 lcSqlstring = "select settlementstartdate,settlementenddate,'' as isin,'' as cmid,'' as transactiontype,'' as quantity,'' as open_quantity,'' as exec_quantity,'' as bal_quantity,'' as remarks ";
+                 lcSqlstring = lcSqlstring + "from msajag.settlement where 1 = 2 ";
  
-                 loLdcommon.moDataadapter = new Oracle.ManagedDataAccess.Client.OracleDataAdapter(lcErrorfile, loLdcommon.gcConn);
+                 loLdcommon.moDataadapter = new Oracle.ManagedDataAccess.Client.OracleDataAdapter(lcSqlstring, loLdcommon.gcConn);
                  var loXdiff = new DataTable();
                  loLdcommon.moDataadapter.Fill(loXdiff);
 
@@ -241,7 +241,7 @@ namespace DematInsertion
                  // Supplies the depository code (coacode) for each isin/cmid pair used in the
                  // output lines.
                  var pcResultview3 = loLdcommon.CompanyForExchange_Booktype(tcExchangecode, tcBooktypecode, 0, "open_bal", 1, 1, "yes", 13);
-                if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK") { if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); } if ((loStreamreader != null)) { loStreamreader.Close(); } pcResultview3?.Rows?.Clear(); pcResultview3?.Dispose(); pcResultview1?.Rows?.Clear(); pcResultview1?.Dispose(); ResultView?.Rows?.Clear(); ResultView?.Dispose(); lcErrorfile = null; return null; }
+                if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK") { if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); } if ((loStreamreader != null)) { loStreamreader.Close(); } pcResultview3?.Rows?.Clear(); pcResultview3?.Dispose(); pcResultview1?.Rows?.Clear(); pcResultview1?.Dispose(); ResultView?.Rows?.Clear(); ResultView?.Dispose(); lcSqlstring = null; return null; }
  
                 // The timestamp has no year and is only precise to the second. Two runs for the
                 // same exchange, book type and user in the same second write to the same path, and
@@ -390,7 +390,7 @@ namespace DematInsertion
                 pcResultview1?.Rows?.Clear();pcResultview1?.Dispose();
                 ResultView?.Rows?.Clear();ResultView?.Dispose();
 
-                lcErrorfile = null;
+                lcSqlstring = null;
                 tcOutputfile = outputpath;
 
                 // The count covers every parsed row, including rows marked "." that produced no
@@ -413,9 +413,9 @@ namespace DematInsertion
                 }
 
                 loLdcommon.gcErrormessage = "LD0001:Processid = N.S Error = " + ex.Message + Environment.NewLine + "Method = " + MethodBase.GetCurrentMethod().Name + "Line No = " + lnErrorline.ToString();
-                // lcErrorfile holds the SQL text that was being run when the error happened. It is
+                // lcSqlstring holds the SQL text that was being run when the error happened. It is
                 // null if the failure came after the queries finished.
-                loLdcommon.WriteToErrorLog(MethodBase.GetCurrentMethod().Name, ex.StackTrace, loLdcommon.gcErrormessage, loLdcommon.gcFirmnumber, loLdcommon.gcUserid, lcErrorfile);
+                loLdcommon.WriteToErrorLog(MethodBase.GetCurrentMethod().Name, ex.StackTrace, loLdcommon.gcErrormessage, loLdcommon.gcFirmnumber, loLdcommon.gcUserid, lcSqlstring);
 
                 // The out path is cleared on failure, so a partly written file is never reported
                 // to the caller.
