@@ -39,7 +39,7 @@ namespace DematInsertion
             }
 
             StreamWriter sw = null;
-            var threadSanitizedQuery = string.Empty;
+            var lcSqlstring = string.Empty;
             try
             {
                 // The file checks return null rather than an empty string, which matches the
@@ -68,7 +68,7 @@ namespace DematInsertion
                 var lnRead = ldtOddlot.ReadXml(tcOddlotfile);
 
                 double dblSettledqty = 0, dblOddlotqty = 0;
-                var newdeliveryno = (long)1;
+                long newdeliveryno = 1;
                 // Go through the oddlot conversion file
 
                 var lcExchangecode = tcExchangecode?.Replace("'", "''");
@@ -144,7 +144,7 @@ namespace DematInsertion
                 if (Directory.Exists(fileOddlotOutputPath) is not true)
                     try
                     {
-                        var loDirInfo = Directory.CreateDirectory(fileOddlotOutputPath);
+                        Directory.CreateDirectory(fileOddlotOutputPath);
                     }
                     catch (Exception)
                     {
@@ -159,7 +159,7 @@ namespace DematInsertion
                 // The name holds the user id and today's date, so a second run by the same user on
                 // the same day overwrites the earlier file.
                 var lcOddlotFilename = Path.Combine(fileOddlotOutputPath, loLdcommon.gcUserid.Trim() +
-                                       Convert.ToString(DateTime.Now.ToString("ddMMyyyy")) +
+                                       DateTime.Now.ToString("ddMMyyyy") +
                                        "_Oddlot_Converted.txt");
                 sw = new StreamWriter(lcOddlotFilename);
                 for (var lopra = 0; lopra <= ldtOddlot.Rows.Count - 1; lopra++)
@@ -345,7 +345,7 @@ namespace DematInsertion
                                             lnLinenumber.ToString();
                 loLdcommon.WriteToErrorLog(MethodBase.GetCurrentMethod().Name, loEx.StackTrace,
                     loLdcommon.gcErrormessage,
-                    loLdcommon.gcFirmnumber, loLdcommon.gcUserid, threadSanitizedQuery);
+                    loLdcommon.gcFirmnumber, loLdcommon.gcUserid, lcSqlstring);
 
                 if (sw != null) sw.Close();
                 sw?.Dispose();
