@@ -135,7 +135,7 @@ namespace DematInsertion
 
 
                 // This row count from the XML list is the record count written into the headers.
-                lnTotalnsdlholding = System.Convert.ToDouble(tblDpc9.Rows.Count);
+                lnTotalnsdlholding = tblDpc9.Rows.Count;
                 tcFullPath = null;
                 // A blank or whitespace-only path falls back to the user's temp folder.
                 if (string.IsNullOrWhiteSpace(tcFilepath))
@@ -462,7 +462,7 @@ namespace DematInsertion
 
                     // This branch is entered only when tnDirectexport is 1, so the type is always
                     // "AUTO" here.
-                    lcTransType = Convert.ToInt32(tnDirectexport) == 1 ? "AUTO" : "";
+                    lcTransType = tnDirectexport == 1 ? "AUTO" : "";
                     // The direct-export name uses an MMddyy date, unlike the yyyyMMdd date used
                     // elsewhere, giving names like D.XXXXXX.MMddyy.00042.
                     lcDelRefDate = tdExecutiondate.ToString("MMddyy");
@@ -499,7 +499,7 @@ namespace DematInsertion
                         // Either way it is padded to 16.
                         if (string.IsNullOrWhiteSpace(strLastDelRefNo))
                         {
-                            lcAcsCheme = System.Convert.ToString(lcStatementRac);
+                            lcAcsCheme = lcStatementRac;
                             lcAcsCheme = lcAcsCheme.PadRight(16, ' ');
                         }
                         else
@@ -577,7 +577,7 @@ namespace DematInsertion
                             lcSettNo = System.Convert.ToString(tnSettlement);
                         }
 
-                        lcTransType = Convert.ToInt32(tnDirectexport) == 1 ? "AUTO" : "";
+                        lcTransType = tnDirectexport == 1 ? "AUTO" : "";
                         lcDelRefDate = tdExecutiondate.ToString("yyyyMMdd");
                         lcFilePath = tcFullPath + @"\" + "D." + tcDpCode.Substring(2, 6) + ".";
                         lcTotalDepTrn = System.Convert.ToString(lnTotalnsdlholding).Trim();
@@ -664,23 +664,23 @@ namespace DematInsertion
                 return "00";
 
             }
-            catch (Exception lnErr)
+            catch (Exception loErr)
             {
                 int lnErrLine = 0;
 
                 // The line number is taken from the text after "LINE " in the stack trace. It
                 // stays 0 when no such marker is found past the start.
-                if (System.Text.RegularExpressions.Regex.IsMatch(lnErr.StackTrace, @"LINE \d"))
+                if (System.Text.RegularExpressions.Regex.IsMatch(loErr.StackTrace, @"LINE \d"))
                 {
-                    if ((System.Text.RegularExpressions.Regex.Match(lnErr.StackTrace, @"LINE \d").Index) > 0)
+                    if ((System.Text.RegularExpressions.Regex.Match(loErr.StackTrace, @"LINE \d").Index) > 0)
                     {
-                        lnErrLine = (System.Convert.ToInt32(lnErr.StackTrace.Substring(lnErr.StackTrace.IndexOf("LINE", 0) + 6)));
+                        lnErrLine = (System.Convert.ToInt32(loErr.StackTrace.Substring(loErr.StackTrace.IndexOf("LINE", 0) + 6)));
                     }
                 }
                 // The message is built before logging, so the log and the caller see the same
                 // text.
-                loLdcommon.gcErrormessage = "Error. Check Error Log..." + lnErr.Message + Environment.NewLine + ", Module Name " + System.Reflection.MethodInfo.GetCurrentMethod().Name + " Line No " + lnErrLine;
-                loLdcommon.WriteToErrorLog(System.Reflection.MethodInfo.GetCurrentMethod().Name, lnErr.StackTrace, loLdcommon.gcErrormessage, loLdcommon.gcFirmnumber, loLdcommon.gcUserid, string.Empty);
+                loLdcommon.gcErrormessage = "Error. Check Error Log..." + loErr.Message + Environment.NewLine + ", Module Name " + System.Reflection.MethodInfo.GetCurrentMethod().Name + " Line No " + lnErrLine;
+                loLdcommon.WriteToErrorLog(System.Reflection.MethodInfo.GetCurrentMethod().Name, loErr.StackTrace, loLdcommon.gcErrormessage, loLdcommon.gcFirmnumber, loLdcommon.gcUserid, string.Empty);
                 if (loLdcommon.gcConn.State == System.Data.ConnectionState.Open)
                 {
                     loLdcommon.gcConn.Close();
