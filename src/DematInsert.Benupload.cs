@@ -28,7 +28,7 @@ namespace DematInsertion {
 
             var loSql = string.Empty;
             try {
-            var loinsDematinsert = loLdcommon.gcConn.BeginTransaction();
+            var loOraTransaction = loLdcommon.gcConn.BeginTransaction();
             var loManagedDataCommand = new Oracle.ManagedDataAccess.Client.OracleCommand();
             if (tcSource == "EXCELUPLOAD") {
                 loManagedDataCommand.CommandText = "Sp_DematTransactionupload";
@@ -42,46 +42,46 @@ namespace DematInsertion {
 
             loManagedDataCommand.CommandType = CommandType.StoredProcedure;
             loManagedDataCommand.Connection = loLdcommon.gcConn;
-            loManagedDataCommand.Transaction = loinsDematinsert;
-            var lccoloracleparameter = new Oracle.ManagedDataAccess.Client.OracleParameter(
+            loManagedDataCommand.Transaction = loOraTransaction;
+            var loOraparaFirm = new Oracle.ManagedDataAccess.Client.OracleParameter(
                 "pc_firm_cd",
                 Oracle.ManagedDataAccess.Client.OracleDbType.Varchar2, 10);
-            loManagedDataCommand.Parameters.Add(lccoloracleparameter).Value = loLdcommon.gcFirmnumber;
-            var lccoloracleparameter1 = new Oracle.ManagedDataAccess.Client.OracleParameter(
+            loManagedDataCommand.Parameters.Add(loOraparaFirm).Value = loLdcommon.gcFirmnumber;
+            var loOraparaYear = new Oracle.ManagedDataAccess.Client.OracleParameter(
                 "pc_year_cd",
                 Oracle.ManagedDataAccess.Client.OracleDbType.Varchar2, 9);
-            loManagedDataCommand.Parameters.Add(lccoloracleparameter1).Value = loLdcommon.gcFinancialyear;
-            var lccoloracleparameter2 = new Oracle.ManagedDataAccess.Client.OracleParameter(
+            loManagedDataCommand.Parameters.Add(loOraparaYear).Value = loLdcommon.gcFinancialyear;
+            var loOraparaExchange = new Oracle.ManagedDataAccess.Client.OracleParameter(
                 "pc_exc_cd",
                 Oracle.ManagedDataAccess.Client.OracleDbType.Varchar2, 100);
-            loManagedDataCommand.Parameters.Add(lccoloracleparameter2).Value = tcExchangecode;
-            var lccoloracleparameter3 = new Oracle.ManagedDataAccess.Client.OracleParameter(
+            loManagedDataCommand.Parameters.Add(loOraparaExchange).Value = tcExchangecode;
+            var loOraparaBooktype = new Oracle.ManagedDataAccess.Client.OracleParameter(
                 "pc_cbook_type", Oracle.ManagedDataAccess.Client.OracleDbType.Varchar2, 100);
-            loManagedDataCommand.Parameters.Add(lccoloracleparameter3).Value = tcBooktypecode;
-            var lccoloracleparameter4 = new Oracle.ManagedDataAccess.Client.OracleParameter(
+            loManagedDataCommand.Parameters.Add(loOraparaBooktype).Value = tcBooktypecode;
+            var loOraparaFilename = new Oracle.ManagedDataAccess.Client.OracleParameter(
                 "pc_filename",
                 Oracle.ManagedDataAccess.Client.OracleDbType.Varchar2, 100);
-            loManagedDataCommand.Parameters.Add(lccoloracleparameter4).Value = tcFilename;
-            var lccoloracleparameter5 = new Oracle.ManagedDataAccess.Client.OracleParameter(
+            loManagedDataCommand.Parameters.Add(loOraparaFilename).Value = tcFilename;
+            var loOraparaMainfilename = new Oracle.ManagedDataAccess.Client.OracleParameter(
                 "pc_mainfilename",
                 Oracle.ManagedDataAccess.Client.OracleDbType.Varchar2, 100);
-            loManagedDataCommand.Parameters.Add(lccoloracleparameter5).Value = tcMainfilename;
-            var lccoloracleparameter6 = new Oracle.ManagedDataAccess.Client.OracleParameter(
+            loManagedDataCommand.Parameters.Add(loOraparaMainfilename).Value = tcMainfilename;
+            var loOraparaFilepath = new Oracle.ManagedDataAccess.Client.OracleParameter(
                 "PC_FILEPATH",
                 Oracle.ManagedDataAccess.Client.OracleDbType.Varchar2, 100);
-            loManagedDataCommand.Parameters.Add(lccoloracleparameter6).Value = tcFileDirectory;
-            var lnupadetcount = loManagedDataCommand.ExecuteNonQuery();
-            lccoloracleparameter?.Dispose();
-            lccoloracleparameter1?.Dispose();
-            lccoloracleparameter2?.Dispose();
-            lccoloracleparameter3?.Dispose();
-            lccoloracleparameter4?.Dispose();
-            lccoloracleparameter5?.Dispose();
+            loManagedDataCommand.Parameters.Add(loOraparaFilepath).Value = tcFileDirectory;
+            loManagedDataCommand.ExecuteNonQuery();
+            loOraparaFirm?.Dispose();
+            loOraparaYear?.Dispose();
+            loOraparaExchange?.Dispose();
+            loOraparaBooktype?.Dispose();
+            loOraparaFilename?.Dispose();
+            loOraparaMainfilename?.Dispose();
             loManagedDataCommand.CommandText = "SP_DEMATSTTHANDLER_HSH";
             loManagedDataCommand.Parameters.Clear();
             loManagedDataCommand.ArrayBindCount = 0;
             loManagedDataCommand.CommandType = CommandType.StoredProcedure;
-            var lnupadetcount1 = loManagedDataCommand.ExecuteNonQuery();
+            loManagedDataCommand.ExecuteNonQuery();
                 var settlementid = 10;
                 var ldtbl = new System.Data.DataTable();
                 ldtbl = loLdAddon.getSettlementmaster(tnDatasessionid, settlementid, tcExchangecode, tcBooktypecode, 0,
@@ -159,14 +159,14 @@ namespace DematInsertion {
                 }
 
                 loLdcommon.gcErrormessage = "00 " + ldtblgrid.Rows.Count;
-                loinsDematinsert.Commit();
+                loOraTransaction.Commit();
                 if (loLdcommon.gcConn.State == ConnectionState.Open) {
                     loLdcommon.gcConn.Close();
                 }
 
                 loSql = null;
-                loinsDematinsert?.Dispose();
-                loinsDematinsert = null;
+                loOraTransaction?.Dispose();
+                loOraTransaction = null;
 
 
                 ldtbl?.Dispose();
