@@ -91,9 +91,9 @@ namespace DematInsertion
                 if (ResultView.Rows.Count == 0) { loLdcommon.gcErrormessage = "LD0212:Failed to retrieve settlement master record"; if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); } ResultView?.Rows?.Clear(); ResultView?.Dispose(); return null; }
                 
                  // The "context" column of the first EOD row is written into every output line.
-                 var pcResultview1 = loLdAddon.getExchangeparameter(2, 1, "", "", "exchangedp", "EOD", tcExchangecode, "", loLdcommon);
-                if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK") { if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); } pcResultview1?.Rows?.Clear(); pcResultview1?.Dispose(); ResultView?.Rows?.Clear(); ResultView?.Dispose(); return null; }
-                 if (pcResultview1.Rows.Count == 0) { loLdcommon.gcErrormessage = "LD2542:Failed to retrieve Exchange Parameter 'EOD' record for exchangecode " + tcExchangecode; if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); } pcResultview1?.Rows?.Clear();pcResultview1?.Dispose();; ResultView?.Rows?.Clear(); ResultView?.Dispose(); lcSqlstring = null; return null; }
+                 var loExchangeparameter = loLdAddon.getExchangeparameter(2, 1, "", "", "exchangedp", "EOD", tcExchangecode, "", loLdcommon);
+                if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK") { if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); } loExchangeparameter?.Rows?.Clear(); loExchangeparameter?.Dispose(); ResultView?.Rows?.Clear(); ResultView?.Dispose(); return null; }
+                 if (loExchangeparameter.Rows.Count == 0) { loLdcommon.gcErrormessage = "LD2542:Failed to retrieve Exchange Parameter 'EOD' record for exchangecode " + tcExchangecode; if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); } loExchangeparameter?.Rows?.Clear();loExchangeparameter?.Dispose();; ResultView?.Rows?.Clear(); ResultView?.Dispose(); lcSqlstring = null; return null; }
 
                  
                 lcPath = string.Empty;
@@ -103,7 +103,7 @@ namespace DematInsertion
                 if (!Directory.Exists(lcPath))
                 {
                     if (!loLdcommon.Createdirectory(lcPath))
-                    { pcResultview1?.Rows?.Clear(); pcResultview1?.Dispose(); ResultView?.Rows?.Clear(); ResultView?.Dispose(); lcSqlstring = null; return null; }
+                    { loExchangeparameter?.Rows?.Clear(); loExchangeparameter?.Dispose(); ResultView?.Rows?.Clear(); ResultView?.Dispose(); lcSqlstring = null; return null; }
                 }
 
                 var loHolding = new DataTable();
@@ -240,8 +240,8 @@ namespace DematInsertion
 
                  // Supplies the depository code (coacode) for each isin/cmid pair used in the
                  // output lines.
-                 var pcResultview3 = loLdcommon.CompanyForExchange_Booktype(tcExchangecode, tcBooktypecode, 0, "open_bal", 1, 1, "yes", 13);
-                if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK") { if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); } if ((loStreamreader != null)) { loStreamreader.Close(); } pcResultview3?.Rows?.Clear(); pcResultview3?.Dispose(); pcResultview1?.Rows?.Clear(); pcResultview1?.Dispose(); ResultView?.Rows?.Clear(); ResultView?.Dispose(); lcSqlstring = null; return null; }
+                 var loCompanylist = loLdcommon.CompanyForExchange_Booktype(tcExchangecode, tcBooktypecode, 0, "open_bal", 1, 1, "yes", 13);
+                if (loLdcommon.gcErrormessage.Substring(0, 2) != "OK") { if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); } if ((loStreamreader != null)) { loStreamreader.Close(); } loCompanylist?.Rows?.Clear(); loCompanylist?.Dispose(); loExchangeparameter?.Rows?.Clear(); loExchangeparameter?.Dispose(); ResultView?.Rows?.Clear(); ResultView?.Dispose(); lcSqlstring = null; return null; }
  
                 // The timestamp has no year and is only precise to the second. Two runs for the
                 // same exchange, book type and user in the same second write to the same path, and
@@ -265,7 +265,7 @@ namespace DematInsertion
                         string hcdp = string.Empty;
                         // The exact isin/cmid match is tried first. If there is none, the cmid '0'
                         // row is used. If neither exists, the depository field is left empty.
-                        var lcResultview = pcResultview3.Select("isin='" + Convert.ToString(loXdiff.Rows[lnCounter]["isin"]) + "' and cmid='" + Convert.ToString(loXdiff.Rows[lnCounter]["cmid"]) + "'");
+                        var lcResultview = loCompanylist.Select("isin='" + Convert.ToString(loXdiff.Rows[lnCounter]["isin"]) + "' and cmid='" + Convert.ToString(loXdiff.Rows[lnCounter]["cmid"]) + "'");
 
                         if (lcResultview.Length != 0)
                         {
@@ -273,7 +273,7 @@ namespace DematInsertion
                         }
                         else
                         {
-                            lcResultview = pcResultview3.Select("isin='" + Convert.ToString(loXdiff.Rows[lnCounter]["isin"]) + "' and cmid='0'");
+                            lcResultview = loCompanylist.Select("isin='" + Convert.ToString(loXdiff.Rows[lnCounter]["isin"]) + "' and cmid='0'");
                             if (lcResultview.Length != 0)
                             {
                                 hcdp = Convert.ToString(lcResultview[0]["coacode"]);
@@ -310,7 +310,7 @@ namespace DematInsertion
                                         + Convert.ToString(loXdiff.Rows[lnCounter]["isin"]) + "~" + Convert.ToString(loXdiff.Rows[lnCounter]["cmid"]) + "~"
                                         + hcdp + "~AYYYY0000~" + lcString + "~" + (tnCreditcloseout == 0 ? "P" : "D") + "~"
                                         + Convert.ToString(lcHoldingview[i]["balqty"]).Trim() + "~" + Convert.ToString(loXdiff.Rows[lnCounter]["exec_quantity"]).Trim() + "~" + Convert.ToString(lcHoldingview[i]["batchno"]).Trim() + "~"
-                                        + Convert.ToString(pcResultview1.Rows[0]["context"]).Trim() + "~" + (tnIgnoreStt == 1 ? tdTransactiondate.ToString("yMMdd") + "9202500" : tdTransactiondate.ToString("yMMdd") + System.DateTime.Now.ToString("HHmmss")) + "~"
+                                        + Convert.ToString(loExchangeparameter.Rows[0]["context"]).Trim() + "~" + (tnIgnoreStt == 1 ? tdTransactiondate.ToString("yMMdd") + "9202500" : tdTransactiondate.ToString("yMMdd") + System.DateTime.Now.ToString("HHmmss")) + "~"
                                         + (tnIgnoreStt == 1 ? tdTransactiondate.ToString("yMMdd") + "9202500" : tdTransactiondate.ToString("yMMdd") + System.DateTime.Now.ToString("HHmmss")) + "~"
                                         + tdTransactiondate.ToString("yyMMdd") + lndematseq.ToString().PadLeft(7, '0') + "~~9202500~" + (tnIgnoreStt == 1 ? tdTransactiondate.ToString("yMMdd") + "9202500" : tdTransactiondate.ToString("yMMdd") + System.DateTime.Now.ToString("HHmmss"));
                                     loStreamwriter.WriteLine(lcRow);
@@ -330,7 +330,7 @@ namespace DematInsertion
                                            + Convert.ToString(loXdiff.Rows[lnCounter]["isin"]) + "~" + Convert.ToString(loXdiff.Rows[lnCounter]["cmid"]) + "~"
                                            + hcdp + "~AYYYY0000~" + lcString + "~" + (tnCreditcloseout == 0 ? "P" : "D") + "~"
                                            + Convert.ToString(loXdiff.Rows[lnCounter]["open_quantity"]).Trim() + "~" + Convert.ToString(loXdiff.Rows[lnCounter]["exec_quantity"]).Trim() + "~" + Convert.ToString(lcHoldingview[i]["batchno"]).Trim() + "~"
-                                           + Convert.ToString(pcResultview1.Rows[0]["context"]).Trim() + "~" + (tnIgnoreStt == 1 ? tdTransactiondate.ToString("yMMdd") + "9202500" : tdTransactiondate.ToString("yMMdd") + System.DateTime.Now.ToString("HHmmss")) + "~"
+                                           + Convert.ToString(loExchangeparameter.Rows[0]["context"]).Trim() + "~" + (tnIgnoreStt == 1 ? tdTransactiondate.ToString("yMMdd") + "9202500" : tdTransactiondate.ToString("yMMdd") + System.DateTime.Now.ToString("HHmmss")) + "~"
                                            + (tnIgnoreStt == 1 ? tdTransactiondate.ToString("yMMdd") + "9202500" : tdTransactiondate.ToString("yMMdd") + System.DateTime.Now.ToString("HHmmss")) + "~"
                                            + tdTransactiondate.ToString("yyMMdd")
                                            + lndematseq.ToString().PadLeft(7, '0') + "~~9202500~"
@@ -360,7 +360,7 @@ namespace DematInsertion
                                 + Convert.ToString(loXdiff.Rows[lnCounter]["isin"]) + "~" + Convert.ToString(loXdiff.Rows[lnCounter]["cmid"]) + "~"
                                 + hcdp + "~AYYYY0000~" + lcString + "~" + (tnCreditcloseout == 0 ? "P" : "D") + "~"
                                 + Convert.ToString(loXdiff.Rows[lnCounter]["open_quantity"]).Trim() + "~" + Convert.ToString(loXdiff.Rows[lnCounter]["exec_quantity"]).Trim() + "~"
-                                + Convert.ToString(pcResultview1.Rows[0]["context"]).Trim() + "~"
+                                + Convert.ToString(loExchangeparameter.Rows[0]["context"]).Trim() + "~"
                                 + (tnIgnoreStt == 1 ? tdTransactiondate.ToString("yMMdd") + "9202500" : tdTransactiondate.ToString("yMMdd") + System.DateTime.Now.ToString("HHmmss")) + "~"
                                 + (tnIgnoreStt == 1 ? tdTransactiondate.ToString("yMMdd") + "9202500" : tdTransactiondate.ToString("yMMdd") + System.DateTime.Now.ToString("HHmmss")) + "~"
                                 + tdTransactiondate.ToString("yyMMdd")
@@ -386,8 +386,8 @@ namespace DematInsertion
                 // tcOutputfile.
                 loStreamwriter?.Dispose();loStreamreader?.Dispose();loStreamreader = null;loStreamwriter = null;
 
-                pcResultview3?.Rows?.Clear();pcResultview3?.Dispose(); 
-                pcResultview1?.Rows?.Clear();pcResultview1?.Dispose();
+                loCompanylist?.Rows?.Clear();loCompanylist?.Dispose(); 
+                loExchangeparameter?.Rows?.Clear();loExchangeparameter?.Dispose();
                 ResultView?.Rows?.Clear();ResultView?.Dispose();
 
                 lcSqlstring = null;
