@@ -71,7 +71,7 @@ namespace DematInsertion
                 }
 
                 var loBentoclifile = new DataTable();
-                XmlReadMode loXmlreadmode = loBentoclifile.ReadXml(tcXmlFile);
+                loBentoclifile.ReadXml(tcXmlFile);
                
                 string lcStkinputpath;
                 lcStkinputpath = string.Empty;
@@ -286,7 +286,7 @@ namespace DematInsertion
 
                     loDcmd.CommandText += " where booking.firmnumber = :a1";
                     loDcmd.Parameters.Clear();
-                    OracleParameter lcPar1 = loDcmd.Parameters.Add(":a1", loLdcommon.gcFirmnumber);
+                    loDcmd.Parameters.Add(":a1", loLdcommon.gcFirmnumber);
                     loDcmd.ExecuteNonQuery();
                     loDcmd.Parameters.Clear();
                    
@@ -363,7 +363,7 @@ namespace DematInsertion
                 int lnErrorLine=0;
                 if(System.Text.RegularExpressions.Regex.IsMatch(loErr.StackTrace,"\\.cs\\:line(.*)"))
                 {
-                    if(Conversion.Val(System.Text.RegularExpressions.Regex.Match(loErr.StackTrace,"\\.cs\\:line(.*)").Index)>0)
+                    if(System.Text.RegularExpressions.Regex.Match(loErr.StackTrace,"\\.cs\\:line(.*)").Index>0)
                     {
                         lnErrorLine=Convert.ToInt32(System.Text.RegularExpressions.Regex.Match(loErr.StackTrace.Substring(loErr.StackTrace.IndexOf(".cs:line",0)+9),"^[0-9]+").Value);
                     }
