@@ -22,7 +22,7 @@ namespace DematInsertion
                 loDt = new DataTable();
                 // A DataTable cannot infer a schema, so the XML must carry one inline or this
                 // throws.
-                XmlReadMode lcXmlReadMode = loDt.ReadXml(tcDpc9XmlFile);
+                loDt.ReadXml(tcDpc9XmlFile);
                 lcRootDirectory = string.Empty;
                 if (string.IsNullOrWhiteSpace(tcFilepath)) {
                     lcRootDirectory = Path.GetTempPath();

@@ -65,7 +65,7 @@ namespace DematInsertion
                 // ReadXml infers the columns from the file; Oddlotqty, Clmtcmpid, CLIENTGROUP,
                 // Insurdccode, Deliverydate and Mrktrate have to be present, or the loop throws
                 // and the catch handles it.
-                var lnRead = ldtOddlot.ReadXml(tcOddlotfile);
+                ldtOddlot.ReadXml(tcOddlotfile);
 
                 double dblSettledqty = 0, dblOddlotqty = 0;
                 long newdeliveryno = 1;

@@ -156,7 +156,7 @@ namespace DematInsertion
 
                 // The schema comes from the XML file itself, so every column read below must be
                 // present in the file, or the column lookup throws.
-                XmlReadMode mode = loDt.ReadXml(tcPayoutxmlfile);
+                loDt.ReadXml(tcPayoutxmlfile);
                 // Sorting by counter account and BO groups rows of the same pair next to each other.
                 // The netting loop below depends on this, because it sums only an adjacent run.
                 loDt.DefaultView.Sort = "COUNTER_ACCOUNT_NUMBER, COUNTER_BO";
@@ -281,7 +281,7 @@ namespace DematInsertion
                         loLdcommon.moDataadapter?.Dispose();
                         loLdcommon.moDataadapter = new OracleDataAdapter(loSql, loLdcommon.gcConn);
                         loLdcommon.moDataadapter.SelectCommand.Parameters.Add("cltdpno", Convert.ToString(loDt.Rows[llI]["COUNTER_BO"]));
-                        int lnf = loLdcommon.moDataadapter.Fill(loTempDt);
+                        loLdcommon.moDataadapter.Fill(loTempDt);
                         string lccBo = string.Empty;
                         string lccAcc = string.Empty;
                         string lcDPy = string.Empty;
