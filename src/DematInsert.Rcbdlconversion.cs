@@ -196,7 +196,7 @@ namespace DematInsertion
 
                 // The comma-separated format starts with a header line, which is read and
                 // discarded.
-                if (tnCommonFormat == 1) { string loHeader = loAsciicotrfile.ReadLine(); }
+                if (tnCommonFormat == 1) { loAsciicotrfile.ReadLine(); }
 
                 while (loAsciicotrfile.Peek() != -1)
                 {
@@ -211,11 +211,11 @@ namespace DematInsertion
                         dr["td_serialno"] = loInprecord.Substring(0, 7);
                         dr["td_isin"] = loInprecord.Substring(7, 12);
                         dr["data_split"] = loInprecord.Substring(19, 41);
-                        double num;
+                        double lnQuantity;
                         // A quantity that does not parse is stored as 0 and flagged. The zero
                         // check below then leaves it out of allocation.
-                        bool lcIsNumeric = Double.TryParse(loInprecord.Substring(60, 12), out num);
-                        if (lcIsNumeric == true)
+                        bool llIsNumeric = Double.TryParse(loInprecord.Substring(60, 12), out lnQuantity);
+                        if (llIsNumeric == true)
                         {
                             dr["td_qty"] = System.Convert.ToDouble(loInprecord.Substring(60, 12));
                             dr["td_intusefield"] = "";
