@@ -180,7 +180,7 @@ namespace DematInsertion
                 #endregion
 
                 lccommand = string.Empty;
-                #region 
+                #region Direct payout query
                 if (tnCommonFileformat == 0)
                 {
                     lccommand +="SELECT Account Accno,Stk_Code ISIN,big.Btype Berapiid," +
@@ -300,8 +300,7 @@ namespace DematInsertion
                 loLdcommon.moDataadapter.SelectCommand.BindByName = true;
                 loLdcommon.moDataadapter.SelectCommand.Parameters.Add("firmnumber", OracleClient.OracleDbType.Char).Value = loLdcommon.gcFirmnumber;
 
-                int lnRetVal;
-                lnRetVal = loLdcommon.moDataadapter.Fill(ldt_tmp);
+                loLdcommon.moDataadapter.Fill(ldt_tmp);
                 if (ldt_tmp.Rows.Count == 0)
                 {
                     if (loLdcommon.gcConn.State == ConnectionState.Open) { loLdcommon.gcConn.Close(); }
