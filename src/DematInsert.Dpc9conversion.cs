@@ -837,7 +837,7 @@ namespace DematInsertion
                 // text.
                 loLdcommon.moDataadapter.SelectCommand.Parameters.Add(new OracleParameter("firmnumber", loLdcommon.gcFirmnumber));
                 System.Data.DataTable loTable_cdslbo = new System.Data.DataTable();
-                int lnFill = loLdcommon.moDataadapter.Fill(loTable_cdslbo);
+                loLdcommon.moDataadapter.Fill(loTable_cdslbo);
 
                 lcsqlcmd = string.Empty;
                 // This query returns only the fodpsegment rows that fail a check: no BO DP id, an
@@ -856,7 +856,7 @@ namespace DematInsertion
 
                 loLdcommon.moDataadapter = new OracleDataAdapter(lcsqlcmd, loLdcommon.gcConn);
                 System.Data.DataTable loTable_Interfacedpholding = new System.Data.DataTable();
-                int lnFill1 = loLdcommon.moDataadapter.Fill(loTable_Interfacedpholding);
+                loLdcommon.moDataadapter.Fill(loTable_Interfacedpholding);
 
                 #region READING INPUT FILE
                 // The data file written above is read back, one DataRow per line. A blank line

@@ -266,7 +266,7 @@ namespace DematInsertion
                     lcquery += init(13810);
                     lcquery += init(13831);
                     loLdcommon.moDataadapter = new OracleDataAdapter(lcquery, loLdcommon.gcConn);
-                    int lnTestval=loLdcommon.moDataadapter.Fill(ldtmatchingdata);
+                    loLdcommon.moDataadapter.Fill(ldtmatchingdata);
                     string ldash = string.Empty;
                     rcbdlfiletopost = File.OpenText(tcRcbdlfile);
                     while (rcbdlfiletopost.Peek() != -1)
@@ -346,7 +346,7 @@ namespace DematInsertion
                     lcquery += init(13831);
 
                     loLdcommon.moDataadapter = new OracleDataAdapter(lcquery, loLdcommon.gcConn);
-                    int lntestval = loLdcommon.moDataadapter.Fill(ldtfiledata);
+                    loLdcommon.moDataadapter.Fill(ldtfiledata);
 
                     lcquery = string.Empty;
                     lcquery += init(14926);

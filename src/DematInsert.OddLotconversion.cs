@@ -548,7 +548,7 @@ namespace DematInsertion
                 // The adapter is stored on the shared object so the finally block can dispose it.
                 loLdcommon.moDataadapter = new Oracle.ManagedDataAccess.Client.OracleDataAdapter(lcSqlstring, loLdcommon.gcConn);
                 loDtClients = new DataTable();
-                int ln_Resultcount1 = loLdcommon.moDataadapter.Fill(loDtClients);
+                loLdcommon.moDataadapter.Fill(loDtClients);
 
 
                 // Setting a composite primary key throws if the fetched rows already hold a
